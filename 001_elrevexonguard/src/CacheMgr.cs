@@ -202,12 +202,12 @@ namespace elrevex.onguard
         /// <summary>
         /// Gets a value indicating if the credential holder cache is available for use.
         /// </summary>
-        public bool credentialHolderCacheIsAvailable { get { return m_CredHolderCacheEvent.isSignalled(); } }
+        public bool credentialHolderCacheIsAvailable { get { return Utils.isSignalled(m_CredHolderCacheEvent); } }
 
         /// <summary>
         /// Gets a value indicating if the device cache is available for use.
         /// </summary>
-        public bool deviceCacheIsAvailable { get { return m_DeviceCacheEvent.isSignalled(); } }
+        public bool deviceCacheIsAvailable { get { return Utils.isSignalled(m_DeviceCacheEvent); } }
 
         /// <summary>
         /// Waits for the credential holder cache to be available for use.
@@ -216,7 +216,7 @@ namespace elrevex.onguard
         /// </param>
         /// <returns>True if and only if the cache is available0.</returns>
         /// </summary>
-        public bool waitForCredHolderCacheToBeAvailable( int timeout ) { return m_CredHolderCacheEvent.waitForEvent( timeout ); }
+        public bool waitForCredHolderCacheToBeAvailable( int timeout ) { return Utils.waitForEvent( m_CredHolderCacheEvent, timeout ); }
 
         /// <summary>
         /// Waits for the device cache to be available for use.
@@ -225,7 +225,7 @@ namespace elrevex.onguard
         /// </param>
         /// <returns>True if and only if the cache is available0.</returns>
         /// </summary>
-        public bool waitForDeviceCacheToBeAvailable( int timeout ) { return m_DeviceCacheEvent.waitForEvent( timeout ); }
+        public bool waitForDeviceCacheToBeAvailable( int timeout ) { return Utils.waitForEvent( m_DeviceCacheEvent, timeout ); }
 
         /// <summary>
         /// Is the credentical holder cache initialized and not empty?
@@ -1852,7 +1852,7 @@ namespace elrevex.onguard
             {
                 // This refuses to save while a load is in progress or after one failed, so an
                 // empty or partial in-memory cache does not overwrite the file.
-                if ( !cacheAvailEvent.isSignalled() )
+                if ( !Utils.isSignalled(cacheAvailEvent) )
                 {
                     Logger.Error( "CacheMgr.saveCache() - Called before the cache was available." );
                     return false;
@@ -2496,7 +2496,7 @@ namespace elrevex.onguard
                 return false;
             }
 
-            if ( TOperation.Nothing == operation )
+            if ( TOperation.None == operation )
             {
                 return true;
             }
@@ -2799,7 +2799,7 @@ namespace elrevex.onguard
 
             // No work is allowed while a cache is loading or after a failed load. This is what
             // makes operations fail rather than block.
-            if (!cacheAvailEvent.isSignalled())
+            if (!Utils.isSignalled(cacheAvailEvent))
             {
                 Logger.Error("CacheMgr.{0}() - Called before the cache was available.", fnName);
                 return false;

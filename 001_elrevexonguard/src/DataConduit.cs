@@ -2771,7 +2771,7 @@ namespace elrevex.onguard
             {
                 return State.TValue.Offline;
             }
-            else if ( BaseInputOutput.THardwareStatus.Normal == hardwareStatus )
+            else if ( BaseInputOutput.THardwareStatus.Secure == hardwareStatus )
             {
                 return State.TValue.Cancelled;
             }
@@ -2801,7 +2801,7 @@ namespace elrevex.onguard
             {
                 return State.TValue.Offline;
             }
-            else if ( BaseInputOutput.THardwareStatus.Normal == hardwareStatus )
+            else if ( BaseInputOutput.THardwareStatus.Secure == hardwareStatus )
             {
                 return State.TValue.Cancelled;
             }
@@ -2838,7 +2838,7 @@ namespace elrevex.onguard
             {
                 state |= State.TValue.OptionsMismatch;
             }
-            if ( ( (int)hardwareStatus & (int)IoControlModule.THardwareStatus.Tamper ) == (int)IoControlModule.THardwareStatus.Tamper )
+            if ( ( (int)hardwareStatus & (int)IoControlModule.THardwareStatus.CabinetTamper ) == (int)IoControlModule.THardwareStatus.CabinetTamper )
             {
                 state |= State.TValue.Tampered;
             }
@@ -2874,7 +2874,7 @@ namespace elrevex.onguard
             {
                 state |= State.TValue.OptionsMismatch;
             }
-            if ( ( (int)hardwareStatus & (int)Panel.THardwareStatus.Tamper ) == (int)Panel.THardwareStatus.Tamper )
+            if ( ( (int)hardwareStatus & (int)Panel.THardwareStatus.CabinetTamper ) == (int)Panel.THardwareStatus.CabinetTamper )
             {
                 state |= State.TValue.Tampered;
             }
@@ -2936,16 +2936,16 @@ namespace elrevex.onguard
             {
                 state |= State.TValue.PowerFailure;
             }
-            if ( (int)elrevex.onguard.data.Reader.THardwareStatus.IsForced == ( (int)hardwareStatus & (int)elrevex.onguard.data.Reader.THardwareStatus.IsForced ) )
+            if ( (int)elrevex.onguard.data.Reader.THardwareStatus.DoorForcedOpen == ( (int)hardwareStatus & (int)elrevex.onguard.data.Reader.THardwareStatus.DoorForcedOpen ) )
             {
                 state |= State.TValue.Forced;
             }
-            if ( (int)elrevex.onguard.data.Reader.THardwareStatus.IsHeld == ( (int)hardwareStatus & (int)elrevex.onguard.data.Reader.THardwareStatus.IsHeld ) )
+            if ( (int)elrevex.onguard.data.Reader.THardwareStatus.DoorHeldOpen == ( (int)hardwareStatus & (int)elrevex.onguard.data.Reader.THardwareStatus.DoorHeldOpen ) )
             {
                 state |= State.TValue.Held;
             }
-            if ( ( (int)elrevex.onguard.data.Reader.THardwareStatus.SelfTest == ( (int)hardwareStatus & (int)elrevex.onguard.data.Reader.THardwareStatus.SelfTest ) ) ||
-                ( (int)elrevex.onguard.data.Reader.THardwareStatus.SelfCheck == ( (int)hardwareStatus & (int)elrevex.onguard.data.Reader.THardwareStatus.SelfCheck ) ) )
+            if ( ( (int)elrevex.onguard.data.Reader.THardwareStatus.ReaderTamper == ( (int)hardwareStatus & (int)elrevex.onguard.data.Reader.THardwareStatus.ReaderTamper ) ) ||
+                ( (int)elrevex.onguard.data.Reader.THardwareStatus.CabinetTamper == ( (int)hardwareStatus & (int)elrevex.onguard.data.Reader.THardwareStatus.CabinetTamper ) ) )
             {
                 state |= State.TValue.Tampered;
             }

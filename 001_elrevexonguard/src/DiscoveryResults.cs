@@ -6,7 +6,6 @@ using Milestone.DotNet.Wmi;
 using System.Net.Sockets;
 using System.Data.SqlClient;
 using System.Collections.Concurrent;
-using System.Data.Sql;
 
 namespace elrevex.onguard {
     /// <summary>

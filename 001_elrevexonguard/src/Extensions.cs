@@ -1,4 +1,3 @@
-using elrevex.datamanager;
 
 
 namespace elrevex.onguard

@@ -10,6 +10,7 @@ using Milestone.DotNet.Logging;
 using OnGuard.SDK;
 using OnGuard.Settings;
 using elrevex.onguard.data;
+using elrevex.onguard.eventing;
 
 namespace OnGuard
 {
@@ -26,34 +27,34 @@ namespace OnGuard
             {
                 m_EventCategoryMap = new Dictionary<int, ACMSCategoryInfo>();
                 
-                m_EventCategoryMap.Add((int)Event.TEventCategory.ACCESS_GRANTED, CategoryEventOnGuardAccessGranted);
-                m_EventCategoryMap.Add((int)Event.TEventCategory.ACCESS_DENIED, CategoryEventOnGuardAccessDenied);
-                m_EventCategoryMap.Add((int)Event.TEventCategory.DURESS, CategoryEventOnGuardDuress);
-                m_EventCategoryMap.Add((int)Event.TEventCategory.AREA_APB, CategoryEventOnGuardAreaAPB);
-                m_EventCategoryMap.Add((int)Event.TEventCategory.SYSTEM, CategoryEventOnGuardSystem);
-                m_EventCategoryMap.Add((int)Event.TEventCategory.ASSET, CategoryEventOnGuardAsset);
-                m_EventCategoryMap.Add((int)Event.TEventCategory.HOST_MESSAGES, CategoryEventOnGuardHostMessages);
-                m_EventCategoryMap.Add((int)Event.TEventCategory.FIRE_7, CategoryEventOnGuardFire7);
-                m_EventCategoryMap.Add((int)Event.TEventCategory.FIRE_8, CategoryEventOnGuardFire8);
-                m_EventCategoryMap.Add((int)Event.TEventCategory.FIRE_9, CategoryEventOnGuardFire9);
-                m_EventCategoryMap.Add((int)Event.TEventCategory.INTERCOM, CategoryEventOnGuardIntercom);
-                m_EventCategoryMap.Add((int)Event.TEventCategory.VIDEO, CategoryEventOnGuardVideo);
-                m_EventCategoryMap.Add((int)Event.TEventCategory.TRANSMITTER, CategoryEventOnGuardTransmitter);
-                m_EventCategoryMap.Add((int)Event.TEventCategory.BIOMETRIC, CategoryEventOnGuardBiometric);
-                m_EventCategoryMap.Add((int)Event.TEventCategory.TROUBLE, CategoryEventOnGuardTrouble);
-                m_EventCategoryMap.Add((int)Event.TEventCategory.DIGITIZE, CategoryEventOnGuardDigitize);
-                m_EventCategoryMap.Add((int)Event.TEventCategory.BURGLARY, CategoryEventOnGuardBurglary);
-                m_EventCategoryMap.Add((int)Event.TEventCategory.TEMPERATURE, CategoryEventOnGuardTemperature);
-                m_EventCategoryMap.Add((int)Event.TEventCategory.GAS, CategoryEventOnGuardGas);
-                m_EventCategoryMap.Add((int)Event.TEventCategory.RELAY_SOUNDER, CategoryEventOnGuardRelaySounder);
-                m_EventCategoryMap.Add((int)Event.TEventCategory.MEDICAL, CategoryEventOnGuardMedical);
-                m_EventCategoryMap.Add((int)Event.TEventCategory.WATER, CategoryEventOnGuardWater);
-                m_EventCategoryMap.Add((int)Event.TEventCategory.C900, CategoryEventOnGuardC900);
-                m_EventCategoryMap.Add((int)Event.TEventCategory.OPEN_CLOSE, CategoryEventOnGuardOpenClose);
-                m_EventCategoryMap.Add((int)Event.TEventCategory.MUSTER, CategoryEventOnGuardMuster);
-                m_EventCategoryMap.Add((int)Event.TEventCategory.GENERIC, CategoryEventOnGuardGeneric);
-                m_EventCategoryMap.Add((int)Event.TEventCategory.POINT_OF_SALE, CategoryEventOnGuardPointOfSale);
-                m_EventCategoryMap.Add((int)Event.TEventCategory.PORTABLE_PROGRAMMER, CategoryEventOnGuardPortableProgrammer);
+                m_EventCategoryMap.Add((int)LoggedEvent.TEventType.AccessGranted, CategoryEventOnGuardAccessGranted);
+                m_EventCategoryMap.Add((int)LoggedEvent.TEventType.AccessDenied, CategoryEventOnGuardAccessDenied);
+                m_EventCategoryMap.Add((int)LoggedEvent.TEventType.Duress, CategoryEventOnGuardDuress);
+                m_EventCategoryMap.Add((int)LoggedEvent.TEventType.AreaAPB, CategoryEventOnGuardAreaAPB);
+                m_EventCategoryMap.Add((int)LoggedEvent.TEventType.System, CategoryEventOnGuardSystem);
+                m_EventCategoryMap.Add((int)LoggedEvent.TEventType.Asset, CategoryEventOnGuardAsset);
+                m_EventCategoryMap.Add((int)LoggedEvent.TEventType.HostMessages, CategoryEventOnGuardHostMessages);
+                m_EventCategoryMap.Add((int)LoggedEvent.TEventType.Fire, CategoryEventOnGuardFire7);
+                m_EventCategoryMap.Add((int)LoggedEvent.TEventType.Fire8, CategoryEventOnGuardFire8);
+                m_EventCategoryMap.Add((int)LoggedEvent.TEventType.Fire9, CategoryEventOnGuardFire9);
+                m_EventCategoryMap.Add((int)LoggedEvent.TEventType.Intercom, CategoryEventOnGuardIntercom);
+                m_EventCategoryMap.Add((int)LoggedEvent.TEventType.Video, CategoryEventOnGuardVideo);
+                m_EventCategoryMap.Add((int)LoggedEvent.TEventType.Transmitter, CategoryEventOnGuardTransmitter);
+                m_EventCategoryMap.Add((int)LoggedEvent.TEventType.Biometric, CategoryEventOnGuardBiometric);
+                m_EventCategoryMap.Add((int)LoggedEvent.TEventType.Trouble, CategoryEventOnGuardTrouble);
+                m_EventCategoryMap.Add((int)LoggedEvent.TEventType.Digitize, CategoryEventOnGuardDigitize);
+                m_EventCategoryMap.Add((int)LoggedEvent.TEventType.Burglary, CategoryEventOnGuardBurglary);
+                m_EventCategoryMap.Add((int)LoggedEvent.TEventType.Temperature, CategoryEventOnGuardTemperature);
+                m_EventCategoryMap.Add((int)LoggedEvent.TEventType.Gas, CategoryEventOnGuardGas);
+                m_EventCategoryMap.Add((int)LoggedEvent.TEventType.Relay_Sounder, CategoryEventOnGuardRelaySounder);
+                m_EventCategoryMap.Add((int)LoggedEvent.TEventType.Medical, CategoryEventOnGuardMedical);
+                m_EventCategoryMap.Add((int)LoggedEvent.TEventType.Water, CategoryEventOnGuardWater);
+                m_EventCategoryMap.Add((int)LoggedEvent.TEventType.C900, CategoryEventOnGuardC900);
+                m_EventCategoryMap.Add((int)LoggedEvent.TEventType.Open_Close, CategoryEventOnGuardOpenClose);
+                m_EventCategoryMap.Add((int)LoggedEvent.TEventType.Muster, CategoryEventOnGuardMuster);
+                m_EventCategoryMap.Add((int)LoggedEvent.TEventType.Generic, CategoryEventOnGuardGeneric);
+                m_EventCategoryMap.Add((int)LoggedEvent.TEventType.PointOfSale, CategoryEventOnGuardPointOfSale);
+                m_EventCategoryMap.Add((int)LoggedEvent.TEventType.PortableProgrammer, CategoryEventOnGuardPortableProgrammer);
             }
             return m_EventCategoryMap;
         }

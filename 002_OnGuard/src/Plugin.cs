@@ -300,7 +300,7 @@ namespace OnGuard
                 {
                     oDbPasswordProperty = oProperty;
                 }
-                else if(string.Compare(strKey, SystemProperties.DbUsesIntegratedSecurity.Key, System.StringComparison.InvariantCultureIgnoreCase) == 0)
+                else if(string.Compare(strKey, SystemProperties.DbUsesIntegratedSecurityProperty.Key, System.StringComparison.InvariantCultureIgnoreCase) == 0)
                 {
                     oDbUsesIntegratedSecurity = oProperty;
                 }
@@ -403,11 +403,11 @@ namespace OnGuard
             {
                 strErrorText = "One or more of the properties were blank.";
             }
-            else if(!Utils.strToUint32(oEventProcessBatchSizeProperty.Value, out u32EventProcessBatchSize))
+            else if(!elrevex.onguard.Utils.strToUint32(oEventProcessBatchSizeProperty.Value, out u32EventProcessBatchSize))
             {
                 strErrorText = "The event process batch size was not a valid unsigned integer.";
             }
-            else if(!Utils.strToUint32(oEventProcessSleepIntervalProperty.Value, out u32EventProcessSleepInterval))
+            else if(!elrevex.onguard.Utils.strToUint32(oEventProcessSleepIntervalProperty.Value, out u32EventProcessSleepInterval))
             {
                 strErrorText = "The event process sleep interval was not a valid unsigned integer.";
             }
@@ -415,7 +415,7 @@ namespace OnGuard
             {
                 strErrorText = "The event process sleep interval must be greater than zero.";
             }
-            else if(!Utils.strToUint32(oCHProcessSleepIntervalProperty.Value, out u32CHProcessSleepInterval))
+            else if(!elrevex.onguard.Utils.strToUint32(oCHProcessSleepIntervalProperty.Value, out u32CHProcessSleepInterval))
             {
                 strErrorText = "The credential holder process sleep interval was not a valid unsigned integer.";
             }
@@ -423,7 +423,7 @@ namespace OnGuard
             {
                 strErrorText = "The credential holder process sleep interval must be greater than zero.";
             }
-            else if(!Utils.strToUint32(oReaderPollingIntervalProperty.Value, out u32ReaderPollingInterval))
+            else if(!elrevex.onguard.Utils.strToUint32(oReaderPollingIntervalProperty.Value, out u32ReaderPollingInterval))
             {
                 strErrorText = "The reader polling interval was not a valid unsigned integer.";
             }
@@ -431,7 +431,7 @@ namespace OnGuard
             {
                 strErrorText = "The reader polling interval must be greater than zero.";
             }
-            else if(!Utils.strToUint32(oLivePropertyUpdateIntervalProperty.Value, out u32LivePropertyUpdateInterval))
+            else if(!elrevex.onguard.Utils.strToUint32(oLivePropertyUpdateIntervalProperty.Value, out u32LivePropertyUpdateInterval))
             {
                 strErrorText = "The live property update interval was not a valid unsigned integer.";
             }
@@ -439,7 +439,7 @@ namespace OnGuard
             {
                 strErrorText = "The live property update interval must be greater than or equal to zero.";
             }
-            else if(!Utils.strToUint32(oEventCommandTimeoutProperty.Value, out u32EventCommandTimeout))
+            else if(!elrevex.onguard.Utils.strToUint32(oEventCommandTimeoutProperty.Value, out u32EventCommandTimeout))
             {
                 strErrorText = "The event command timeout was not a valid unsigned integer.";
             }

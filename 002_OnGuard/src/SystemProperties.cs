@@ -224,6 +224,28 @@ namespace OnGuard
                 return m_PropDefs;
             }
         }
+
+        public static ACMSPropertyDefinition DbMachineNameProperty { get { return getPropertyDefinition(nameof(DbMachineName)); } }
+        public static ACMSPropertyDefinition DbInstanceNameProperty { get { return getPropertyDefinition(nameof(DbInstanceName)); } }
+        public static ACMSPropertyDefinition DbNameProperty { get { return getPropertyDefinition(nameof(DbName)); } }
+        public static ACMSPropertyDefinition DbUserNameProperty { get { return getPropertyDefinition(nameof(DbUserName)); } }
+        public static ACMSPropertyDefinition DbPasswordProperty { get { return getPropertyDefinition(nameof(DbPassword)); } }
+        public static ACMSPropertyDefinition DbUsesIntegratedSecurityProperty { get { return getPropertyDefinition(nameof(DbUsesIntegratedSecurity)); } }
+        public static ACMSPropertyDefinition EventProcessBatchSizeProperty { get { return getPropertyDefinition(nameof(EventProcessBatchSize)); } }
+        public static ACMSPropertyDefinition EventProcessSleepIntervalProperty { get { return getPropertyDefinition(nameof(EventProcessSleepInterval)); } }
+        public static ACMSPropertyDefinition ConnectionProfileNameProperty { get { return getPropertyDefinition(nameof(ConnectionProfileName)); } }
+        public static ACMSPropertyDefinition CardHolderProcessSleepIntervalProperty { get { return getPropertyDefinition(nameof(CardHolderProcessSleepInterval)); } }
+        public static ACMSPropertyDefinition DoEventPropagationProperty { get { return getPropertyDefinition(nameof(DoEventPropagation)); } }
+        public static ACMSPropertyDefinition ReaderPollingIntervalProperty { get { return getPropertyDefinition(nameof(ReaderPollingInterval)); } }
+        public static ACMSPropertyDefinition LivePropertyUpdateIntervalProperty { get { return getPropertyDefinition(nameof(LivePropertyUpdateInterval)); } }
+        public static ACMSPropertyDefinition DoProcessStateChangesProperty { get { return getPropertyDefinition(nameof(DoProcessStateChanges)); } }
+        public static ACMSPropertyDefinition DisableCommandsProperty { get { return getPropertyDefinition(nameof(DisableCommands)); } }
+        public static ACMSPropertyDefinition EventCommandTimeoutProperty { get { return getPropertyDefinition(nameof(EventCommandTimeout)); } }
+
+        private static ACMSPropertyDefinition getPropertyDefinition(string key)
+        {
+            return PropertyDefinitions.Find(d => d.Key == key);
+        }
         #endregion // class properties
 
         #region instance methods

@@ -579,6 +579,11 @@ namespace elrevex.onguard.data
 
     public class Badge : BaseDataObject
     {
+        public enum TStatus
+        {
+            Active = 1
+        }
+
         public Badge()
             : base()
         {

@@ -1,4 +1,3 @@
-using elrevex.onguard.OnGuardCore;
 using Milestone.DotNet.Json;
 using Milestone.DotNet.Logging;
 using Milestone.DotNet.Wmi;
@@ -189,7 +188,7 @@ namespace elrevex.onguard.data
             List<Output> outputs;
             // Inputs and outputs are replaced only on success; on failure the old lists are kept
             // and the whole load reports false.
-            if (ElrevexOnGuardFactory.instance.getInputsOutputsForIoControlModule("IoControlModule.fromWmiIoControlModule", this, out inputs, out outputs)) {
+            if (((DataConduit)ElrevexOnGuardFactory.instance).getInputsOutputsForIoControlModule("IoControlModule.fromWmiIoControlModule", this, out inputs, out outputs)) {
                 Inputs = new List<Input>();
                 Inputs.AddRange(inputs);
                 Outputs = new List<Output>();

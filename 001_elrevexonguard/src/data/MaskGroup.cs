@@ -1,4 +1,3 @@
-using elrevex.onguard.OnGuardCore;
 using Milestone.DotNet.Logging;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using elrevex.onguard.OnGuardCore;
 using Milestone.DotNet.Logging;
 using System;
 using System.Management;
@@ -48,28 +47,28 @@ namespace elrevex.onguard.data
         {
             // The same factory call serves both directions; true switches the output on, false
             // switches it off.
-            if (!ElrevexOnGuardFactory.instance.activateOutput(this, true)) {
+            if (!((DataConduit)ElrevexOnGuardFactory.instance).activateOutput(this, true)) {
                 Logger.Error("Output.activate() - Failed to activate output.");
             }
         }
 
         public void deactivate()
         {
-            if (!ElrevexOnGuardFactory.instance.activateOutput(this, false)) {
+            if (!((DataConduit)ElrevexOnGuardFactory.instance).activateOutput(this, false)) {
                 Logger.Error("Output.activate() - Failed to deactivate output.");
             }
         }
 
         public void pulse()
         {
-            if (!ElrevexOnGuardFactory.instance.pulseOutput(this)) {
+            if (!((DataConduit)ElrevexOnGuardFactory.instance).pulseOutput(this)) {
                 Logger.Error("Output.activate() - Failed to pulse output.");
             }
         }
 
         internal bool fromWmiReaderOutput(string readerName, ManagementObject wmiInstance)
         {
-            return Utils.fromWmiReaderInputOutput(ElrevexOnGuardFactory.instance, readerName, this, wmiInstance);
+            return Utils.fromWmiReaderInputOutput((DataConduit)ElrevexOnGuardFactory.instance, readerName, this, wmiInstance);
         }
 
         internal bool fromWmiAlarm(ManagementObject wmiAlarmOutput)

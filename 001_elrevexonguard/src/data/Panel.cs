@@ -1,4 +1,3 @@
-using elrevex.onguard.OnGuardCore;
 using Milestone.DotNet.Json;
 using Milestone.DotNet.Logging;
 using Milestone.DotNet.Wmi;
@@ -25,7 +24,8 @@ namespace elrevex.onguard.data
                 OptionsMismatch = 0x2,
                 CabinetTamper = 0x4,
                 PowerFailure = 0x8,
-                DownloadFirmware = 0x10
+                DownloadFirmware = 0x10,
+                Unknown = Offline
             }
 
         /// <summary>

@@ -698,7 +698,7 @@ namespace elrevex.onguard.data
 		/// </summary>
 		public void setReaderModeLive(TReaderMode mode)
 		{
-			if (!ElrevexOnGuardFactory.instance.setReaderMode(this, mode))
+			if (!((DataConduit)ElrevexOnGuardFactory.instance).setReaderMode(this, mode))
 			{
 				Logger.Error("Reader.setReaderModeLive() - Failed to set reader mode.");
 			}
@@ -853,7 +853,7 @@ namespace elrevex.onguard.data
 				List<Input>		allAuxInputs;
 				List<Output>	allAuxOutputs;
 
-				if (!ElrevexOnGuardFactory.instance.getInputsOutputsForReader("Reader.fromWmiReader", this, out allAuxInputs, out allAuxOutputs))
+				if (!((DataConduit)ElrevexOnGuardFactory.instance).getInputsOutputsForReader("Reader.fromWmiReader", this, out allAuxInputs, out allAuxOutputs))
 				{
 					Logger.Error("Reader.fromWmiReader() - Failed to get aux inputs/outputs.");
 					return false;
@@ -894,7 +894,7 @@ namespace elrevex.onguard.data
 			// The initial value is only for the out parameter; on failure DEFAULT_RDR_MODE is
 			// returned instead.
 			TReaderMode mode = TReaderMode.Unlocked;
-			if (ElrevexOnGuardFactory.instance.getReaderMode(this, out mode))
+			if (((DataConduit)ElrevexOnGuardFactory.instance).getReaderMode(this, out mode))
 			{
 				return mode;
 			}

@@ -1,7 +1,6 @@
 using AutoMapper;
 using Milestone.DotNet.Logging;
 using Milestone.DotNet.Wmi;
-using Milestone.Onguard;
 using System;
 using System.Management;
 using System.Runtime.CompilerServices;

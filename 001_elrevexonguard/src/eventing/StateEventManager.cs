@@ -17,7 +17,7 @@ namespace elrevex.onguard.eventing
         private EventsToMipManager m_EventsToMipManager;
         private bool m_DoPropagateEvents = true;
         private uint m_LivePropertyUpdateIntervalInSec = 60;
-        private DataConduit m_DataConduit = ElrevexOnGuardFactory.instance;
+        private DataConduit m_DataConduit = (DataConduit)ElrevexOnGuardFactory.instance;
         private QueueManager m_QueueManager = new QueueManager();
 
         private static ILog Logger = Milestone.DotNet.Logging.LogManager.GetLogger(typeof(StateEventManager));
@@ -293,7 +293,7 @@ namespace elrevex.onguard.eventing
                     continue;
                 }
 
-                if (null == loggedEvent.Device || LoggedEvent.TDeviceType.NoDevice == loggedEvent.DeviceType)
+                if (null == loggedEvent.Device || LoggedEvent.TDeviceType.None == loggedEvent.DeviceType)
                 {
                     Logger.Trace(
                         "StateEventManager.stripOutEventsWithNoHardware() - Will not process event as a state-change event because there's no associated hardware. Event = {0}",
@@ -571,8 +571,8 @@ namespace elrevex.onguard.eventing
                     // events.
                     switch (loggedEvent.Type)
                     {
-                        case LoggedEvent.TEventType.Access:
-                        case LoggedEvent.TEventType.Alarm:
+                        case LoggedEvent.TEventType.AccessGranted:
+                        case LoggedEvent.TEventType.AccessDenied:
                             {
                                 handleAccessEventStateChanges(loggedEvent, stateChangeEvents);
                                 break;
@@ -640,7 +640,7 @@ namespace elrevex.onguard.eventing
 
             // Access events animate the door unless the event type forbids it. When the event type
             // cannot be found, animation is assumed.
-            if (LoggedEvent.TEventType.Access == loggedEvent.Type)
+            if (LoggedEvent.TEventType.AccessGranted == loggedEvent.Type)
             {
                 EventType eventType = m_EventHandler.getEventTypeForLoggedEvent("handleAccessEventStateChanges", loggedEvent);
                 if (null == eventType)

@@ -271,7 +271,7 @@ namespace elrevex.onguard.sql
                     if (null != aPicture)
                     {
                         theFacePic = aPicture;
-                        if (Picture.TPictureType.PICTYPE_FACE == theFacePic.Type)
+                        if (Picture.TPictureType.Normal == theFacePic.Type)
                         {
                             break;
                         }
@@ -361,7 +361,7 @@ namespace elrevex.onguard.sql
                             {
                                 // A face picture replaces an earlier non-face picture; among
                                 // pictures of the same kind the first read is kept.
-                                if (Picture.TPictureType.PICTYPE_FACE != tableMatchPicture.Type && Picture.TPictureType.PICTYPE_FACE == picture.Type)
+                                if (Picture.TPictureType.Normal != tableMatchPicture.Type && Picture.TPictureType.Normal == picture.Type)
                                 {
                                     cardHoldersToPictures[cardHolderId] = picture;
                                 }

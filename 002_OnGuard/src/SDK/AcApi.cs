@@ -8,7 +8,6 @@ using elrevex.onguard;
 using elrevex.onguard.data;
 using elrevex.onguard.eventing;
 using Milestone.ACMServer.Plugins;
-using Milestone.Core.Utils;
 using Milestone.DotNet.Logging;
 using VideoOS.Helpers.Shared.Plugins;
 using VideoOS.Platform.AccessControl;
@@ -420,31 +419,31 @@ namespace OnGuard.SDK
             // through to OnGuard.
             TCommandType commandType = 0;
             if (string.Compare(commandTypeId, AcSystem.CommandDoorOpen.Id, StringComparison.InvariantCultureIgnoreCase) == 0)
-                commandType = TCommandType.CMD_DOOR_OPEN;
+                commandType = TCommandType.DoorOpen;
             else if (string.Compare(commandTypeId, AcSystem.CommandReaderSetModeDefault.Id, StringComparison.InvariantCultureIgnoreCase) == 0)
-                commandType = TCommandType.CMD_READER_SET_MODE_DEFAULT;
+                commandType = TCommandType.ReaderDefault;
             else if (string.Compare(commandTypeId, AcSystem.CommandReaderSetModeLocked.Id, StringComparison.InvariantCultureIgnoreCase) == 0)
-                commandType = TCommandType.CMD_READER_SET_MODE_LOCKED;
+                commandType = TCommandType.ReaderLock;
             else if (string.Compare(commandTypeId, AcSystem.CommandReaderSetModeUnlocked.Id, StringComparison.InvariantCultureIgnoreCase) == 0)
-                commandType = TCommandType.CMD_READER_SET_MODE_UNLOCKED;
+                commandType = TCommandType.ReaderUnlock;
             else if (string.Compare(commandTypeId, AcSystem.CommandReaderSetModeCardOnly.Id, StringComparison.InvariantCultureIgnoreCase) == 0)
-                commandType = TCommandType.CMD_READER_SET_MODE_CARD_ONLY;
+                commandType = TCommandType.ReaderCardOnly;
             else if (string.Compare(commandTypeId, AcSystem.CommandReaderSetModePinOrCard.Id, StringComparison.InvariantCultureIgnoreCase) == 0)
-                commandType = TCommandType.CMD_READER_SET_MODE_PIN_OR_CARD;
+                commandType = TCommandType.ReaderPinOrCard;
             else if (string.Compare(commandTypeId, AcSystem.CommandReaderSetModePinAndCard.Id, StringComparison.InvariantCultureIgnoreCase) == 0)
-                commandType = TCommandType.CMD_READER_SET_MODE_PIN_AND_CARD;
+                commandType = TCommandType.ReaderPinAndCard;
             else if (string.Compare(commandTypeId, AcSystem.CommandReaderSetModeFacCodeOnly.Id, StringComparison.InvariantCultureIgnoreCase) == 0)
-                commandType = TCommandType.CMD_READER_SET_MODE_FAC_CODE_ONLY;
+                commandType = TCommandType.ReaderFacCodeOnly;
             else if (string.Compare(commandTypeId, AcSystem.CommandOutputActivate.Id, StringComparison.InvariantCultureIgnoreCase) == 0)
-                commandType = TCommandType.CMD_OUTPUT_ACTIVATE;
+                commandType = TCommandType.OutputActivate;
             else if (string.Compare(commandTypeId, AcSystem.CommandOutputDeactivate.Id, StringComparison.InvariantCultureIgnoreCase) == 0)
-                commandType = TCommandType.CMD_OUTPUT_DEACTIVATE;
+                commandType = TCommandType.OutputDeactivate;
             else if (string.Compare(commandTypeId, AcSystem.CommandOutputPulse.Id, StringComparison.InvariantCultureIgnoreCase) == 0)
-                commandType = TCommandType.CMD_OUTPUT_PULSE;
+                commandType = TCommandType.OutputPulse;
             else if (string.Compare(commandTypeId, AcSystem.CommandInputMask.Id, StringComparison.InvariantCultureIgnoreCase) == 0)
-                commandType = TCommandType.CMD_INPUT_MASK;
+                commandType = TCommandType.InputMask;
             else if (string.Compare(commandTypeId, AcSystem.CommandInputUnmask.Id, StringComparison.InvariantCultureIgnoreCase) == 0)
-                commandType = TCommandType.CMD_INPUT_UNMASK;
+                commandType = TCommandType.InputUnmask;
             else
             {
                 Logger.Error("AcApi.ExecuteCommand() - Invalid command type id = \"{0}\".", commandTypeId);
@@ -922,7 +921,7 @@ namespace OnGuard.SDK
                         }
                         else
                         {
-                            Utils.addEventTypeToMap("AcApi.getEventTypesFromFile", elrevexEventType, eventTypes);
+                            elrevex.onguard.Utils.addEventTypeToMap("AcApi.getEventTypesFromFile", elrevexEventType, eventTypes);
                         }
                     } // end while line read not null
                 } // end of stream reader using block
@@ -984,7 +983,7 @@ namespace OnGuard.SDK
                             sw.WriteLine(eventTypeSerStr);
                         }
 
-                        Utils.addEventTypeToMap("AcApi.getEventTypesFromDb", elrevexEventType, eventTypes);
+                        elrevex.onguard.Utils.addEventTypeToMap("AcApi.getEventTypesFromDb", elrevexEventType, eventTypes);
                     } // end foreach elrevex event type
                 } // end of stream writer using block
 
@@ -1905,7 +1904,7 @@ namespace OnGuard.SDK
                 return;
             }
 
-            if (theEvent.Operation != InstanceOperationEvent.TOperation.MODIFICATION || !(theEvent.Instance is CredentialHolder))
+            if (theEvent.Operation != InstanceOperationEvent.TOperation.Modify || !(theEvent.Instance is CredentialHolder))
             {
                 Logger.Debug("AcApi.credentialHolderChangedHandler() - Instance modification event ignored. Operation = \"{0}\", instanceType = \"{1}\".", theEvent.Operation, theEvent.InstanceType);
                 return;

@@ -205,8 +205,8 @@ namespace OnGuard.SDK
             // credential holder. All other logged types use the generic converter.
             switch(loggedEvent.Type)
             {
-                case LoggedEvent.TEventType.TYPE_ACCESS_EVENT:
-                case LoggedEvent.TEventType.TYPE_SYSTEM_EVENT:
+                case LoggedEvent.TEventType.AccessGranted:
+                case LoggedEvent.TEventType.System:
                     acmsEvent = createAcmsEventFromLoggedEvent_Access(eventType, loggedEvent); break;
 
                 default:
@@ -242,48 +242,48 @@ namespace OnGuard.SDK
             // list, which the caller treats as a failure.
             switch(state.Type)
             {
-                case State.TType.STATE_TYPE_PNL:
-                    if(State.TValue.PNL_ONLINE == (state.Value & State.TValue.PNL_ONLINE)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 77, acmsEventTypeMap)); }
-                    if(State.TValue.PNL_OFFLINE == (state.Value & State.TValue.PNL_OFFLINE)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 76, acmsEventTypeMap)); }
-                    if(State.TValue.PNL_PWRFAIL == (state.Value & State.TValue.PNL_PWRFAIL)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 20, acmsEventTypeMap)); }
-                    if(State.TValue.PNL_OPTSMISMATCH == (state.Value & State.TValue.PNL_OPTSMISMATCH)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 216, acmsEventTypeMap)); }
-                    if(State.TValue.PNL_CABTAMPER == (state.Value & State.TValue.PNL_CABTAMPER)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 18, acmsEventTypeMap)); }
-                    if(State.TValue.PNL_DWLFW == (state.Value & State.TValue.PNL_DWLFW)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 45, acmsEventTypeMap)); }
+                case State.TType.Panel:
+                    if(State.TValue.Online == (state.Value & State.TValue.Online)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 77, acmsEventTypeMap)); }
+                    if(State.TValue.Offline == (state.Value & State.TValue.Offline)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 76, acmsEventTypeMap)); }
+                    if(State.TValue.PowerFailure == (state.Value & State.TValue.PowerFailure)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 20, acmsEventTypeMap)); }
+                    if(State.TValue.OptionsMismatch == (state.Value & State.TValue.OptionsMismatch)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 216, acmsEventTypeMap)); }
+                    if(State.TValue.Tampered == (state.Value & State.TValue.Tampered)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 18, acmsEventTypeMap)); }
+                    if(State.TValue.DownloadFirmware == (state.Value & State.TValue.DownloadFirmware)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 45, acmsEventTypeMap)); }
                     break;
 
-                case State.TType.STATE_TYPE_DR:
+                case State.TType.Door:
                 // Readers share the door flag tests, so a reader state value is read with the DR_
                 // flags here, while the state ids use the RDR_ flags.
-                case State.TType.STATE_TYPE_RDR:
-                    if(State.TValue.DR_ONLINE == (state.Value & State.TValue.DR_ONLINE)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 77, acmsEventTypeMap)); }
-                    if(State.TValue.DR_OFFLINE == (state.Value & State.TValue.DR_OFFLINE)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 76, acmsEventTypeMap)); }
-                    if(State.TValue.DR_OPEN == (state.Value & State.TValue.DR_OPEN)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 554, acmsEventTypeMap)); }
-                    if(State.TValue.DR_CLOSED == (state.Value & State.TValue.DR_CLOSED)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 555, acmsEventTypeMap)); }
-                    if(State.TValue.DR_LOCKED == (state.Value & State.TValue.DR_LOCKED)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(19, 35, acmsEventTypeMap)); }
-                    if(State.TValue.DR_UNLOCKED == (state.Value & State.TValue.DR_UNLOCKED)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 473, acmsEventTypeMap)); }
-                    if(State.TValue.DR_FORCED == (state.Value & State.TValue.DR_FORCED)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 8, acmsEventTypeMap)); }
-                    if(State.TValue.DR_HELD == (state.Value & State.TValue.DR_HELD)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 10, acmsEventTypeMap)); }
-                    if(State.TValue.DR_TAMPER == (state.Value & State.TValue.DR_TAMPER)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 18, acmsEventTypeMap)); }
-                    if(State.TValue.DR_PWRFAIL == (state.Value & State.TValue.DR_PWRFAIL)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 20, acmsEventTypeMap)); }
+                case State.TType.Reader:
+                    if(State.TValue.Online == (state.Value & State.TValue.Online)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 77, acmsEventTypeMap)); }
+                    if(State.TValue.Offline == (state.Value & State.TValue.Offline)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 76, acmsEventTypeMap)); }
+                    if(State.TValue.Open == (state.Value & State.TValue.Open)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 554, acmsEventTypeMap)); }
+                    if(State.TValue.Closed == (state.Value & State.TValue.Closed)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 555, acmsEventTypeMap)); }
+                    if(State.TValue.Locked == (state.Value & State.TValue.Locked)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(19, 35, acmsEventTypeMap)); }
+                    if(State.TValue.Unlocked == (state.Value & State.TValue.Unlocked)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 473, acmsEventTypeMap)); }
+                    if(State.TValue.Forced == (state.Value & State.TValue.Forced)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 8, acmsEventTypeMap)); }
+                    if(State.TValue.Held == (state.Value & State.TValue.Held)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 10, acmsEventTypeMap)); }
+                    if(State.TValue.Tampered == (state.Value & State.TValue.Tampered)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 18, acmsEventTypeMap)); }
+                    if(State.TValue.PowerFailure == (state.Value & State.TValue.PowerFailure)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 20, acmsEventTypeMap)); }
                     break;
 
-                case State.TType.STATE_TYPE_IN_TYPE:
+                case State.TType.Input:
                 // Outputs are tested with the IN_ flags, the same as inputs.
-                case State.TType.STATE_TYPE_OUT_TYPE:
-                    if(State.TValue.IN_ONLINE == (state.Value & State.TValue.IN_ONLINE)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 77, acmsEventTypeMap)); }
-                    if(State.TValue.IN_OFFLINE == (state.Value & State.TValue.IN_OFFLINE)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 76, acmsEventTypeMap)); }
+                case State.TType.Output:
+                    if(State.TValue.Online == (state.Value & State.TValue.Online)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 77, acmsEventTypeMap)); }
+                    if(State.TValue.Offline == (state.Value & State.TValue.Offline)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 76, acmsEventTypeMap)); }
                     // Every flag test uses (value & flag) == flag, so a flag that spans several
                     // bits only matches when all of its bits are set.
-                    if(State.TValue.IN_TRIGGERED == (state.Value & State.TValue.IN_TRIGGERED)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 2, acmsEventTypeMap)); }
-                    if(State.TValue.IN_CANCELLED == (state.Value & State.TValue.IN_CANCELLED)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 1, acmsEventTypeMap)); }
+                    if(State.TValue.Triggered == (state.Value & State.TValue.Triggered)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 2, acmsEventTypeMap)); }
+                    if(State.TValue.Cancelled == (state.Value & State.TValue.Cancelled)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 1, acmsEventTypeMap)); }
                     break;
 
-                case State.TType.STATE_TYPE_AP:
-                    if(State.TValue.AP_ONLINE == (state.Value & State.TValue.AP_ONLINE)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 77, acmsEventTypeMap)); }
-                    if(State.TValue.AP_OFFLINE == (state.Value & State.TValue.AP_OFFLINE)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 76, acmsEventTypeMap)); }
-                    if(State.TValue.AP_CABTAMPER == (state.Value & State.TValue.AP_CABTAMPER)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 18, acmsEventTypeMap)); }
-                    if(State.TValue.AP_PWRFAIL == (state.Value & State.TValue.AP_PWRFAIL)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 20, acmsEventTypeMap)); }
-                    if(State.TValue.AP_OPTSMISMATCH == (state.Value & State.TValue.AP_OPTSMISMATCH)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 216, acmsEventTypeMap)); }
+                case State.TType.IoControlModule:
+                    if(State.TValue.Online == (state.Value & State.TValue.Online)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 77, acmsEventTypeMap)); }
+                    if(State.TValue.Offline == (state.Value & State.TValue.Offline)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 76, acmsEventTypeMap)); }
+                    if(State.TValue.Tampered == (state.Value & State.TValue.Tampered)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 18, acmsEventTypeMap)); }
+                    if(State.TValue.PowerFailure == (state.Value & State.TValue.PowerFailure)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 20, acmsEventTypeMap)); }
+                    if(State.TValue.OptionsMismatch == (state.Value & State.TValue.OptionsMismatch)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 216, acmsEventTypeMap)); }
                     break;
 
                 // Server states and any other types land here and produce no events. The null
@@ -344,8 +344,8 @@ namespace OnGuard.SDK
             // type returns null and is dropped by the caller.
             switch(loggedEvent.DeviceType)
             {
-                case LoggedEvent.TDeviceType.TYPE_READER:
-                case LoggedEvent.TDeviceType.TYPE_DOOR: sourceId = loggedEvent.Device.Id; break;
+                case LoggedEvent.TDeviceType.Reader:
+                case LoggedEvent.TDeviceType.Door: sourceId = loggedEvent.Device.Id; break;
                 default:
                     Logger.Error("EventExtensions.createAcmsEventFromLoggedEvent_Access() - Unexpected device type = {0}.", loggedEvent.DeviceType);
                     return null;
@@ -475,7 +475,7 @@ namespace OnGuard.SDK
         /// </summary>
         private static string GetServerStateIconKey(State.TValue value)
         {
-            if(value == State.TValue.UNKNOWN)
+            if(value == State.TValue.Unknown)
             {
                 return AcSystem.StateServerUnknown.IconKey;
             }
@@ -483,8 +483,8 @@ namespace OnGuard.SDK
             // A value with none of the tested flags keeps the unknown icon.
             string iconKey = AcSystem.StateServerUnknown.IconKey;
 
-            if(State.TValue.SRV_CONNECTED == (State.TValue.SRV_CONNECTED & value)) { iconKey = AcSystem.StateServerConnected.IconKey; }
-            if(State.TValue.SRV_DISCONNECTED == (State.TValue.SRV_DISCONNECTED & value)) { iconKey = AcSystem.StateServerDisconnected.IconKey; }
+            if(State.TValue.Online == (State.TValue.Online & value)) { iconKey = AcSystem.StateServerConnected.IconKey; }
+            if(State.TValue.Offline == (State.TValue.Offline & value)) { iconKey = AcSystem.StateServerDisconnected.IconKey; }
 
             return iconKey;
         }
@@ -493,14 +493,14 @@ namespace OnGuard.SDK
         {
             var stateTypeIds = new List<string>();
 
-            if(value == State.TValue.UNKNOWN)
+            if(value == State.TValue.Unknown)
             {
                 stateTypeIds.Add(AcSystem.StateServerUnknown.Id);
                 return stateTypeIds;
             }
 
-            if(State.TValue.SRV_CONNECTED == (State.TValue.SRV_CONNECTED & value)) { stateTypeIds.Add(AcSystem.StateServerConnected.Id); }
-            if(State.TValue.SRV_DISCONNECTED == (State.TValue.SRV_DISCONNECTED & value)) { stateTypeIds.Add(AcSystem.StateServerDisconnected.Id); }
+            if(State.TValue.Online == (State.TValue.Online & value)) { stateTypeIds.Add(AcSystem.StateServerConnected.Id); }
+            if(State.TValue.Offline == (State.TValue.Offline & value)) { stateTypeIds.Add(AcSystem.StateServerDisconnected.Id); }
 
             if(0 == stateTypeIds.Count)
             {
@@ -516,7 +516,7 @@ namespace OnGuard.SDK
 
         private static string GetDoorStateIconKey(State.TValue value)
         {
-            if(value == State.TValue.UNKNOWN)
+            if(value == State.TValue.Unknown)
             {
                 return AcSystem.StateDoorUnknown.IconKey;
             }
@@ -526,32 +526,32 @@ namespace OnGuard.SDK
             // This else-if chain ranks faults in the order offline, power failure, forced, held,
             // tamper. Only the first fault that is set picks the icon, and lock/open status is
             // only looked at when no fault is set.
-            if(State.TValue.DR_OFFLINE == (State.TValue.DR_OFFLINE & value)) { iconKey = AcSystem.StateDoorOffline.IconKey; }
-            else if(State.TValue.DR_PWRFAIL == (State.TValue.DR_PWRFAIL & value)) { iconKey = AcSystem.StateDoorPowerFailure.IconKey; }
-            else if(State.TValue.DR_FORCED == (State.TValue.DR_FORCED & value)) { iconKey = AcSystem.StateDoorForced.IconKey; }
-            else if(State.TValue.DR_HELD == (State.TValue.DR_HELD & value)) { iconKey = AcSystem.StateDoorHeld.IconKey; }
-            else if(State.TValue.DR_TAMPER == (State.TValue.DR_TAMPER & value)) { iconKey = AcSystem.StateDoorTamper.IconKey; }
+            if(State.TValue.Offline == (State.TValue.Offline & value)) { iconKey = AcSystem.StateDoorOffline.IconKey; }
+            else if(State.TValue.PowerFailure == (State.TValue.PowerFailure & value)) { iconKey = AcSystem.StateDoorPowerFailure.IconKey; }
+            else if(State.TValue.Forced == (State.TValue.Forced & value)) { iconKey = AcSystem.StateDoorForced.IconKey; }
+            else if(State.TValue.Held == (State.TValue.Held & value)) { iconKey = AcSystem.StateDoorHeld.IconKey; }
+            else if(State.TValue.Tampered == (State.TValue.Tampered & value)) { iconKey = AcSystem.StateDoorTamper.IconKey; }
             else
             {
-                if(State.TValue.DR_OPEN == (State.TValue.DR_OPEN & value))
+                if(State.TValue.Open == (State.TValue.Open & value))
                 {
                     // get the door open lock status
                     iconKey = AcSystem.StateDoorOpen.IconKey;
-                    if(State.TValue.DR_LOCKED == (State.TValue.DR_LOCKED & value)) { iconKey = ACMSBuiltInIconKeys.DoorOpenLocked; }
-                    if(State.TValue.DR_UNLOCKED == (State.TValue.DR_UNLOCKED & value)) { iconKey = ACMSBuiltInIconKeys.DoorOpenUnlocked; }
+                    if(State.TValue.Locked == (State.TValue.Locked & value)) { iconKey = ACMSBuiltInIconKeys.DoorOpenLocked; }
+                    if(State.TValue.Unlocked == (State.TValue.Unlocked & value)) { iconKey = ACMSBuiltInIconKeys.DoorOpenUnlocked; }
                 }
 
                 // get the door closed lock status
-                if(State.TValue.DR_CLOSED == (State.TValue.DR_CLOSED & value))
+                if(State.TValue.Closed == (State.TValue.Closed & value))
                 {
                     iconKey = AcSystem.StateDoorClosed.IconKey;
-                    if(State.TValue.DR_LOCKED == (State.TValue.DR_LOCKED & value)) { iconKey = ACMSBuiltInIconKeys.DoorClosedLocked; }
-                    if(State.TValue.DR_UNLOCKED == (State.TValue.DR_UNLOCKED & value)) { iconKey = ACMSBuiltInIconKeys.DoorClosedUnlocked; }
+                    if(State.TValue.Locked == (State.TValue.Locked & value)) { iconKey = ACMSBuiltInIconKeys.DoorClosedLocked; }
+                    if(State.TValue.Unlocked == (State.TValue.Unlocked & value)) { iconKey = ACMSBuiltInIconKeys.DoorClosedUnlocked; }
                 }
 
                 // the online icon is only used if none of the above are found
                 // so that it doesn't override what we already have
-                if(iconKey == AcSystem.StateDoorUnknown.IconKey && State.TValue.DR_ONLINE == (State.TValue.DR_ONLINE & value)) { iconKey = AcSystem.StateDoorOnline.IconKey; }
+                if(iconKey == AcSystem.StateDoorUnknown.IconKey && State.TValue.Online == (State.TValue.Online & value)) { iconKey = AcSystem.StateDoorOnline.IconKey; }
             }
 
             return iconKey;
@@ -561,22 +561,22 @@ namespace OnGuard.SDK
         {
             var stateTypeIds = new List<string>();
 
-            if(value == State.TValue.UNKNOWN)
+            if(value == State.TValue.Unknown)
             {
                 stateTypeIds.Add(AcSystem.StateDoorUnknown.Id);
                 return stateTypeIds;
             }
 
-            if(State.TValue.DR_OPEN == (State.TValue.DR_OPEN & value)) { stateTypeIds.Add(AcSystem.StateDoorOpen.Id); }
-            if(State.TValue.DR_CLOSED == (State.TValue.DR_CLOSED & value)) { stateTypeIds.Add(AcSystem.StateDoorClosed.Id); }
-            if(State.TValue.DR_LOCKED == (State.TValue.DR_LOCKED & value)) { stateTypeIds.Add(AcSystem.StateDoorLocked.Id); }
-            if(State.TValue.DR_UNLOCKED == (State.TValue.DR_UNLOCKED & value)) { stateTypeIds.Add(AcSystem.StateDoorUnlocked.Id); }
-            if(State.TValue.DR_ONLINE == (State.TValue.DR_ONLINE & value)) { stateTypeIds.Add(AcSystem.StateDoorOnline.Id); }
-            if(State.TValue.DR_OFFLINE == (State.TValue.DR_OFFLINE & value)) { stateTypeIds.Add(AcSystem.StateDoorOffline.Id); }
-            if(State.TValue.DR_PWRFAIL == (State.TValue.DR_PWRFAIL & value)) { stateTypeIds.Add(AcSystem.StateDoorPowerFailure.Id); }
-            if(State.TValue.DR_FORCED == (State.TValue.DR_FORCED & value)) { stateTypeIds.Add(AcSystem.StateDoorForced.Id); }
-            if(State.TValue.DR_HELD == (State.TValue.DR_HELD & value)) { stateTypeIds.Add(AcSystem.StateDoorHeld.Id); }
-            if(State.TValue.DR_TAMPER == (State.TValue.DR_TAMPER & value)) { stateTypeIds.Add(AcSystem.StateDoorTamper.Id); }
+            if(State.TValue.Open == (State.TValue.Open & value)) { stateTypeIds.Add(AcSystem.StateDoorOpen.Id); }
+            if(State.TValue.Closed == (State.TValue.Closed & value)) { stateTypeIds.Add(AcSystem.StateDoorClosed.Id); }
+            if(State.TValue.Locked == (State.TValue.Locked & value)) { stateTypeIds.Add(AcSystem.StateDoorLocked.Id); }
+            if(State.TValue.Unlocked == (State.TValue.Unlocked & value)) { stateTypeIds.Add(AcSystem.StateDoorUnlocked.Id); }
+            if(State.TValue.Online == (State.TValue.Online & value)) { stateTypeIds.Add(AcSystem.StateDoorOnline.Id); }
+            if(State.TValue.Offline == (State.TValue.Offline & value)) { stateTypeIds.Add(AcSystem.StateDoorOffline.Id); }
+            if(State.TValue.PowerFailure == (State.TValue.PowerFailure & value)) { stateTypeIds.Add(AcSystem.StateDoorPowerFailure.Id); }
+            if(State.TValue.Forced == (State.TValue.Forced & value)) { stateTypeIds.Add(AcSystem.StateDoorForced.Id); }
+            if(State.TValue.Held == (State.TValue.Held & value)) { stateTypeIds.Add(AcSystem.StateDoorHeld.Id); }
+            if(State.TValue.Tampered == (State.TValue.Tampered & value)) { stateTypeIds.Add(AcSystem.StateDoorTamper.Id); }
 
             // A known value whose flags match none of the tests still reports the unknown state,
             // so the list is never empty.
@@ -600,7 +600,7 @@ namespace OnGuard.SDK
         {
             // check for unknown first as it represents no return value from the system
             // we still want to report an state to the system
-            if(value == State.TValue.UNKNOWN)
+            if(value == State.TValue.Unknown)
             {
                 return AcSystem.StateReaderUnknown.IconKey;
             }
@@ -608,21 +608,21 @@ namespace OnGuard.SDK
             string iconKey = AcSystem.StateReaderUnknown.IconKey;
 
             // these represent edge conditions, which can interupt the normal ship of business without notifcation
-            if(State.TValue.RDR_OFFLINE == (State.TValue.RDR_OFFLINE & value)) { iconKey = AcSystem.StateReaderOffline.IconKey; }
-            else if(State.TValue.RDR_FORCED == (State.TValue.RDR_FORCED & value)) { iconKey = AcSystem.StateReaderForced.IconKey; }
-            else if(State.TValue.RDR_HELD == (State.TValue.RDR_HELD & value)) { iconKey = AcSystem.StateReaderHeld.IconKey; }
-            else if(State.TValue.RDR_TAMPER == (State.TValue.RDR_TAMPER & value)) { iconKey = AcSystem.StateReaderTamper.IconKey; }
-            else if(State.TValue.RDR_PWRFAIL == (State.TValue.RDR_PWRFAIL & value)) { iconKey = AcSystem.StateReaderPowerFailure.IconKey; }
+            if(State.TValue.Offline == (State.TValue.Offline & value)) { iconKey = AcSystem.StateReaderOffline.IconKey; }
+            else if(State.TValue.Forced == (State.TValue.Forced & value)) { iconKey = AcSystem.StateReaderForced.IconKey; }
+            else if(State.TValue.Held == (State.TValue.Held & value)) { iconKey = AcSystem.StateReaderHeld.IconKey; }
+            else if(State.TValue.Tampered == (State.TValue.Tampered & value)) { iconKey = AcSystem.StateReaderTamper.IconKey; }
+            else if(State.TValue.PowerFailure == (State.TValue.PowerFailure & value)) { iconKey = AcSystem.StateReaderPowerFailure.IconKey; }
 
             // these are the main lock/open , unlocked/closed indicators
-            else if(State.TValue.RDR_LOCKED == (State.TValue.RDR_LOCKED & value)) { iconKey = "Reader_Locked.png"; }
-            else if(State.TValue.RDR_UNLOCKED == (State.TValue.RDR_UNLOCKED & value)) { iconKey = "Reader_Unlocked.png"; }
-            else if(State.TValue.RDR_OPEN == (State.TValue.RDR_OPEN & value)) { iconKey = AcSystem.StateReaderOpen.IconKey; }
-            else if(State.TValue.RDR_CLOSED == (State.TValue.RDR_CLOSED & value)) { iconKey = AcSystem.StateReaderClosed.IconKey; }
+            else if(State.TValue.Locked == (State.TValue.Locked & value)) { iconKey = "Reader_Locked.png"; }
+            else if(State.TValue.Unlocked == (State.TValue.Unlocked & value)) { iconKey = "Reader_Unlocked.png"; }
+            else if(State.TValue.Open == (State.TValue.Open & value)) { iconKey = AcSystem.StateReaderOpen.IconKey; }
+            else if(State.TValue.Closed == (State.TValue.Closed & value)) { iconKey = AcSystem.StateReaderClosed.IconKey; }
 
             // useing the else if here so that the online icon is only used if none of the above are found
             // if we just used if, then the online icon would override what we already have
-            else if(State.TValue.RDR_ONLINE == (State.TValue.RDR_ONLINE & value)) { iconKey = AcSystem.StateReaderOnline.IconKey; }
+            else if(State.TValue.Online == (State.TValue.Online & value)) { iconKey = AcSystem.StateReaderOnline.IconKey; }
 
             return iconKey;
         }
@@ -631,22 +631,22 @@ namespace OnGuard.SDK
         {
             var stateTypeIds = new List<string>();
 
-            if(value == State.TValue.UNKNOWN)
+            if(value == State.TValue.Unknown)
             {
                 stateTypeIds.Add(AcSystem.StateReaderUnknown.Id);
                 return stateTypeIds;
             }
 
-            if(State.TValue.RDR_ONLINE == (State.TValue.RDR_ONLINE & value)) { stateTypeIds.Add(AcSystem.StateReaderOnline.Id); }
-            if(State.TValue.RDR_OFFLINE == (State.TValue.RDR_OFFLINE & value)) { stateTypeIds.Add(AcSystem.StateReaderOffline.Id); }
-            if(State.TValue.RDR_OPEN == (State.TValue.RDR_OPEN & value)) { stateTypeIds.Add(AcSystem.StateReaderOpen.Id); }
-            if(State.TValue.RDR_CLOSED == (State.TValue.RDR_CLOSED & value)) { stateTypeIds.Add(AcSystem.StateReaderClosed.Id); }
-            if(State.TValue.RDR_LOCKED == (State.TValue.RDR_LOCKED & value)) { stateTypeIds.Add(AcSystem.StateReaderLocked.Id); }
-            if(State.TValue.RDR_UNLOCKED == (State.TValue.RDR_UNLOCKED & value)) { stateTypeIds.Add(AcSystem.StateReaderUnlocked.Id); }
-            if(State.TValue.RDR_TAMPER == (State.TValue.RDR_TAMPER & value)) { stateTypeIds.Add(AcSystem.StateReaderTamper.Id); }
-            if(State.TValue.RDR_PWRFAIL == (State.TValue.RDR_PWRFAIL & value)) { stateTypeIds.Add(AcSystem.StateReaderPowerFailure.Id); }
-            if(State.TValue.RDR_FORCED == (State.TValue.RDR_FORCED & value)) { stateTypeIds.Add(AcSystem.StateReaderForced.Id); }
-            if(State.TValue.RDR_HELD == (State.TValue.RDR_HELD & value)) { stateTypeIds.Add(AcSystem.StateReaderHeld.Id); }
+            if(State.TValue.Online == (State.TValue.Online & value)) { stateTypeIds.Add(AcSystem.StateReaderOnline.Id); }
+            if(State.TValue.Offline == (State.TValue.Offline & value)) { stateTypeIds.Add(AcSystem.StateReaderOffline.Id); }
+            if(State.TValue.Open == (State.TValue.Open & value)) { stateTypeIds.Add(AcSystem.StateReaderOpen.Id); }
+            if(State.TValue.Closed == (State.TValue.Closed & value)) { stateTypeIds.Add(AcSystem.StateReaderClosed.Id); }
+            if(State.TValue.Locked == (State.TValue.Locked & value)) { stateTypeIds.Add(AcSystem.StateReaderLocked.Id); }
+            if(State.TValue.Unlocked == (State.TValue.Unlocked & value)) { stateTypeIds.Add(AcSystem.StateReaderUnlocked.Id); }
+            if(State.TValue.Tampered == (State.TValue.Tampered & value)) { stateTypeIds.Add(AcSystem.StateReaderTamper.Id); }
+            if(State.TValue.PowerFailure == (State.TValue.PowerFailure & value)) { stateTypeIds.Add(AcSystem.StateReaderPowerFailure.Id); }
+            if(State.TValue.Forced == (State.TValue.Forced & value)) { stateTypeIds.Add(AcSystem.StateReaderForced.Id); }
+            if(State.TValue.Held == (State.TValue.Held & value)) { stateTypeIds.Add(AcSystem.StateReaderHeld.Id); }
 
             if(0 == stateTypeIds.Count)
             {
@@ -668,7 +668,7 @@ namespace OnGuard.SDK
         {
             // check for unknown first as it represents no return value from the system
             // we still want to report an state to the system
-            if(value == State.TValue.UNKNOWN)
+            if(value == State.TValue.Unknown)
             {
                 return AcSystem.StateInputUnknown.IconKey;
             }
@@ -676,13 +676,13 @@ namespace OnGuard.SDK
             string iconKey = AcSystem.StateInputUnknown.IconKey;
 
             // these represent edge conditions, which can interupt the normal ship of business without notifcation
-            if(State.TValue.IN_OFFLINE == (State.TValue.IN_OFFLINE & value)) { iconKey = AcSystem.StateInputOffline.IconKey; }
-            else if(State.TValue.IN_TRIGGERED == (State.TValue.IN_TRIGGERED & value)) { iconKey = AcSystem.StateInputTriggered.IconKey; }
-            else if(State.TValue.IN_CANCELLED == (State.TValue.IN_CANCELLED & value)) { iconKey = AcSystem.StateInputCancelled.IconKey; }
+            if(State.TValue.Offline == (State.TValue.Offline & value)) { iconKey = AcSystem.StateInputOffline.IconKey; }
+            else if(State.TValue.Triggered == (State.TValue.Triggered & value)) { iconKey = AcSystem.StateInputTriggered.IconKey; }
+            else if(State.TValue.Cancelled == (State.TValue.Cancelled & value)) { iconKey = AcSystem.StateInputCancelled.IconKey; }
 
             // these are the main indicators
-            else if(State.TValue.IN_ONLINE == (State.TValue.IN_ONLINE & value)) { iconKey = AcSystem.StateInputOnline.IconKey; }
-            else if(State.TValue.IN_MASKED == (State.TValue.IN_MASKED & value)) { iconKey = AcSystem.StateInputMasked.IconKey; }
+            else if(State.TValue.Online == (State.TValue.Online & value)) { iconKey = AcSystem.StateInputOnline.IconKey; }
+            else if(State.TValue.Masked == (State.TValue.Masked & value)) { iconKey = AcSystem.StateInputMasked.IconKey; }
 
             return iconKey;
         }
@@ -691,17 +691,17 @@ namespace OnGuard.SDK
         {
             var stateTypeIds = new List<string>();
 
-            if(value == State.TValue.UNKNOWN)
+            if(value == State.TValue.Unknown)
             {
                 stateTypeIds.Add(AcSystem.StateInputUnknown.Id);
                 return stateTypeIds;
             }
 
-            if(State.TValue.IN_ONLINE == (State.TValue.IN_ONLINE & value)) { stateTypeIds.Add(AcSystem.StateInputOnline.Id); }
-            if(State.TValue.IN_OFFLINE == (State.TValue.IN_OFFLINE & value)) { stateTypeIds.Add(AcSystem.StateInputOffline.Id); }
-            if(State.TValue.IN_TRIGGERED == (State.TValue.IN_TRIGGERED & value)) { stateTypeIds.Add(AcSystem.StateInputTriggered.Id); }
-            if(State.TValue.IN_CANCELLED == (State.TValue.IN_CANCELLED & value)) { stateTypeIds.Add(AcSystem.StateInputCancelled.Id); }
-            if(State.TValue.IN_MASKED == (State.TValue.IN_MASKED & value)) { stateTypeIds.Add(AcSystem.StateInputMasked.Id); }
+            if(State.TValue.Online == (State.TValue.Online & value)) { stateTypeIds.Add(AcSystem.StateInputOnline.Id); }
+            if(State.TValue.Offline == (State.TValue.Offline & value)) { stateTypeIds.Add(AcSystem.StateInputOffline.Id); }
+            if(State.TValue.Triggered == (State.TValue.Triggered & value)) { stateTypeIds.Add(AcSystem.StateInputTriggered.Id); }
+            if(State.TValue.Cancelled == (State.TValue.Cancelled & value)) { stateTypeIds.Add(AcSystem.StateInputCancelled.Id); }
+            if(State.TValue.Masked == (State.TValue.Masked & value)) { stateTypeIds.Add(AcSystem.StateInputMasked.Id); }
 
             if(0 == stateTypeIds.Count)
             {
@@ -719,7 +719,7 @@ namespace OnGuard.SDK
         {
             // check for unknown first as it represents no return value from the system
             // we still want to report an state to the system
-            if(value == State.TValue.UNKNOWN)
+            if(value == State.TValue.Unknown)
             {
                 return AcSystem.StateOutputUnknown.IconKey;
             }
@@ -727,16 +727,16 @@ namespace OnGuard.SDK
             string iconKey = AcSystem.StateOutputUnknown.IconKey;
 
             // these represent edge conditions, which can interupt the normal ship of business without notifcation
-            if(State.TValue.OUT_OFFLINE == (State.TValue.OUT_OFFLINE & value)) { iconKey = AcSystem.StateOutputOffline.IconKey; }
-            else if(State.TValue.OUT_TRIGGERED == (State.TValue.OUT_TRIGGERED & value)) { iconKey = AcSystem.StateOutputTriggered.IconKey; }
-            else if(State.TValue.OUT_CANCELLED == (State.TValue.OUT_CANCELLED & value)) { iconKey = AcSystem.StateOutputCancelled.IconKey; }
+            if(State.TValue.Offline == (State.TValue.Offline & value)) { iconKey = AcSystem.StateOutputOffline.IconKey; }
+            else if(State.TValue.Triggered == (State.TValue.Triggered & value)) { iconKey = AcSystem.StateOutputTriggered.IconKey; }
+            else if(State.TValue.Cancelled == (State.TValue.Cancelled & value)) { iconKey = AcSystem.StateOutputCancelled.IconKey; }
 
             // these are the main indicators
             else
             {
                 // the online icon is only used if none of the above are found
                 // so that it doesn't override what we already have
-                if(State.TValue.OUT_ONLINE == (State.TValue.OUT_ONLINE & value)) { iconKey = AcSystem.StateOutputOnline.IconKey; }
+                if(State.TValue.Online == (State.TValue.Online & value)) { iconKey = AcSystem.StateOutputOnline.IconKey; }
             }
 
             return iconKey;
@@ -746,16 +746,16 @@ namespace OnGuard.SDK
         {
             var stateTypeIds = new List<string>();
 
-            if(value == State.TValue.UNKNOWN)
+            if(value == State.TValue.Unknown)
             {
                 stateTypeIds.Add(AcSystem.StateOutputUnknown.Id);
                 return stateTypeIds;
             }
 
-            if(State.TValue.OUT_ONLINE == (State.TValue.OUT_ONLINE & value)) { stateTypeIds.Add(AcSystem.StateOutputOnline.Id); }
-            if(State.TValue.OUT_OFFLINE == (State.TValue.OUT_OFFLINE & value)) { stateTypeIds.Add(AcSystem.StateOutputOffline.Id); }
-            if(State.TValue.OUT_TRIGGERED == (State.TValue.OUT_TRIGGERED & value)) { stateTypeIds.Add(AcSystem.StateOutputTriggered.Id); }
-            if(State.TValue.OUT_CANCELLED == (State.TValue.OUT_CANCELLED & value)) { stateTypeIds.Add(AcSystem.StateOutputCancelled.Id); }
+            if(State.TValue.Online == (State.TValue.Online & value)) { stateTypeIds.Add(AcSystem.StateOutputOnline.Id); }
+            if(State.TValue.Offline == (State.TValue.Offline & value)) { stateTypeIds.Add(AcSystem.StateOutputOffline.Id); }
+            if(State.TValue.Triggered == (State.TValue.Triggered & value)) { stateTypeIds.Add(AcSystem.StateOutputTriggered.Id); }
+            if(State.TValue.Cancelled == (State.TValue.Cancelled & value)) { stateTypeIds.Add(AcSystem.StateOutputCancelled.Id); }
 
             if(0 == stateTypeIds.Count)
             {
@@ -771,7 +771,7 @@ namespace OnGuard.SDK
 
         private static string GetIoControlModuleStateIconKey(State.TValue value)
         {
-            if(value == State.TValue.UNKNOWN)
+            if(value == State.TValue.Unknown)
             {
                 return AcSystem.StateAlarmPanelUnknown.IconKey;
             }
@@ -780,11 +780,11 @@ namespace OnGuard.SDK
 
             // For alarm panels, options mismatch ranks above cabinet tamper, which is the reverse
             // of the order used in getEventTypeFromState.
-            if(State.TValue.AP_OFFLINE == (State.TValue.AP_OFFLINE & value)) { iconKey = AcSystem.StateAlarmPanelOffline.IconKey; }
-            else if(State.TValue.AP_PWRFAIL == (State.TValue.AP_PWRFAIL & value)) { iconKey = AcSystem.StateAlarmPanelPowerFailure.IconKey; }
-            else if(State.TValue.AP_OPTSMISMATCH == (State.TValue.AP_OPTSMISMATCH & value)) { iconKey = AcSystem.StateAlarmPanelOptionsMismatch.IconKey; }
-            else if(State.TValue.AP_CABTAMPER == (State.TValue.AP_CABTAMPER & value)) { iconKey = AcSystem.StateAlarmPanelTamper.IconKey; }
-            else if(State.TValue.AP_ONLINE == (State.TValue.AP_ONLINE & value)) { iconKey = AcSystem.StateAlarmPanelOnline.IconKey; }
+            if(State.TValue.Offline == (State.TValue.Offline & value)) { iconKey = AcSystem.StateAlarmPanelOffline.IconKey; }
+            else if(State.TValue.PowerFailure == (State.TValue.PowerFailure & value)) { iconKey = AcSystem.StateAlarmPanelPowerFailure.IconKey; }
+            else if(State.TValue.OptionsMismatch == (State.TValue.OptionsMismatch & value)) { iconKey = AcSystem.StateAlarmPanelOptionsMismatch.IconKey; }
+            else if(State.TValue.Tampered == (State.TValue.Tampered & value)) { iconKey = AcSystem.StateAlarmPanelTamper.IconKey; }
+            else if(State.TValue.Online == (State.TValue.Online & value)) { iconKey = AcSystem.StateAlarmPanelOnline.IconKey; }
 
             return iconKey;
         }
@@ -793,17 +793,17 @@ namespace OnGuard.SDK
         {
             var stateTypeIds = new List<string>();
 
-            if(value == State.TValue.UNKNOWN)
+            if(value == State.TValue.Unknown)
             {
                 stateTypeIds.Add(AcSystem.StateAlarmPanelUnknown.Id);
                 return stateTypeIds;
             }
 
-            if(State.TValue.AP_ONLINE == (State.TValue.AP_ONLINE & value)) { stateTypeIds.Add(AcSystem.StateAlarmPanelOnline.Id); }
-            if(State.TValue.AP_OFFLINE == (State.TValue.AP_OFFLINE & value)) { stateTypeIds.Add(AcSystem.StateAlarmPanelOffline.Id); }
-            if(State.TValue.AP_PWRFAIL == (State.TValue.AP_PWRFAIL & value)) { stateTypeIds.Add(AcSystem.StateAlarmPanelPowerFailure.Id); }
-            if(State.TValue.AP_OPTSMISMATCH == (State.TValue.AP_OPTSMISMATCH & value)) { stateTypeIds.Add(AcSystem.StateAlarmPanelOptionsMismatch.Id); }
-            if(State.TValue.AP_CABTAMPER == (State.TValue.AP_CABTAMPER & value)) { stateTypeIds.Add(AcSystem.StateAlarmPanelTamper.Id); }
+            if(State.TValue.Online == (State.TValue.Online & value)) { stateTypeIds.Add(AcSystem.StateAlarmPanelOnline.Id); }
+            if(State.TValue.Offline == (State.TValue.Offline & value)) { stateTypeIds.Add(AcSystem.StateAlarmPanelOffline.Id); }
+            if(State.TValue.PowerFailure == (State.TValue.PowerFailure & value)) { stateTypeIds.Add(AcSystem.StateAlarmPanelPowerFailure.Id); }
+            if(State.TValue.OptionsMismatch == (State.TValue.OptionsMismatch & value)) { stateTypeIds.Add(AcSystem.StateAlarmPanelOptionsMismatch.Id); }
+            if(State.TValue.Tampered == (State.TValue.Tampered & value)) { stateTypeIds.Add(AcSystem.StateAlarmPanelTamper.Id); }
 
             if(0 == stateTypeIds.Count)
             {
@@ -819,19 +819,19 @@ namespace OnGuard.SDK
 
         private static string GetPanelStateIconKey(State.TValue value)
         {
-            if(value == State.TValue.UNKNOWN)
+            if(value == State.TValue.Unknown)
             {
                 return AcSystem.StatePanelUnknown.IconKey;
             }
 
             string iconKey = AcSystem.StatePanelUnknown.IconKey;
 
-            if(State.TValue.PNL_OFFLINE == (State.TValue.PNL_OFFLINE & value)) { iconKey = AcSystem.StatePanelOffline.IconKey; }
-            else if(State.TValue.PNL_PWRFAIL == (State.TValue.PNL_PWRFAIL & value)) { iconKey = AcSystem.StatePanelPowerFailure.IconKey; }
-            else if(State.TValue.PNL_OPTSMISMATCH == (State.TValue.PNL_OPTSMISMATCH & value)) { iconKey = AcSystem.StatePanelOptionsMismatch.IconKey; }
-            else if(State.TValue.PNL_CABTAMPER == (State.TValue.PNL_CABTAMPER & value)) { iconKey = AcSystem.StatePanelCabinetTamper.IconKey; }
-            else if(State.TValue.PNL_DWLFW == (State.TValue.PNL_DWLFW & value)) { iconKey = AcSystem.StatePanelDownloadFirmware.IconKey; }
-            else if(State.TValue.PNL_ONLINE == (State.TValue.PNL_ONLINE & value)) { iconKey = AcSystem.StatePanelOnline.IconKey; }
+            if(State.TValue.Offline == (State.TValue.Offline & value)) { iconKey = AcSystem.StatePanelOffline.IconKey; }
+            else if(State.TValue.PowerFailure == (State.TValue.PowerFailure & value)) { iconKey = AcSystem.StatePanelPowerFailure.IconKey; }
+            else if(State.TValue.OptionsMismatch == (State.TValue.OptionsMismatch & value)) { iconKey = AcSystem.StatePanelOptionsMismatch.IconKey; }
+            else if(State.TValue.Tampered == (State.TValue.Tampered & value)) { iconKey = AcSystem.StatePanelCabinetTamper.IconKey; }
+            else if(State.TValue.DownloadFirmware == (State.TValue.DownloadFirmware & value)) { iconKey = AcSystem.StatePanelDownloadFirmware.IconKey; }
+            else if(State.TValue.Online == (State.TValue.Online & value)) { iconKey = AcSystem.StatePanelOnline.IconKey; }
 
             return iconKey;
         }
@@ -840,18 +840,18 @@ namespace OnGuard.SDK
         {
             var stateTypeIds = new List<string>();
 
-            if(value == State.TValue.UNKNOWN)
+            if(value == State.TValue.Unknown)
             {
                 stateTypeIds.Add(AcSystem.StatePanelUnknown.Id);
                 return stateTypeIds;
             }
 
-            if(State.TValue.PNL_ONLINE == (State.TValue.PNL_ONLINE & value)) { stateTypeIds.Add(AcSystem.StatePanelOnline.Id); }
-            if(State.TValue.PNL_OFFLINE == (State.TValue.PNL_OFFLINE & value)) { stateTypeIds.Add(AcSystem.StatePanelOffline.Id); }
-            if(State.TValue.PNL_PWRFAIL == (State.TValue.PNL_PWRFAIL & value)) { stateTypeIds.Add(AcSystem.StatePanelPowerFailure.Id); }
-            if(State.TValue.PNL_OPTSMISMATCH == (State.TValue.PNL_OPTSMISMATCH & value)) { stateTypeIds.Add(AcSystem.StatePanelOptionsMismatch.Id); }
-            if(State.TValue.PNL_CABTAMPER == (State.TValue.PNL_CABTAMPER & value)) { stateTypeIds.Add(AcSystem.StatePanelCabinetTamper.Id); }
-            if(State.TValue.PNL_DWLFW == (State.TValue.PNL_DWLFW & value)) { stateTypeIds.Add(AcSystem.StatePanelDownloadFirmware.Id); }
+            if(State.TValue.Online == (State.TValue.Online & value)) { stateTypeIds.Add(AcSystem.StatePanelOnline.Id); }
+            if(State.TValue.Offline == (State.TValue.Offline & value)) { stateTypeIds.Add(AcSystem.StatePanelOffline.Id); }
+            if(State.TValue.PowerFailure == (State.TValue.PowerFailure & value)) { stateTypeIds.Add(AcSystem.StatePanelPowerFailure.Id); }
+            if(State.TValue.OptionsMismatch == (State.TValue.OptionsMismatch & value)) { stateTypeIds.Add(AcSystem.StatePanelOptionsMismatch.Id); }
+            if(State.TValue.Tampered == (State.TValue.Tampered & value)) { stateTypeIds.Add(AcSystem.StatePanelCabinetTamper.Id); }
+            if(State.TValue.DownloadFirmware == (State.TValue.DownloadFirmware & value)) { stateTypeIds.Add(AcSystem.StatePanelDownloadFirmware.Id); }
 
             if(0 == stateTypeIds.Count)
             {
@@ -908,7 +908,7 @@ namespace OnGuard.SDK
             BaseDataObject baseDataObj = null;
             string instanceId = null;
 
-            if(State.TType.STATE_TYPE_SRV == state.Type)
+            if(State.TType.Server == state.Type)
             {
                 if(String.IsNullOrWhiteSpace(state.InstanceId))
                 {
@@ -960,12 +960,12 @@ namespace OnGuard.SDK
 
             switch(reader.Mode)
             {
-                case Reader.TReaderMode.CREDENTIAL_LOCKED: stateTypeIds.Add(AcSystem.StateReaderModeLocked.Id); break;
-                case Reader.TReaderMode.CREDENTIAL_CARD:   stateTypeIds.Add(AcSystem.StateReaderModeCardOnly.Id); break;
-                case Reader.TReaderMode.CREDENTIAL_PINCARD:stateTypeIds.Add(AcSystem.StateReaderModePinOrCard.Id); break;
-                case Reader.TReaderMode.CREDENTIAL_PINANDCARD: stateTypeIds.Add(AcSystem.StateReaderModeCardAndPin.Id); break;
-                case Reader.TReaderMode.CREDENTIAL_UNLOCKED: stateTypeIds.Add(AcSystem.StateReaderModeUnlocked.Id); break;
-                case Reader.TReaderMode.CREDENTIAL_FACILITYCODEONLY: stateTypeIds.Add(AcSystem.StateReaderModeFacilityCodeOnly.Id); break;
+                case Reader.TReaderMode.Locked: stateTypeIds.Add(AcSystem.StateReaderModeLocked.Id); break;
+                case Reader.TReaderMode.CardOnly:   stateTypeIds.Add(AcSystem.StateReaderModeCardOnly.Id); break;
+                case Reader.TReaderMode.PinOrCard:stateTypeIds.Add(AcSystem.StateReaderModePinOrCard.Id); break;
+                case Reader.TReaderMode.PinAndCard: stateTypeIds.Add(AcSystem.StateReaderModeCardAndPin.Id); break;
+                case Reader.TReaderMode.Unlocked: stateTypeIds.Add(AcSystem.StateReaderModeUnlocked.Id); break;
+                case Reader.TReaderMode.FacCodeOnly: stateTypeIds.Add(AcSystem.StateReaderModeFacilityCodeOnly.Id); break;
 
                 // An unrecognised mode is logged and leaves the id list unchanged. The state
                 // itself is still reported.
@@ -982,47 +982,47 @@ namespace OnGuard.SDK
 
             switch(state.Type)
             {
-                case State.TType.STATE_TYPE_SRV:
+                case State.TType.Server:
                     // With wantUnknown set, every type is fed UNKNOWN, which returns the single
                     // unknown state and icon whatever the real flags are.
-                    stateTypeIds = GetServerStateTypeIds(wantUnknown ? State.TValue.UNKNOWN : state.Value);
-                    iconKey = GetServerStateIconKey(wantUnknown ? State.TValue.UNKNOWN : state.Value);
+                    stateTypeIds = GetServerStateTypeIds(wantUnknown ? State.TValue.Unknown : state.Value);
+                    iconKey = GetServerStateIconKey(wantUnknown ? State.TValue.Unknown : state.Value);
                     break;
 
-                case State.TType.STATE_TYPE_DR:
-                    stateTypeIds = GetDoorStateTypeIds(wantUnknown ? State.TValue.UNKNOWN : state.Value);
-                    iconKey = GetDoorStateIconKey(wantUnknown ? State.TValue.UNKNOWN : state.Value);
+                case State.TType.Door:
+                    stateTypeIds = GetDoorStateTypeIds(wantUnknown ? State.TValue.Unknown : state.Value);
+                    iconKey = GetDoorStateIconKey(wantUnknown ? State.TValue.Unknown : state.Value);
                     break;
 
-                case State.TType.STATE_TYPE_PNL:
-                    stateTypeIds = GetPanelStateTypeIds(wantUnknown ? State.TValue.UNKNOWN : state.Value);
-                    iconKey = GetPanelStateIconKey(wantUnknown ? State.TValue.UNKNOWN : state.Value);
+                case State.TType.Panel:
+                    stateTypeIds = GetPanelStateTypeIds(wantUnknown ? State.TValue.Unknown : state.Value);
+                    iconKey = GetPanelStateIconKey(wantUnknown ? State.TValue.Unknown : state.Value);
                     break;
 
-                case State.TType.STATE_TYPE_RDR:
-                    stateTypeIds = GetReaderStateTypeIds(wantUnknown ? State.TValue.UNKNOWN : state.Value);
-                    iconKey = GetReaderStateIconKey(wantUnknown ? State.TValue.UNKNOWN : state.Value);
+                case State.TType.Reader:
+                    stateTypeIds = GetReaderStateTypeIds(wantUnknown ? State.TValue.Unknown : state.Value);
+                    iconKey = GetReaderStateIconKey(wantUnknown ? State.TValue.Unknown : state.Value);
                     break;
 
-                case State.TType.STATE_TYPE_IN_TYPE:
-                    stateTypeIds = GetInputStateTypeIds(wantUnknown ? State.TValue.UNKNOWN : state.Value);
-                    iconKey = GetInputStateIconKey(wantUnknown ? State.TValue.UNKNOWN : state.Value);
+                case State.TType.Input:
+                    stateTypeIds = GetInputStateTypeIds(wantUnknown ? State.TValue.Unknown : state.Value);
+                    iconKey = GetInputStateIconKey(wantUnknown ? State.TValue.Unknown : state.Value);
                     break;
 
-                case State.TType.STATE_TYPE_OUT_TYPE:
-                    stateTypeIds = GetOutputStateTypeIds(wantUnknown ? State.TValue.UNKNOWN : state.Value);
-                    iconKey = GetOutputStateIconKey(wantUnknown ? State.TValue.UNKNOWN : state.Value);
+                case State.TType.Output:
+                    stateTypeIds = GetOutputStateTypeIds(wantUnknown ? State.TValue.Unknown : state.Value);
+                    iconKey = GetOutputStateIconKey(wantUnknown ? State.TValue.Unknown : state.Value);
                     break;
 
-                case State.TType.STATE_TYPE_AP:
-                    stateTypeIds = GetIoControlModuleStateTypeIds(wantUnknown ? State.TValue.UNKNOWN : state.Value);
-                    iconKey = GetIoControlModuleStateIconKey(wantUnknown ? State.TValue.UNKNOWN : state.Value);
+                case State.TType.IoControlModule:
+                    stateTypeIds = GetIoControlModuleStateTypeIds(wantUnknown ? State.TValue.Unknown : state.Value);
+                    iconKey = GetIoControlModuleStateIconKey(wantUnknown ? State.TValue.Unknown : state.Value);
                     break;
 
                 default:
                     Logger.Error("EventExtensions.{0}() - Unexpected state type = {1}.", fnName, state.Type);
                     stateTypeIds = new List<string>();
-                    iconKey = ACBuiltInIconKeys.None;
+                    iconKey = ACMSBuiltInIconKeys.None;
                     break;
             }
         }
