@@ -24,13 +24,6 @@ namespace System.Data
     }
 }
 
-namespace System.Data.Sql
-{
-    internal static class NamespacePlaceholder
-    {
-    }
-}
-
 namespace System.Data.SqlClient
 {
     public class SqlConnectionStringBuilder
