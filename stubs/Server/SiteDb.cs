@@ -49,7 +49,8 @@ namespace OnGuardServerStub
                     Create(path);
                 }
             }
-            var c = new SqliteConnection("Data Source=" + path);
+            // Keeps the file in WAL; by default Mono.Data.Sqlite sets DELETE on each open, refused while others read.
+            var c = new SqliteConnection("Data Source=" + path + ";Journal Mode=Default");
             c.Open();
             return c;
         }
