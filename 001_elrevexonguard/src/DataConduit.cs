@@ -630,6 +630,7 @@ namespace elrevex.onguard
                 bool deviceCacheModified = false;
                 bool tmpCacheModified = false;
                 bool tmpCacheModified2 = false;
+                BaseDataObject refreshed = null;
 
                 for ( int ind = 0; ind < wmiInstanceIds.Count; ind++ )
                 {
@@ -653,8 +654,10 @@ namespace elrevex.onguard
                         if ( door.shouldUpdateLiveProperties( m_EventHandler.LivePropertyUpdateIntervalInSec ) )
                         {
                             refreshPanelHardwareStatus( door.PanelId, m_PanelIdMap );
-                            if ( refreshInstance( door, true, false, out tmpCacheModified, out tmpCacheModified2 ) )
+                            refreshed = door;
+                            if ( refreshInstance( ref refreshed, true, false, out tmpCacheModified, out tmpCacheModified2 ) )
                             {
+                                door = (Door)refreshed;
                                 credHolderCacheModified = ( credHolderCacheModified ? true : tmpCacheModified );
                                 deviceCacheModified = ( deviceCacheModified ? true : tmpCacheModified2 );
                             }
@@ -677,8 +680,10 @@ namespace elrevex.onguard
                             if ( panel.shouldUpdateLiveProperties( m_EventHandler.LivePropertyUpdateIntervalInSec ) )
                             {
                                 refreshPanelHardwareStatus( panel.PanelId, m_PanelIdMap );
-                                if ( refreshInstance( panel, true, false, out tmpCacheModified, out tmpCacheModified2 ) )
+                                refreshed = panel;
+                                if ( refreshInstance( ref refreshed, true, false, out tmpCacheModified, out tmpCacheModified2 ) )
                                 {
+                                    panel = (Panel)refreshed;
                                     credHolderCacheModified = ( credHolderCacheModified ? true : tmpCacheModified );
                                     deviceCacheModified = ( deviceCacheModified ? true : tmpCacheModified2 );
                                 }
@@ -702,8 +707,10 @@ namespace elrevex.onguard
                             if ( input.shouldUpdateLiveProperties( m_EventHandler.LivePropertyUpdateIntervalInSec ) )
                             {
                                 refreshPanelHardwareStatus( input.PanelId, m_PanelIdMap );
-                                if ( refreshInstance( input, true, false, out tmpCacheModified, out tmpCacheModified2 ) )
+                                refreshed = input;
+                                if ( refreshInstance( ref refreshed, true, false, out tmpCacheModified, out tmpCacheModified2 ) )
                                 {
+                                    input = (Input)refreshed;
                                     credHolderCacheModified = ( credHolderCacheModified ? true : tmpCacheModified );
                                     deviceCacheModified = ( deviceCacheModified ? true : tmpCacheModified2 );
                                 }
@@ -727,8 +734,10 @@ namespace elrevex.onguard
                             if ( output.shouldUpdateLiveProperties( m_EventHandler.LivePropertyUpdateIntervalInSec ) )
                             {
                                 refreshPanelHardwareStatus( output.PanelId, m_PanelIdMap );
-                                if ( refreshInstance( output, true, false, out tmpCacheModified, out tmpCacheModified2 ) )
+                                refreshed = output;
+                                if ( refreshInstance( ref refreshed, true, false, out tmpCacheModified, out tmpCacheModified2 ) )
                                 {
+                                    output = (Output)refreshed;
                                     credHolderCacheModified = ( credHolderCacheModified ? true : tmpCacheModified );
                                     deviceCacheModified = ( deviceCacheModified ? true : tmpCacheModified2 );
                                 }
@@ -752,8 +761,10 @@ namespace elrevex.onguard
                             if ( ioControlModule.shouldUpdateLiveProperties( m_EventHandler.LivePropertyUpdateIntervalInSec ) )
                             {
                                 refreshPanelHardwareStatus( ioControlModule.PanelId, m_PanelIdMap );
-                                if ( refreshInstance( ioControlModule, true, false, out tmpCacheModified, out tmpCacheModified2 ) )
+                                refreshed = ioControlModule;
+                                if ( refreshInstance( ref refreshed, true, false, out tmpCacheModified, out tmpCacheModified2 ) )
                                 {
+                                    ioControlModule = (IoControlModule)refreshed;
                                     credHolderCacheModified = ( credHolderCacheModified ? true : tmpCacheModified );
                                     deviceCacheModified = ( deviceCacheModified ? true : tmpCacheModified2 );
                                 }
@@ -777,8 +788,10 @@ namespace elrevex.onguard
                             if ( reader.shouldUpdateLiveProperties( m_EventHandler.LivePropertyUpdateIntervalInSec ) )
                             {
                                 refreshPanelHardwareStatus( reader.PanelId, m_PanelIdMap );
-                                if ( refreshInstance( reader, true, false, out tmpCacheModified, out tmpCacheModified2 ) )
+                                refreshed = reader;
+                                if ( refreshInstance( ref refreshed, true, false, out tmpCacheModified, out tmpCacheModified2 ) )
                                 {
+                                    reader = (elrevex.onguard.data.Reader)refreshed;
                                     credHolderCacheModified = ( credHolderCacheModified ? true : tmpCacheModified );
                                     deviceCacheModified = ( deviceCacheModified ? true : tmpCacheModified2 );
                                 }
@@ -1838,7 +1851,7 @@ namespace elrevex.onguard
         /// <param name="credHolderCacheModified">Set to true if the credential holder cache was modified.</param>
         /// <param name="deviceCacheModified">Set to true if the device cache was modified.</param>
         /// <returns>True if refresh was successful and no errors were encountered, false otherwise.</returns>
-        internal bool refreshInstance( BaseDataObject instance, bool forceLoad, bool saveCacheChanges, out bool credHolderCacheModified, out bool deviceCacheModified )
+        internal bool refreshInstance( ref BaseDataObject instance, bool forceLoad, bool saveCacheChanges, out bool credHolderCacheModified, out bool deviceCacheModified )
         {
             credHolderCacheModified = false;
             deviceCacheModified = false;
@@ -1986,7 +1999,7 @@ namespace elrevex.onguard
                     continue;
                 }
 
-                if ( refreshInstance( instance, forceLoad, false, out tmpCredHolderCacheModified, out tmpDeviceCacheModified ) )
+                if ( refreshInstance( ref instance, forceLoad, false, out tmpCredHolderCacheModified, out tmpDeviceCacheModified ) )
                 {
                     credHolderCacheModified = ( credHolderCacheModified ? true : tmpCredHolderCacheModified );
                     deviceCacheModified = ( deviceCacheModified ? true : tmpDeviceCacheModified );
