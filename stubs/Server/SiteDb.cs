@@ -39,9 +39,9 @@ namespace OnGuardServerStub
             return false;
         }
 
-        internal static SqliteConnection Open()
+        internal static SqliteConnection Open(string path = null)
         {
-            string path = FilePath;
+            path = path ?? FilePath;
             lock (s_Lock)
             {
                 if (!File.Exists(path))

@@ -213,6 +213,7 @@ namespace Milestone.DotNet.Wmi
                     case "pulse":
                         Update(c, cls, o, "Status", ACTIVE);
                         int ms = Convert.ToInt32(getProperty(o, "Duration") ?? 5) * 1000;
+                        string db = SiteDb.FilePath;
                         ThreadPool.QueueUserWorkItem(state =>
                         {
                             Thread.Sleep(ms);
@@ -221,7 +222,7 @@ namespace Milestone.DotNet.Wmi
                                 WmiClass k;
                                 ManagementObject o2 = Find(c2, ns, instanceId, out k);
                                 return null != o2 && Update(c2, k, o2, "Status", 0) >= 0;
-                            });
+                            }, db);
                         });
                         break;
                     // UpdateHardwareStatus: the database already holds the live status, so there is nothing to refresh.
@@ -356,11 +357,11 @@ namespace Milestone.DotNet.Wmi
             return true;
         }
 
-        private static bool Run(Func<SqliteConnection, bool> work)
+        private static bool Run(Func<SqliteConnection, bool> work, string db = null)
         {
             try
             {
-                using (SqliteConnection c = SiteDb.Open())
+                using (SqliteConnection c = SiteDb.Open(db))
                 {
                     return work(c);
                 }
