@@ -201,12 +201,12 @@ namespace OnGuard.SDK
 
             ACMSEvent acmsEvent = null;
 
-            // Access and system events go through the reader/door converter, which attaches the
-            // credential holder. All other logged types use the generic converter.
+            // Access events (granted and denied) go through the reader/door converter, which
+            // attaches the credential holder. All other logged types use the generic converter.
             switch(loggedEvent.Type)
             {
                 case LoggedEvent.TEventType.AccessGranted:
-                case LoggedEvent.TEventType.System:
+                case LoggedEvent.TEventType.AccessDenied:
                     acmsEvent = createAcmsEventFromLoggedEvent_Access(eventType, loggedEvent); break;
 
                 default:
@@ -340,8 +340,8 @@ namespace OnGuard.SDK
             }
                 
             string sourceId = null;
-            // Only reader and door devices are accepted here. A system event from any other device
-            // type returns null and is dropped by the caller.
+            // Only reader and door devices are accepted here. An event from any other device type
+            // returns null and is dropped by the caller.
             switch(loggedEvent.DeviceType)
             {
                 case LoggedEvent.TDeviceType.Reader:
