@@ -49,7 +49,9 @@ namespace OnGuardServerStub
                     Create(path);
                 }
             }
-            var c = new SqliteConnection("Data Source=" + path);
+            // Mono.Data.Sqlite sets journal_mode=DELETE on open unless told otherwise; leaving the script's WAL while
+            // other connections are open locks the file for the whole busy timeout.
+            var c = new SqliteConnection("Data Source=" + path + ";Journal Mode=WAL");
             c.Open();
             return c;
         }
