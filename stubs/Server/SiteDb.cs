@@ -49,8 +49,9 @@ namespace OnGuardServerStub
                     Create(path);
                 }
             }
-            // Keeps the file in WAL; by default Mono.Data.Sqlite sets DELETE on each open, refused while others read.
-            var c = new SqliteConnection("Data Source=" + path + ";Journal Mode=Default");
+            // Mono.Data.Sqlite sets journal_mode=DELETE on open unless told otherwise; leaving the script's WAL while
+            // other connections are open locks the file for the whole busy timeout.
+            var c = new SqliteConnection("Data Source=" + path + ";Journal Mode=WAL");
             c.Open();
             return c;
         }
