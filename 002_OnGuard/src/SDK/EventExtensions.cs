@@ -894,8 +894,8 @@ namespace OnGuard.SDK
         }
 
         /// <summary>
-        /// Server states are identified by the state's InstanceId string. All other types need a
-        /// resolvable instance object, whose Id is used. The properties array is always empty.
+        /// Server states and unknown states are identified by the state's InstanceId string. All
+        /// other types need a resolvable instance object, whose Id is used. The properties array is always empty.
         /// </summary>
         private static ACMSState internalToAcmsState(State state, string fnName, bool wantUnknown)
         {
@@ -908,7 +908,7 @@ namespace OnGuard.SDK
             BaseDataObject baseDataObj = null;
             string instanceId = null;
 
-            if(State.TType.Server == state.Type)
+            if(State.TType.Server == state.Type || wantUnknown)
             {
                 if(String.IsNullOrWhiteSpace(state.InstanceId))
                 {
