@@ -610,8 +610,7 @@ namespace elrevex.onguard.data
 
 		/// <summary>
 		/// A deep copy: SupplInfo and each aux input and output are cloned, so edits to the copy do
-		/// not reach src. Mode, hardware status and their timestamps are not copied and keep their
-		/// defaults, which makes shouldUpdateLiveProperties true at once for the copy.
+		/// not reach src. Mode, hardware status and their timestamps are copied as they are.
 		/// </summary>
 		public Reader(Reader src)
 			: base(src)
@@ -629,6 +628,10 @@ namespace elrevex.onguard.data
 			DisplayName		= src.DisplayName;
 			TimeAttendanceType	= src.TimeAttendanceType;
 			HostName		= src.HostName;
+			Mode			= src.Mode;
+			ModeLastModified	= src.ModeLastModified;
+			HardwareStatus	= src.HardwareStatus;
+			HardwareStatusLastModified	= src.HardwareStatusLastModified;
 			if (src.SupplInfo != null)
 				SupplInfo = new sql.ReaderSupplInfo(src.SupplInfo);
 
