@@ -2130,10 +2130,13 @@ namespace elrevex.onguard
 
             if ( m_EventHandler != null )
             {
-                if ( !m_EventHandler.stop() )
+                lock ( m_EventHandler )
                 {
-                    Logger.Error( "DataConduit.internalStop() - Failed to stop the event handler." );
-                    error = true;
+                    if ( !m_EventHandler.stop() )
+                    {
+                        Logger.Error( "DataConduit.internalStop() - Failed to stop the event handler." );
+                        error = true;
+                    }
                 }
             }
 
@@ -3403,20 +3406,31 @@ namespace elrevex.onguard
                 return;
             }
 
+            // The stop of this start cancels the token; checked under the lock internalStop takes to stop the
+            // event handler, a stop that came first leaves event handling off.
+            CancellationToken stopToken = m_CredHolderAsynchTokenSrc.Token;
             Task.Factory.StartNew( () =>
             {
                 Logger.Trace( "DataConduit.startEventHandlerAsynch() - Asynch thread starting." );
                 // Wait for the DataConduit to be started before initializing and polling the event logs.
                 waitForDataConduitToBeStarted( "startEventHandlerAsynch" );
 
-                Logger.Info( "DataConduit.startEventHandlerAsynch() - Starting event handling..." );
-                if ( m_EventHandler.start( loggedEventDel, eventDel, stateDel, instanceDel, properties ) )
+                lock ( m_EventHandler )
                 {
-                    Logger.Info( "DataConduit.startEventHandlerAsynch() - Event handling started." );
-                }
-                else
-                {
-                    Logger.Error( "DataConduit.startEventHandlerAsynch() - Failed to start the event handler." );
+                    if ( stopToken.IsCancellationRequested )
+                    {
+                        Logger.Info( "DataConduit.startEventHandlerAsynch() - Stopped before event handling started." );
+                        return;
+                    }
+                    Logger.Info( "DataConduit.startEventHandlerAsynch() - Starting event handling..." );
+                    if ( m_EventHandler.start( loggedEventDel, eventDel, stateDel, instanceDel, properties ) )
+                    {
+                        Logger.Info( "DataConduit.startEventHandlerAsynch() - Event handling started." );
+                    }
+                    else
+                    {
+                        Logger.Error( "DataConduit.startEventHandlerAsynch() - Failed to start the event handler." );
+                    }
                 }
                 Logger.Trace( "DataConduit.startEventHandlerAsynch() - Asynch thread done." );
             } );
