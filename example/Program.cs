@@ -36,7 +36,7 @@ namespace OnGuardExample
             }
 
             ACMSSystemEvents.FetchConfigurationStatusChanged += (id, e) => PrintFetchStatus(e);
-            ACMSSystemEvents.EventsOccured += (id, events) => { foreach (ACMSEvent e in events) Console.WriteLine("Event: {0} source={1} related={2} {3}", e.EventTypeId, e.SourceOperationableInstanceId, string.Join(",", e.RelatedCredentialHolderIds ?? new string[0]), e.Message); };
+            ACMSSystemEvents.EventsOccured += (id, events) => { foreach (ACMSEvent e in events) Console.WriteLine("Event: {0} source={1} related={2} id=\"{3}\" {4}", e.EventTypeId, e.SourceOperationableInstanceId, string.Join(",", e.RelatedCredentialHolderIds ?? new string[0]), e.Id, e.Message); };
             ACMSSystemEvents.StatesChanged += (id, states) => { foreach (ACMSState s in states) PrintState("State changed", s); };
             ACMSSystemEvents.CredentialHoldersChanged += (id, holders) => { foreach (ACMSCredentialHolder h in holders) Console.WriteLine("Credential holder changed: {0} {1}", h.Id, h.Name); };
 
@@ -124,14 +124,16 @@ namespace OnGuardExample
                     }
                     break;
                 case "ack":
-                    string[] rest = words.Length > 3 ? words[3].Split(new[] { ' ' }, 2) : new string[0];
-                    oSystem.AlarmChanged(new ACMSAlarmChangedEventArgs(new ACMSAlarm(int.Parse(words[2]), "", strArg, new ACMSAlarmUpdate(rest.Length > 0 ? rest[0] : "", rest.Length > 1 ? rest[1] : ""))));
+                    // The external event id holds spaces (its time), so it is typed in quotes as the example prints it.
+                    string[] ack = string.Join(" ", words.Skip(1)).Split(new[] { '"' }, 3);
+                    string[] rest = ack[2].Trim().Split(new[] { ' ' }, 3);
+                    oSystem.AlarmChanged(new ACMSAlarmChangedEventArgs(new ACMSAlarm(int.Parse(rest[0]), "", ack[1], new ACMSAlarmUpdate(rest.Length > 1 ? rest[1] : "", rest.Length > 2 ? rest[2] : ""))));
                     Console.WriteLine("Ack sent.");
                     break;
                 case "quit":
                     return false;
                 default:
-                    Console.WriteLine("Commands: states [id ...], command <unit id> <command type id>, holder <id>, search <text>, images, image <key>, ack <external event id> <state> <operator> <comment>, quit");
+                    Console.WriteLine("Commands: states [id ...], command <unit id> <command type id>, holder <id>, search <text>, images, image <key>, ack \"<external event id>\" <state> <operator> <comment>, quit");
                     break;
             }
             return true;
