@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Management;
-using System.Runtime.CompilerServices;
 using Milestone.DotNet.Wmi;
 using Milestone.DotNet.Logging;
 using elrevex.onguard.data;
@@ -36,7 +35,6 @@ namespace elrevex.onguard.eventing
             get { return m_LivePropertyUpdateIntervalInSec; }
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool start(LoggedEventFiredDelegate loggedEventDel, EventFiredDelegate eventDel, StateChangedDelegate stateDel, InstanceChangedDelegate instanceDel, Dictionary<string, object> properties)
         {
             // With every delegate null nothing is started, and true is returned. Neither WMI
@@ -46,11 +44,6 @@ namespace elrevex.onguard.eventing
                 Logger.Warn("EventHandler.start() - All delegates were null. No events, state changes, or credential holder changes will be processed.");
                 return true;
             }
-
-            // DataConduit starts this asynchronously, so a stop() can come before a start (start and stop are
-            // serialized) and miss what it starts; that is stopped here, else a second set of threads would fire
-            // every event twice.
-            stop();
 
             // Properties must be read before the managers start, because the batch size, interval
             // and propagation flag are passed to them by value here.
@@ -82,7 +75,6 @@ namespace elrevex.onguard.eventing
             return true;
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool stop()
         {
             // WMI is unregistered first so no new events are queued while the threads are being
