@@ -53,7 +53,7 @@ namespace OnGuardExample
             string strLine;
             while ((strLine = Console.ReadLine()) != null)
             {
-                string[] words = strLine.Trim().Split(new[] { ' ' }, 4, StringSplitOptions.RemoveEmptyEntries);
+                string[] words = strLine.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 if (words.Length == 0)
                 {
                     continue;
@@ -102,7 +102,7 @@ namespace OnGuardExample
                     }
                     break;
                 case "search":
-                    ACMSCredentialHolderSearchResults results = oSystem.SearchCredentialHolders(new ACMSSearchCredentialHoldersFilter(strArg, 10));
+                    ACMSCredentialHolderSearchResults results = oSystem.SearchCredentialHolders(new ACMSSearchCredentialHoldersFilter(string.Join(" ", words.Skip(1)), 10));
                     Console.WriteLine("Search: partial={0}", results.Partial);
                     foreach (ACMSCredentialHolderSearchResult r in results.Results)
                     {

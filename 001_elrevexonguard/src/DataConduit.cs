@@ -2001,6 +2001,7 @@ namespace elrevex.onguard
 
                 if ( refreshInstance( ref instance, forceLoad, false, out tmpCredHolderCacheModified, out tmpDeviceCacheModified ) )
                 {
+                    instances[instInd] = instance;
                     credHolderCacheModified = ( credHolderCacheModified ? true : tmpCredHolderCacheModified );
                     deviceCacheModified = ( deviceCacheModified ? true : tmpDeviceCacheModified );
                 }
