@@ -1,4 +1,3 @@
-extern alias server;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -11,10 +10,6 @@ using System.Threading;
 using Microsoft.Win32;
 using Milestone.ACMServer.Plugins;
 using Xunit;
-using SqlCommand = server::System.Data.SqlClient.SqlCommand;
-using SqlConnection = server::System.Data.SqlClient.SqlConnection;
-using SqlDataReader = server::System.Data.SqlClient.SqlDataReader;
-using SqlParameter = server::System.Data.SqlClient.SqlParameter;
 
 namespace OnGuard.Tests
 {
@@ -63,7 +58,7 @@ namespace OnGuard.Tests
         [Fact]
         public void FetchConfigurationReportsProgressThenTheSite()
         {
-            Sql("update READER set MODE = 5, STATUS = 5 where READERID = 3");
+            Site.Sql("update READER set MODE = 5, STATUS = 5 where READERID = 3");
             AcSystem s = Join();
             ACMSConfiguration c = Fetch(s);
 
@@ -79,7 +74,7 @@ namespace OnGuard.Tests
             Assert.Equal(new[] { "Panel", "Door", "Reader", "Input", "Output", "AlarmPanel" }, c.Elements.OfType<ACMSUnitType>().Select(t => t.Id));
             Assert.Equal(13, c.Elements.OfType<ACMSCommandType>().Count());
             Assert.Equal(55, c.Elements.OfType<ACMSStateType>().Count());
-            Assert.Equal(2 + (long)Sql("select count(*) from EVENT"), c.Elements.OfType<ACMSEventType>().Count());
+            Assert.Equal(2 + (long)Site.Sql("select count(*) from EVENT"), c.Elements.OfType<ACMSEventType>().Count());
             Assert.Contains(c.Elements.OfType<ACMSEventType>(), t => t.Id == "OnGuard_door_forced_open_4_8" && t.Name == "OnGuard Door Forced Open");
 
             List<ACMSUnit> units = c.Elements.OfType<ACMSUnit>().ToList();
@@ -132,18 +127,18 @@ namespace OnGuard.Tests
             Fetch(s);
             string strPath = Path.Combine(Settings.Settings.AppLocalPath, "EventTypes.csv");
             string[] lines = File.ReadAllLines(strPath);
-            Assert.Equal((long)Sql("select count(*) from EVENT"), lines.Length);
+            Assert.Equal((long)Site.Sql("select count(*) from EVENT"), lines.Length);
             File.WriteAllLines(strPath, lines.Select(l => l.Replace("Door Forced Open,", "Door Forced,")));
-            Sql("delete from EVENT");
+            Site.Sql("delete from EVENT");
             Assert.Contains(Fetch(s).Elements.OfType<ACMSEventType>(), t => t.Id == "OnGuard_door_forced_open_4_8" && t.Name == "OnGuard Door Forced");
         }
 
         [Fact]
         public void GetStatesGivesTheSiteStatesAndUnknownForAnIdThePluginDoesNotKnow()
         {
-            Sql("update READER set MODE = 0 where READERID = 3");
-            Sql("update Lnl_AlarmInput set Status = 256");
-            Sql("update Lnl_AlarmPanel set Status = 0");
+            Site.Sql("update READER set MODE = 0 where READERID = 3");
+            Site.Sql("update Lnl_AlarmInput set Status = 256");
+            Site.Sql("update Lnl_AlarmPanel set Status = 0");
             AcSystem s = Join();
             List<ACMSUnit> units = Fetch(s).Elements.OfType<ACMSUnit>().ToList();
             List<ACMSState> states = s.GetStates(units.Select(u => u.Id).Concat(new[] { "Door|Gone" })).ToList();
@@ -163,7 +158,7 @@ namespace OnGuard.Tests
         [Fact]
         public void ExecuteCommandOfEachTypeChangesTheSite()
         {
-            Sql("update Lnl_AlarmOutput set Duration = 1");
+            Site.Sql("update Lnl_AlarmOutput set Duration = 1");
             AcSystem s = Join();
             List<ACMSUnit> units = Fetch(s).Elements.OfType<ACMSUnit>().ToList();
             Func<string, string> unit = n => units.Single(u => u.Name == n).Id;
@@ -187,9 +182,9 @@ namespace OnGuard.Tests
             {
                 ACMSCommandResult r = s.ExecuteCommand(unit(c[0]), c[1]);
                 Assert.True(r.Success, c[1] + " " + r.Message);
-                Assert.Equal(c[1] + " " + c[3], c[1] + " " + Sql(c[2]));
+                Assert.Equal(c[1] + " " + c[3], c[1] + " " + Site.Sql(c[2]));
             }
-            Assert.NotNull(Wait(() => "0" == Sql(output).ToString() ? "" : null));
+            Assert.NotNull(Wait(() => "0" == Site.Sql(output).ToString() ? "" : null));
         }
 
         [Theory]
@@ -202,7 +197,7 @@ namespace OnGuard.Tests
             ACMSCommandResult r = s.ExecuteCommand(strDoor, strCommand);
             Assert.False(r.Success);
             Assert.Equal(strMessage, r.Message);
-            Assert.Equal(0L, Sql("select count(*) from READER where LASTOPEN is not null"));
+            Assert.Equal(0L, Site.Sql("select count(*) from READER where LASTOPEN is not null"));
         }
 
         [Fact]
@@ -234,7 +229,7 @@ namespace OnGuard.Tests
             Assert.Equal(new[] { h.ImageKey }, s.CredentialHolderImageKeys);
             MemoryStream ms = new MemoryStream();
             s.GetCredentialHolderImage(h.ImageKey).GetStream().CopyTo(ms);
-            Assert.Equal((byte[])Sql("select LNL_BLOB from MMOBJS where EMPID = 1"), ms.ToArray());
+            Assert.Equal((byte[])Site.Sql("select LNL_BLOB from MMOBJS where EMPID = 1"), ms.ToArray());
         }
 
         [Theory]
@@ -245,10 +240,10 @@ namespace OnGuard.Tests
         {
             AcSystem s = Join();
             Fetch(s);
-            Sql("insert into EVENTS values (501, 1, 1, 0, 0, @0, 4, 8)", DateTime.UtcNow);
+            Site.Sql("insert into EVENTS values (501, 1, 1, 0, 0, @0, 4, 8)", DateTime.UtcNow);
             ACMSEvent e = Wait(() => { lock (m_Events) return m_Events.FirstOrDefault(x => x.EventTypeId == "OnGuard_door_forced_open_4_8"); });
             s.AlarmChanged(new ACMSAlarmChangedEventArgs(new ACMSAlarm(nState, "", e.Id, new ACMSAlarmUpdate("jdoe", "checked"))));
-            Assert.Equal(nAcks, Sql("select count(*) from ALARMACK where SERIALNUM = 501 and PANELID = 1 and ALARMID = 1 and ACKNOTES = 'jdoe - checked'"));
+            Assert.Equal(nAcks, Site.Sql("select count(*) from ALARMACK where SERIALNUM = 501 and PANELID = 1 and ALARMID = 1 and ACKNOTES = 'jdoe - checked'"));
         }
 
         [Theory]
@@ -354,39 +349,9 @@ namespace OnGuard.Tests
 
         private static T Wait<T>(Func<T> f) where T : class
         {
-            for (int i = 0; i < 200; i++)
-            {
-                T t = f();
-                if (null != t)
-                {
-                    return t;
-                }
-                Thread.Sleep(50);
-            }
-            throw new TimeoutException();
-        }
-
-        // Runs SQL on the site through the server stand-in's client; gives the first column of the first row.
-        private static object Sql(string sql, params object[] args)
-        {
-            SqlConnection c = new SqlConnection("Data Source=localhost;Initial Catalog=OnGuard");
-            c.Open();
-            try
-            {
-                SqlCommand cmd = new SqlCommand(sql, c);
-                for (int i = 0; i < args.Length; i++)
-                {
-                    cmd.Parameters.Add(new SqlParameter(i.ToString(), args[i]));
-                }
-                using (SqlDataReader r = cmd.ExecuteReader())
-                {
-                    return r.Read() ? r[0] : null;
-                }
-            }
-            finally
-            {
-                c.Close();
-            }
+            T t = null;
+            Assert.True(Site.Until(() => null != (t = f()), 10));
+            return t;
         }
 
         // Runs the host example on the sample properties until the configuration is printed, then types quit.

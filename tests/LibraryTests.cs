@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Common;
 using System.IO;
 using System.Linq;
 using elrevex.onguard;
@@ -41,28 +40,6 @@ namespace OnGuard.Tests
                 { "DoProcessStateChanges", true }, { "DisableCommands", false }, { "EventCommandTimeout", 30u },
             };
             return Lib.start(Path.GetDirectoryName(m_Db), true, e => { }, e => { }, s => { }, i => { }, props);
-        }
-
-        // Runs SQL on the site's database (the server stand-in's SQLite file) and gives the first value.
-        private object Sql(string strSql, params object[] args)
-        {
-            Type t = Type.GetType("Mono.Data.Sqlite.SqliteConnection, Mono.Data.Sqlite, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756", true);
-            using (var c = (DbConnection)Activator.CreateInstance(t, "Data Source=" + m_Db + ";Journal Mode=Default"))
-            {
-                c.Open();
-                using (DbCommand cmd = c.CreateCommand())
-                {
-                    cmd.CommandText = strSql;
-                    for (int i = 0; i < args.Length; i++)
-                    {
-                        DbParameter p = cmd.CreateParameter();
-                        p.ParameterName = "@" + i;
-                        p.Value = args[i];
-                        cmd.Parameters.Add(p);
-                    }
-                    return cmd.ExecuteScalar();
-                }
-            }
         }
 
         private DiscoveryResults Discover()
@@ -133,13 +110,13 @@ namespace OnGuard.Tests
             };
             Assert.Equal(expected, states());
 
-            Sql("update ACCESSPANE set STATUS = 5");
-            Sql("update READER set STATUS = 0x21 where READERID = 1");
-            Sql("update READER set STATUS = 1, MODE = 0 where READERID = 3");
-            Sql("update Lnl_AlarmInput set Status = 1");
-            Sql("update Lnl_ReaderInput2 set Status = 0x100");
-            Sql("update Lnl_AlarmOutput set Status = 1");
-            Sql("update Lnl_AlarmPanel set Status = 0");
+            Site.Sql("update ACCESSPANE set STATUS = 5");
+            Site.Sql("update READER set STATUS = 0x21 where READERID = 1");
+            Site.Sql("update READER set STATUS = 1, MODE = 0 where READERID = 3");
+            Site.Sql("update Lnl_AlarmInput set Status = 1");
+            Site.Sql("update Lnl_ReaderInput2 set Status = 0x100");
+            Site.Sql("update Lnl_AlarmOutput set Status = 1");
+            Site.Sql("update Lnl_AlarmPanel set Status = 0");
             expected = new Dictionary<string, State.TValue>
             {
                 { "Server", State.TValue.Online }, { "Panel", State.TValue.Online | State.TValue.Tampered }, { "Door", State.TValue.Online | State.TValue.Forced },
@@ -154,7 +131,7 @@ namespace OnGuard.Tests
         {
             DiscoveryResults r = Discover();
             IoControlModule m = r.ioControlModules[0];
-            Sql("update ACCESSPANE set ISONLINE = 0");
+            Site.Sql("update ACCESSPANE set ISONLINE = 0");
             Assert.False(Assert.Single(Lib.getPanels(true)).IsOnlineInSysAdminApp);
             List<string> ids = new List<string> { r.panels[0].Id, r.doors[1].Readers[0].Id, m.Inputs[0].Id, m.Outputs[0].Id, m.Id };
             Dictionary<string, State> states = Lib.getStates(ids);
@@ -179,14 +156,14 @@ namespace OnGuard.Tests
         {
             if (null != strBefore)
             {
-                Sql(strBefore);
+                Site.Sql(strBefore);
             }
             DiscoveryResults r = Discover();
             IoControlModule m = r.ioControlModules[0];
             string strId = "Door" == strTarget ? r.doors[0].Id : "Reader" == strTarget ? r.doors[1].Readers[0].Id
                 : "Input" == strTarget ? m.Inputs[0].Id : m.Outputs[0].Id;
             Assert.True(Lib.executeCommand(strId, cmd));
-            Assert.Equal(lExpected, Convert.ToInt64(Sql(strRead)));
+            Assert.Equal(lExpected, Convert.ToInt64(Site.Sql(strRead)));
         }
 
         [Fact]
@@ -200,7 +177,7 @@ namespace OnGuard.Tests
             Assert.False(Lib.executeCommand(strInput, TCommandType.ReaderLock));
             Assert.Null(Lib.getCredentialHolder(strUnknown));
             Assert.Null(Lib.getPicture(strUnknown));
-            Assert.Equal(0L, Sql("select count(*) from Lnl_AlarmInput where Status <> 0"));
+            Assert.Equal(0L, Site.Sql("select count(*) from Lnl_AlarmInput where Status <> 0"));
         }
 
         [Fact]
@@ -210,7 +187,7 @@ namespace OnGuard.Tests
             List<CredentialHolder> all = Lib.getCredentialHolders();
             Assert.Equal(new[] { "Alice Smith", "Bob Jones" }, all.Select(c => c.CardHolder.FullName).OrderBy(n => n));
             CredentialHolder alice = all.Single(c => "Alice" == c.CardHolder.FirstName);
-            byte[] photo = (byte[])Sql("select LNL_BLOB from MMOBJS where EMPID = 1");
+            byte[] photo = (byte[])Site.Sql("select LNL_BLOB from MMOBJS where EMPID = 1");
             foreach (bool bForce in new[] { false, true })
             {
                 CredentialHolder got = Lib.getCredentialHolder(alice.Id, bForce);
@@ -238,9 +215,9 @@ namespace OnGuard.Tests
         public void AckEventOfALoggedAlarmAndOfAnUnknownOne()
         {
             DateTime t = new DateTime(2025, 1, 2, 3, 4, 5, DateTimeKind.Utc);
-            Sql("insert into EVENTS values (7, 1, 1, 0, null, @0, 4, 8)", t.ToString("yyyy-MM-dd HH:mm:ss.fff"));
+            Site.Sql("insert into EVENTS values (7, 1, 1, 0, null, @0, 4, 8)", t.ToString("yyyy-MM-dd HH:mm:ss.fff"));
             Assert.True(Lib.ackEvent(7, 1, 4, 1, t, "checked"));
-            Assert.Equal("7|1|1|2025-01-02 03:04:05.000|checked", Sql("select SERIALNUM || '|' || PANELID || '|' || ALARMID || '|' || ALARMTIME || '|' || ACKNOTES from ALARMACK"));
+            Assert.Equal("7|1|1|2025-01-02 03:04:05.000|checked", Site.Sql("select SERIALNUM || '|' || PANELID || '|' || ALARMID || '|' || ALARMTIME || '|' || ACKNOTES from ALARMACK"));
             Assert.False(Lib.ackEvent(8, 1, 4, 1, t, null));
         }
     }

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Linq;
 using System.Threading;
 using Milestone.ACMServer.Plugins;
-using Mono.Data.Sqlite;
 using Xunit;
 
 namespace OnGuard.Tests
@@ -18,7 +17,6 @@ namespace OnGuard.Tests
         private readonly ConcurrentQueue<ACMSCredentialHolder> m_Holders = new ConcurrentQueue<ACMSCredentialHolder>();
         private AcSystem m_System;
         private ACMSConfiguration m_Config;
-        private string m_Db;
         private Dictionary<string, string> m_Units;
 
         [Theory]
@@ -33,7 +31,7 @@ namespace OnGuard.Tests
         {
             Start("DoProcessStateChanges=false");
             Log(1, type, subType, device, input, card);
-            Assert.True(Until(() => m_Events.Any(), 10));
+            Assert.True(Site.Until(() => m_Events.Any(), 10));
             ACMSEvent e = m_Events.Single();
             Assert.Equal(eventType, e.EventTypeId);
             Assert.Equal(m_Units[source], e.SourceOperationableInstanceId);
@@ -46,10 +44,10 @@ namespace OnGuard.Tests
             Start("DoProcessStateChanges=false");
             DateTime t = DateTime.UtcNow;
             Log(1, 4, 8, 1, 0, 0, t);
-            Assert.True(Until(() => m_Events.Any(), 10));
+            Assert.True(Site.Until(() => m_Events.Any(), 10));
             Thread.Sleep(500);
             Log(2, 4, 8, 3, 0, 0, t);
-            Assert.True(Until(() => m_Events.Count == 2, 10));
+            Assert.True(Site.Until(() => m_Events.Count == 2, 10));
             Thread.Sleep(500);
             Assert.Equal(new[] { m_Units["Door A In"], m_Units["Door B"] }, m_Events.Select(e => e.SourceOperationableInstanceId));
         }
@@ -63,7 +61,7 @@ namespace OnGuard.Tests
             first.Close(false);
             Start("DoProcessStateChanges=false");
             Log(1, 4, 8, 1);
-            Assert.True(Until(() => m_Events.Any(), 10));
+            Assert.True(Site.Until(() => m_Events.Any(), 10));
             Thread.Sleep(1000);
             Assert.Single(m_Events);
         }
@@ -74,9 +72,9 @@ namespace OnGuard.Tests
             Start();
             string door = m_Units["Door for Door A In"];
             Log(1, 0, 0, 1, 0, 1002);
-            Assert.True(Until(() => HasState(door, "StateOnGuardDoorOpen", "StateOnGuardDoorUnlocked"), 10));
+            Assert.True(Site.Until(() => HasState(door, "StateOnGuardDoorOpen", "StateOnGuardDoorUnlocked"), 10));
             DateTime opened = DateTime.UtcNow;
-            Assert.True(Until(() => HasState(door, "StateOnGuardDoorClosed", "StateOnGuardDoorLocked"), 15));
+            Assert.True(Site.Until(() => HasState(door, "StateOnGuardDoorClosed", "StateOnGuardDoorLocked"), 15));
             Assert.InRange((DateTime.UtcNow - opened).TotalSeconds, 3, 8);
         }
 
@@ -87,13 +85,13 @@ namespace OnGuard.Tests
             string panel = m_Units["Panel 1"], io = m_Units["IO Module 10"];
             string[] doors = { m_Units["Door for Door A In"], m_Units["Door for Door B"] };
             Log(1, 4, 76, 0);
-            Assert.True(Until(() => HasState(panel, "StateOnGuardPanelOffline") && HasState(io, "StateOnGuardAlarmPanelOffline")
+            Assert.True(Site.Until(() => HasState(panel, "StateOnGuardPanelOffline") && HasState(io, "StateOnGuardAlarmPanelOffline")
                 && doors.All(d => HasState(d, "StateOnGuardDoorOffline")), 10));
-            Assert.True(Until(() => doors.Concat(new[] { io }).All(u => HasEvent("OnGuard_communications_lost_4_76", u)), 5));
+            Assert.True(Site.Until(() => doors.Concat(new[] { io }).All(u => HasEvent("OnGuard_communications_lost_4_76", u)), 5));
             Log(2, 4, 77, 0);
-            Assert.True(Until(() => HasState(panel, "StateOnGuardPanelOnline") && HasState(io, "StateOnGuardAlarmPanelOnline")
+            Assert.True(Site.Until(() => HasState(panel, "StateOnGuardPanelOnline") && HasState(io, "StateOnGuardAlarmPanelOnline")
                 && doors.All(d => HasState(d, "StateOnGuardDoorOnline")), 10));
-            Assert.True(Until(() => doors.Concat(new[] { io }).All(u => HasEvent("OnGuard_communications_restored_4_77", u)), 5));
+            Assert.True(Site.Until(() => doors.Concat(new[] { io }).All(u => HasEvent("OnGuard_communications_restored_4_77", u)), 5));
         }
 
         [Theory]
@@ -103,7 +101,7 @@ namespace OnGuard.Tests
         {
             Start(setting);
             Log(1, 4, 76, 0);
-            Assert.True(Until(() => m_Events.Any(), 10));
+            Assert.True(Site.Until(() => m_Events.Any(), 10));
             Thread.Sleep(1000);
             Assert.Equal(m_Units["Panel 1"], m_Events.Single().SourceOperationableInstanceId);
             Assert.Equal(Enumerable.Repeat(m_Units["Panel 1"], states), m_States.Select(s => s.OperationableInstanceId));
@@ -113,8 +111,8 @@ namespace OnGuard.Tests
         public void ACardholderChangedInTheSiteReachesTheHost()
         {
             Start();
-            Sql("update EMP set LASTNAME = @0 where ID = 1", "Smythe");
-            Assert.True(Until(() => m_Holders.Any(h => h.Name == "Alice Smythe"), 15));
+            Site.Sql("update EMP set LASTNAME = @0 where ID = 1", "Smythe");
+            Assert.True(Site.Until(() => m_Holders.Any(h => h.Name == "Alice Smythe"), 15));
         }
 
         [Fact]
@@ -124,10 +122,10 @@ namespace OnGuard.Tests
             string bob = m_System.SearchCredentialHolders(new ACMSSearchCredentialHoldersFilter("Jones", 10)).Results.Single().Id;
             Func<string> badges = () => m_System.GetCredentialHolder(bob).Properties.Single(p => p.Key == "BadgeNumbers").Value;
             Assert.Equal("1002", badges());
-            Sql("insert into BADGE values (@0, @1, 2, 1, 1, '2024-01-01 00:00:00.000', '2034-01-01 00:00:00.000', '2024-01-01 08:00:00.000', NULL, 0, 0, 0, 0, 0)", 2002, 4);
-            Assert.True(Until(() => badges() == "1002, 2002", 15));
-            Sql("delete from BADGE where BADGEKEY = @0", 4);
-            Assert.True(Until(() => badges() == "1002", 15));
+            Site.Sql("insert into BADGE values (@0, @1, 2, 1, 1, '2024-01-01 00:00:00.000', '2034-01-01 00:00:00.000', '2024-01-01 08:00:00.000', NULL, 0, 0, 0, 0, 0)", 2002, 4);
+            Assert.True(Site.Until(() => badges() == "1002, 2002", 15));
+            Site.Sql("delete from BADGE where BADGEKEY = @0", 4);
+            Assert.True(Site.Until(() => badges() == "1002", 15));
         }
 
         public void Dispose()
@@ -148,7 +146,7 @@ namespace OnGuard.Tests
         private void Start(params string[] overrides)
         {
             Site.ClearPluginFiles();
-            m_Db = Site.FreshDatabase();
+            Site.FreshDatabase();
             m_System = new AcSystem { Id = Guid.NewGuid() };
             ACMSSystemEvents.FetchConfigurationStatusChanged += OnFetch;
             ACMSSystemEvents.EventsOccured += OnEvents;
@@ -158,7 +156,7 @@ namespace OnGuard.Tests
             m_System.Init(null);
             m_System.SetProperties(Site.Properties(overrides));
             m_System.StartFetchConfiguration();
-            Assert.True(Until(() => null != m_Config, 30));
+            Assert.True(Site.Until(() => null != m_Config, 30));
             m_Units = m_Config.Elements.OfType<ACMSUnit>().ToDictionary(u => u.Name, u => u.Id);
         }
 
@@ -207,39 +205,8 @@ namespace OnGuard.Tests
         // A row in EVENTS for panel 1, stamped in UTC as the server stores it.
         private void Log(int serial, int type, int subType, int device, int input = 0, long card = 0, DateTime? utc = null)
         {
-            Sql("insert into EVENTS values (@0, 1, @1, @2, @3, @4, @5, @6)", serial, device, input, card,
+            Site.Sql("insert into EVENTS values (@0, 1, @1, @2, @3, @4, @5, @6)", serial, device, input, card,
                 (utc ?? DateTime.UtcNow).ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture), type, subType);
-        }
-
-        private void Sql(string sql, params object[] args)
-        {
-            using (SqliteConnection c = new SqliteConnection("Data Source=" + m_Db + ";Journal Mode=WAL"))
-            {
-                c.Open();
-                using (SqliteCommand cmd = c.CreateCommand())
-                {
-                    cmd.CommandText = sql;
-                    for (int i = 0; i < args.Length; i++)
-                    {
-                        cmd.Parameters.Add(new SqliteParameter("@" + i, args[i]));
-                    }
-                    cmd.ExecuteNonQuery();
-                }
-            }
-        }
-
-        private static bool Until(Func<bool> condition, double seconds)
-        {
-            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition())
-            {
-                if (DateTime.UtcNow > end)
-                {
-                    return false;
-                }
-                Thread.Sleep(50);
-            }
-            return true;
         }
     }
 }

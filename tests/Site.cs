@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Milestone.ACMServer.Plugins;
+using Mono.Data.Sqlite;
 
 namespace OnGuard.Tests
 {
@@ -38,6 +40,8 @@ namespace OnGuard.Tests
             Directory.CreateDirectory(strDir);
             string strPath = Path.Combine(strDir, "OnGuard.db");
             Environment.SetEnvironmentVariable("ONGUARD_SERVER_DB", strPath);
+            // The server stand-in creates the site on first use; a query makes it so before a test writes to it.
+            Milestone.DotNet.Wmi.WmiUtils.getAllInstances("ROOT\\OnGuard", "Lnl_Panel", null, out _);
             return strPath;
         }
 
@@ -48,6 +52,39 @@ namespace OnGuard.Tests
             {
                 File.Delete(f);
             }
+        }
+        /// <summary>Runs SQL on the current site's database file; gives the first value of the first row, or null.</summary>
+        internal static object Sql(string strSql, params object[] args)
+        {
+            using (SqliteConnection c = new SqliteConnection("Data Source=" + Environment.GetEnvironmentVariable("ONGUARD_SERVER_DB") + ";Journal Mode=WAL"))
+            {
+                c.Open();
+                using (SqliteCommand cmd = c.CreateCommand())
+                {
+                    cmd.CommandText = strSql;
+                    for (int i = 0; i < args.Length; i++)
+                    {
+                        cmd.Parameters.Add(new SqliteParameter("@" + i, args[i]));
+                    }
+                    object o = cmd.ExecuteScalar();
+                    return o is DBNull ? null : o;
+                }
+            }
+        }
+
+        /// <summary>Polls the condition every 50 ms until it holds or the seconds run out.</summary>
+        internal static bool Until(Func<bool> condition, double seconds)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > end)
+                {
+                    return false;
+                }
+                Thread.Sleep(50);
+            }
+            return true;
         }
     }
 }
