@@ -104,40 +104,40 @@ namespace Milestone.ACMServer.Plugins
         public string TypeId { get; }
     }
 
-    public class ACMSServerType : ACMSElement
+    public abstract class ACMSTypeElement : ACMSElement
+    {
+        protected ACMSTypeElement(string id, string name, string iconKey, IEnumerable<ACMSProperty> properties, IEnumerable<string> categoryIds,
+            IEnumerable<string> stateTypeIds, IEnumerable<string> commandTypeIds, IEnumerable<string> eventTypeIds)
+            : base(id, name, iconKey, properties)
+        {
+            CategoryIds = Copy(categoryIds);
+            StateTypeIds = Copy(stateTypeIds);
+            CommandTypeIds = Copy(commandTypeIds);
+            EventTypeIds = Copy(eventTypeIds);
+        }
+        public IEnumerable<string> CategoryIds { get; }
+        public IEnumerable<string> StateTypeIds { get; }
+        public IEnumerable<string> CommandTypeIds { get; }
+        public IEnumerable<string> EventTypeIds { get; }
+    }
+
+    public class ACMSServerType : ACMSTypeElement
     {
         public ACMSServerType(string id, string name, string iconKey, IEnumerable<ACMSProperty> properties, IEnumerable<string> categoryIds,
             IEnumerable<string> stateTypeIds, IEnumerable<string> commandTypeIds, IEnumerable<string> eventTypeIds)
-            : base(id, name, iconKey, properties)
+            : base(id, name, iconKey, properties, categoryIds, stateTypeIds, commandTypeIds, eventTypeIds)
         {
-            CategoryIds = Copy(categoryIds);
-            StateTypeIds = Copy(stateTypeIds);
-            CommandTypeIds = Copy(commandTypeIds);
-            EventTypeIds = Copy(eventTypeIds);
         }
-        public IEnumerable<string> CategoryIds { get; }
-        public IEnumerable<string> StateTypeIds { get; }
-        public IEnumerable<string> CommandTypeIds { get; }
-        public IEnumerable<string> EventTypeIds { get; }
     }
 
-    public class ACMSUnitType : ACMSElement
+    public class ACMSUnitType : ACMSTypeElement
     {
         public ACMSUnitType(string id, string name, string iconKey, IEnumerable<ACMSProperty> properties, IEnumerable<string> categoryIds,
             IEnumerable<string> stateTypeIds, IEnumerable<string> commandTypeIds, IEnumerable<string> eventTypeIds)
-            : base(id, name, iconKey, properties)
+            : base(id, name, iconKey, properties, categoryIds, stateTypeIds, commandTypeIds, eventTypeIds)
         {
-            CategoryIds = Copy(categoryIds);
-            StateTypeIds = Copy(stateTypeIds);
-            CommandTypeIds = Copy(commandTypeIds);
-            EventTypeIds = Copy(eventTypeIds);
         }
-        public IEnumerable<string> CategoryIds { get; }
-        public IEnumerable<string> StateTypeIds { get; }
-        public IEnumerable<string> CommandTypeIds { get; }
-        public IEnumerable<string> EventTypeIds { get; }
     }
-
 
     public class ACMSUnit : ACMSElement
     {
