@@ -83,7 +83,7 @@ namespace OnGuardExample
             switch (words[0])
             {
                 case "states":
-                    IEnumerable<string> ids = words.Length > 1 ? words.Skip(1) : oSystem.CurrentConfiguration.Elements.OfType<ACMSUnit>().Select(u => u.Id);
+                    IEnumerable<string> ids = words.Length > 1 ? words.Skip(1) : (oSystem.CurrentConfiguration?.Elements ?? new ACMSElement[0]).OfType<ACMSUnit>().Select(u => u.Id);
                     foreach (ACMSState s in oSystem.GetStates(ids.ToList()))
                     {
                         PrintState("State", s);
