@@ -70,10 +70,7 @@ namespace System.Data.SqlClient
             var b = new DbConnectionStringBuilder { ConnectionString = m_ConnectionString ?? string.Empty };
             object src, cat;
             b.TryGetValue("Data Source", out src);
-            if (!b.TryGetValue("Initial Catalog", out cat))
-            {
-                b.TryGetValue("Database", out cat);
-            }
+            b.TryGetValue("Initial Catalog", out cat);
             string host = ((src as string) ?? string.Empty).Split('\\')[0].Trim();
             if (!SiteDb.IsThisMachine(host))
             {

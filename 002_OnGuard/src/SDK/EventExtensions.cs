@@ -237,7 +237,7 @@ namespace OnGuard.SDK
             var eventTypes = new List<ACMSEventType>();
 
             // Each set flag adds one event type, so a state value with several flags yields
-            // several events. For example, a door value with DR_ONLINE and DR_LOCKED gives the (4,
+            // several events. For example, a door value with Online and Locked gives the (4,
             // 77) and (19, 35) types, in that order. A value with no matching flags gives an empty
             // list, which the caller treats as a failure.
             switch(state.Type)
@@ -252,8 +252,7 @@ namespace OnGuard.SDK
                     break;
 
                 case State.TType.Door:
-                // Readers share the door flag tests, so a reader state value is read with the DR_
-                // flags here, while the state ids use the RDR_ flags.
+                // Readers share the door flag tests.
                 case State.TType.Reader:
                     if(State.TValue.Online == (state.Value & State.TValue.Online)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 77, acmsEventTypeMap)); }
                     if(State.TValue.Offline == (state.Value & State.TValue.Offline)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 76, acmsEventTypeMap)); }
@@ -268,7 +267,7 @@ namespace OnGuard.SDK
                     break;
 
                 case State.TType.Input:
-                // Outputs are tested with the IN_ flags, the same as inputs.
+                // Outputs are tested with the same flags as inputs.
                 case State.TType.Output:
                     if(State.TValue.Online == (state.Value & State.TValue.Online)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 77, acmsEventTypeMap)); }
                     if(State.TValue.Offline == (state.Value & State.TValue.Offline)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 76, acmsEventTypeMap)); }
@@ -470,7 +469,7 @@ namespace OnGuard.SDK
         #region ServerState icon key and type ids
 
         /// <summary>
-        /// When both SRV_CONNECTED and SRV_DISCONNECTED are set, the later test wins, so the
+        /// When both Online and Offline are set, the later test wins, so the
         /// disconnected icon takes priority.
         /// </summary>
         private static string GetServerStateIconKey(State.TValue value)
