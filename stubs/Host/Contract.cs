@@ -3,12 +3,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.ComponentModel;
-using System.ComponentModel.DataAnnotations;
-using System.Globalization;
 using System.IO;
 using System.Linq.Expressions;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -27,17 +23,7 @@ namespace Milestone.ACMServer.Plugins
     {
         public ACMSPluginInfoAttribute(string version, string name, string manufacturer, string id, string[] pluginNames)
         {
-            Version = version;
-            Name = name;
-            Manufacturer = manufacturer;
-            Id = id;
-            PluginNames = pluginNames;
         }
-        public string Version { get; }
-        public string Name { get; }
-        public string Manufacturer { get; }
-        public string Id { get; }
-        public string[] PluginNames { get; }
     }
 
     [AttributeUsage(AttributeTargets.Property)]
@@ -150,11 +136,7 @@ namespace Milestone.ACMServer.Plugins
             foreach (Expression<Func<T, object>> selector in selectors)
             {
                 Expression body = selector.Body is UnaryExpression u ? u.Operand : selector.Body;
-                PropertyInfo pi = (PropertyInfo)((MemberExpression)body).Member;
-                StringLengthAttribute len = pi.GetCustomAttribute<StringLengthAttribute>();
-                defs.Add(new ACMSPropertyDefinition(pi.Name, pi.PropertyType, pi.GetCustomAttribute<DescriptionAttribute>()?.Description,
-                    len?.MaximumLength, pi.IsDefined(typeof(ACRequiresRestartAttribute)),
-                    Convert.ToString(pi.GetValue(obj), CultureInfo.InvariantCulture)));
+                defs.Add(new ACMSPropertyDefinition(((MemberExpression)body).Member.Name));
             }
             return defs;
         }

@@ -1,5 +1,6 @@
-// Stand-in for the host program's plug-in contract (Milestone.ACMServer.Plugins): data classes that keep
-// what their constructors get (sequences are copied), the built-in keys the plug-in names.
+// Stand-in for the host program's plug-in contract (Milestone.ACMServer.Plugins, VideoOS.Platform.AccessControl):
+// data classes that keep what their constructors get and a caller reads (sequences are copied), the built-in keys
+// and type categories the plug-in names.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,21 +21,11 @@ namespace Milestone.ACMServer.Plugins
 
     public class ACMSPropertyDefinition
     {
-        public ACMSPropertyDefinition(string key, Type valueType, string description, int? maxLength, bool requiresRestart, string value)
+        public ACMSPropertyDefinition(string key)
         {
             Key = key;
-            ValueType = valueType;
-            Description = description;
-            MaxLength = maxLength;
-            RequiresRestart = requiresRestart;
-            Value = value;
         }
         public string Key { get; }
-        public Type ValueType { get; }
-        public string Description { get; }
-        public int? MaxLength { get; }
-        public bool RequiresRestart { get; }
-        public string Value { get; }
     }
 
     public class ACMSPropertyValidationResult
@@ -56,10 +47,6 @@ namespace Milestone.ACMServer.Plugins
         public string Name { get; }
         public string IconKey { get; }
         public IEnumerable<ACMSProperty> Properties { get; }
-        internal static string[] Copy(IEnumerable<string> s)
-        {
-            return s?.ToArray();
-        }
     }
 
     public class ACMSEventType : ACMSElement
@@ -67,9 +54,7 @@ namespace Milestone.ACMServer.Plugins
         public ACMSEventType(string id, string name, string iconKey, IEnumerable<ACMSProperty> properties, IEnumerable<string> categoryIds)
             : base(id, name, iconKey, properties)
         {
-            CategoryIds = Copy(categoryIds);
         }
-        public IEnumerable<string> CategoryIds { get; }
     }
 
     public class ACMSStateType : ACMSElement
@@ -77,9 +62,7 @@ namespace Milestone.ACMServer.Plugins
         public ACMSStateType(string id, string name, string iconKey, IEnumerable<ACMSProperty> properties, IEnumerable<string> categoryIds)
             : base(id, name, iconKey, properties)
         {
-            CategoryIds = Copy(categoryIds);
         }
-        public IEnumerable<string> CategoryIds { get; }
     }
 
     public class ACMSCommandType : ACMSElement
@@ -87,11 +70,7 @@ namespace Milestone.ACMServer.Plugins
         public ACMSCommandType(string id, string name, string iconKey, IEnumerable<ACMSProperty> properties, IEnumerable<string> categoryIds, int order)
             : base(id, name, iconKey, properties)
         {
-            CategoryIds = Copy(categoryIds);
-            Order = order;
         }
-        public IEnumerable<string> CategoryIds { get; }
-        public int Order { get; }
     }
 
     public class ACMSServer : ACMSElement
@@ -99,9 +78,7 @@ namespace Milestone.ACMServer.Plugins
         public ACMSServer(string id, string name, string iconKey, IEnumerable<ACMSProperty> properties, string typeId)
             : base(id, name, iconKey, properties)
         {
-            TypeId = typeId;
         }
-        public string TypeId { get; }
     }
 
     public abstract class ACMSTypeElement : ACMSElement
@@ -110,15 +87,7 @@ namespace Milestone.ACMServer.Plugins
             IEnumerable<string> stateTypeIds, IEnumerable<string> commandTypeIds, IEnumerable<string> eventTypeIds)
             : base(id, name, iconKey, properties)
         {
-            CategoryIds = Copy(categoryIds);
-            StateTypeIds = Copy(stateTypeIds);
-            CommandTypeIds = Copy(commandTypeIds);
-            EventTypeIds = Copy(eventTypeIds);
         }
-        public IEnumerable<string> CategoryIds { get; }
-        public IEnumerable<string> StateTypeIds { get; }
-        public IEnumerable<string> CommandTypeIds { get; }
-        public IEnumerable<string> EventTypeIds { get; }
     }
 
     public class ACMSServerType : ACMSTypeElement
@@ -155,10 +124,8 @@ namespace Milestone.ACMServer.Plugins
     {
         public ACMSConfiguration(DateTime timeStamp, IEnumerable<ACMSElement> elements)
         {
-            TimeStamp = timeStamp;
             Elements = elements?.ToArray();
         }
-        public DateTime TimeStamp { get; }
         public IEnumerable<ACMSElement> Elements { get; }
     }
 
@@ -168,7 +135,6 @@ namespace Milestone.ACMServer.Plugins
         public ACMSFetchConfigurationStatusChangedEventArgs(Guid systemId, object tag, string message)
         {
             SystemId = systemId;
-            Tag = tag;
             Message = message;
         }
         public ACMSFetchConfigurationStatusChangedEventArgs(Guid systemId, object tag, double progress, string message)
@@ -182,7 +148,6 @@ namespace Milestone.ACMServer.Plugins
             Configuration = configuration;
         }
         public Guid SystemId { get; }
-        public object Tag { get; }
         public string Message { get; }
         public double? Progress { get; }
         public ACMSConfiguration Configuration { get; }
@@ -197,12 +162,8 @@ namespace Milestone.ACMServer.Plugins
         public ACMSCategoryInfo(string id, string name, ACMSTypes type)
         {
             Id = id;
-            Name = name;
-            Type = type;
         }
         public string Id { get; }
-        public string Name { get; }
-        public ACMSTypes Type { get; }
     }
 
     public class ACMSIcon
@@ -210,12 +171,10 @@ namespace Milestone.ACMServer.Plugins
         private readonly Func<Stream> m_getStream;
         public ACMSIcon(Guid pluginId, string key, string mediaType, Func<Stream> getStream)
         {
-            PluginId = pluginId;
             Key = key;
             MediaType = mediaType;
             m_getStream = getStream;
         }
-        public Guid PluginId { get; }
         public string Key { get; }
         public string MediaType { get; }
         public Stream GetStream()
@@ -229,14 +188,8 @@ namespace Milestone.ACMServer.Plugins
         private readonly Func<Stream> m_getStream;
         public ACMSImage(Guid systemId, string key, string mediaType, Func<Stream> getStream)
         {
-            SystemId = systemId;
-            Key = key;
-            MediaType = mediaType;
             m_getStream = getStream;
         }
-        public Guid SystemId { get; }
-        public string Key { get; }
-        public string MediaType { get; }
         public Stream GetStream()
         {
             return m_getStream();
@@ -254,12 +207,10 @@ namespace Milestone.ACMServer.Plugins
             OperationableInstanceId = operationableInstanceId;
             StateTypeIds = stateTypeIds?.ToArray();
             IconKey = iconKey;
-            Properties = properties?.ToArray();
         }
         public string OperationableInstanceId { get; }
         public IEnumerable<string> StateTypeIds { get; }
         public string IconKey { get; }
-        public IEnumerable<ACMSProperty> Properties { get; }
     }
 
     public class ACMSEvent
@@ -309,12 +260,10 @@ namespace Milestone.ACMServer.Plugins
             Id = id;
             Name = name;
             ImageKey = imageKey;
-            Roles = roles?.ToArray();
         }
         public string Id { get; }
         public string Name { get; }
         public string ImageKey { get; }
-        public IEnumerable<string> Roles { get; }
     }
 
     public class ACMSCredentialHolderSearchResults

@@ -46,11 +46,7 @@ namespace Milestone.DotNet.Json
     {
         public abstract Type BindToType(string assemblyName, string typeName);
 
-        public virtual void BindToName(Type serializedType, out string assemblyName, out string typeName)
-        {
-            assemblyName = null;
-            typeName = null;
-        }
+        public abstract void BindToName(Type serializedType, out string assemblyName, out string typeName);
     }
 
     public class JsonSerializerSettings
@@ -177,8 +173,6 @@ namespace Milestone.DotNet.Json.Linq
         {
             return serializer == null ? m_Token.ToObject(type) : m_Token.ToObject(type, serializer.Inner);
         }
-
-        public override string ToString() => m_Token.ToString();
     }
 
     public class JProperty : JToken

@@ -30,12 +30,12 @@ namespace System.Data.SqlClient
     {
         private readonly DbConnectionStringBuilder m_Builder = new DbConnectionStringBuilder();
 
-        public string DataSource { get { return Get("Data Source"); } set { m_Builder["Data Source"] = value; } }
-        public string InitialCatalog { get { return Get("Initial Catalog"); } set { m_Builder["Initial Catalog"] = value; } }
-        public string UserID { get { return Get("User ID"); } set { m_Builder["User ID"] = value; } }
+        public string DataSource { set { m_Builder["Data Source"] = value; } }
+        public string InitialCatalog { set { m_Builder["Initial Catalog"] = value; } }
+        public string UserID { set { m_Builder["User ID"] = value; } }
         public string Password { get { return Get("Password"); } set { m_Builder["Password"] = value; } }
-        public bool IntegratedSecurity { get { return Get("Integrated Security") == "True"; } set { m_Builder["Integrated Security"] = value.ToString(); } }
-        public bool MultipleActiveResultSets { get { return Get("MultipleActiveResultSets") == "True"; } set { m_Builder["MultipleActiveResultSets"] = value.ToString(); } }
+        public bool IntegratedSecurity { set { m_Builder["Integrated Security"] = value.ToString(); } }
+        public bool MultipleActiveResultSets { set { m_Builder["MultipleActiveResultSets"] = value.ToString(); } }
         public string ConnectionString { get { return m_Builder.ConnectionString; } }
 
         private string Get(string key)
@@ -101,7 +101,7 @@ namespace System.Data.SqlClient
             Value = value;
         }
 
-        public string ParameterName { get; set; }
+        public string ParameterName { get; }
         public object Value { get; set; }
     }
 
