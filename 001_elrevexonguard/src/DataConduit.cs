@@ -3420,8 +3420,8 @@ namespace elrevex.onguard
                 return;
             }
 
-            // The stop of this start cancels the token; checked under the lock internalStop takes to stop the
-            // event handler, a stop that came first leaves event handling off.
+            // A stop that comes before this task runs leaves event handling off: the stop cancels
+            // this token, and the task checks it under the lock that internalStop takes.
             CancellationToken stopToken = m_CredHolderAsynchTokenSrc.Token;
             Task.Factory.StartNew( () =>
             {

@@ -894,7 +894,8 @@ namespace OnGuard.SDK
 
         /// <summary>
         /// Server states and unknown states are identified by the state's InstanceId string. All
-        /// other types need a resolvable instance object, whose Id is used. The properties array is always empty.
+        /// other types need a resolvable instance object, whose Id is used. The properties array
+        /// is always empty.
         /// </summary>
         private static ACMSState internalToAcmsState(State state, string fnName, bool wantUnknown)
         {
@@ -937,9 +938,8 @@ namespace OnGuard.SDK
             // than failing the conversion.
             getStateTypeIdsAndIconKey(fnName, state, wantUnknown, out stateIds, out iconKey);
 
-            // The reader mode id is appended after the flag-derived ids. It is added even when
-            // wantUnknown is set, because the mode comes from the Reader object and not from the
-            // state value.
+            // The reader mode id is appended after the flag-derived ids. An unknown state has no
+            // Reader object, so it gets no mode id.
             if(null != baseDataObj && baseDataObj is Reader)
             {
                 augmentReaderStateTypeIdsForMode(fnName, (Reader)baseDataObj, stateIds);
