@@ -247,7 +247,7 @@ namespace OnGuard.Tests
         }
 
         [Theory]
-        [InlineData(0, "Panel|\\\\.ROOT\\OnGuard:Lnl_Panel.ID=\"1\"")]
+        [InlineData(0, "Panel|\\\\.\\ROOT\\OnGuard:Lnl_Panel.ID=\"1\"")]
         [InlineData(1, "Panel|\\\\{0}\\ROOT\\OnGuard:Lnl_Panel.ID=\"1\"")]
         [InlineData(null, "Panel|\\\\{0}\\ROOT\\OnGuard:Lnl_Panel.ID=\"1\"")]
         public void UseNewIdsChoosesTheIdForm(int? nUseNewIds, string strPanelInstanceId)

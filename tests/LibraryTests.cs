@@ -76,6 +76,7 @@ namespace OnGuard.Tests
             Assert.Equal(new[] { "Door A Request Exit", "Door A Contact" }, r1.AuxInputs.Select(x => x.Name));
             Assert.Equal(new[] { "Door A Strike", "Door A Buzzer" }, r1.AuxOutputs.Select(x => x.Name));
             IoControlModule m = Assert.Single(r.ioControlModules);
+            Assert.Equal(IoControlModule.THardwareStatus.Online, m.HardwareStatus);
             Assert.Equal("IO 10 Input 1", Assert.Single(m.Inputs).Name);
             Assert.Equal("IO 10 Output 1", Assert.Single(m.Outputs).Name);
             foreach (bool bForce in new[] { false, true })
@@ -85,6 +86,31 @@ namespace OnGuard.Tests
                 Assert.Equal(r1.AuxOutputs.Select(x => x.Id), Lib.getDoors(bForce).Single(x => x.Id == a.Id).Readers[0].AuxOutputs.Select(x => x.Id));
                 Assert.Equal(m.Inputs.Select(x => x.Id), Assert.Single(Lib.getIoControlModules(bForce)).Inputs.Select(x => x.Id));
             }
+        }
+
+        [Fact]
+        public void DiscoveryOfASiteWithoutReadersHasNoDoors()
+        {
+            Site.Sql("delete from READER");
+            Assert.Empty(Discover().doors);
+        }
+
+        [Fact]
+        public void AnOnBoardReaderOfA2220PanelHasTwoAuxInputsAndOneAuxOutput()
+        {
+            Site.Sql("update PANELTYPE set NAME = 'LNL-2220'");
+            Site.Sql("update READER set CTRLTYPE = 30 where READERID = 1");
+            Reader r1 = Discover().doors[0].Readers[0];
+            Assert.Equal(new[] { "Door A Request Exit", "Door A Contact" }, r1.AuxInputs.Select(x => x.Name));
+            Assert.Equal(new[] { "Door A Strike" }, r1.AuxOutputs.Select(x => x.Name));
+        }
+
+        [Fact]
+        public void DataObjectsWhoseInstanceIdsDifferOnlyInCaseAreOne()
+        {
+            Panel p1 = new Panel { InstanceId = "Panel|Lnl_Panel.ID=1" }, p2 = new Panel { InstanceId = "Panel|LNL_PANEL.ID=1" };
+            Assert.Equal(p1, p2);
+            Assert.Single(new HashSet<BaseDataObject> { p1, p2 });
         }
 
         [Fact]
@@ -196,6 +222,52 @@ namespace OnGuard.Tests
                 Assert.Equal("1001 Employee True", string.Join(" ", got.Badges.Select(b => b.BadgeNum + " " + b.BadgeTypeName + " " + b.Active)));
                 Assert.Equal(photo, Lib.getPicture(alice.Picture.Id, bForce).Bytes);
             }
+        }
+
+        [Fact]
+        public void AFailedCredentialHolderQueryKeepsTheCachedHolders()
+        {
+            Site.Sql("drop table UDFEMP");
+            Assert.Null(Lib.getCredentialHolders(true));
+            Assert.Equal(2, Lib.getCredentialHolders().Count);
+        }
+
+        [Fact]
+        public void ACacheDropsWhatARemovalOrAnUpdateLeavesOut()
+        {
+            CacheMgr cache = new CacheMgr(Path.Combine(Path.GetDirectoryName(m_Db), "own"));
+            Assert.True(cache.loadCaches());
+            CredentialHolder bob = Lib.getCredentialHolders(true).Single(c => "Bob" == c.CardHolder.FirstName), found;
+            Assert.True(cache.addOrUpdateInstance(CacheMgr.TCacheInstanceType.CredentialHolder, bob));
+            Assert.True(cache.removeInstance(CacheMgr.TCacheInstanceType.CredentialHolder, bob));
+            Site.Sql("update BADGE set EMPID = 3 where BADGEKEY = 2");
+            Assert.True(cache.addOrUpdateInstance(CacheMgr.TCacheInstanceType.CredentialHolder, Lib.getCredentialHolders(true).Single(c => "Carol" == c.CardHolder.FirstName)));
+            Assert.True(cache.getCredentialHolder(1002, out found));
+            Assert.Equal("Carol", found.CardHolder.FirstName);
+
+            Site.Sql("insert into Lnl_AlarmInput values (1, 10, 102, 2, 'IO 10 Input 2', 0)");
+            Assert.True(cache.addOrUpdateInstance(CacheMgr.TCacheInstanceType.IoControlModule, Lib.getIoControlModules(true).Single()));
+            Site.Sql("delete from Lnl_AlarmInput where ID = 102");
+            Assert.True(cache.addOrUpdateInstance(CacheMgr.TCacheInstanceType.IoControlModule, Lib.getIoControlModules(true).Single()));
+            IEnumerable<BaseDataObject> inputs;
+            Assert.True(cache.getInstances(CacheMgr.TCacheInstanceType.Input, out inputs));
+            Assert.Equal(new[] { "IO 10 Input 1" }, inputs.Select(x => ((Input)x).Name));
+        }
+
+        [Fact]
+        public void ACacheReloadsAfterAFailedLoadAndReadsOnlyItsOwnTypes()
+        {
+            string strDir = Path.Combine(Path.GetDirectoryName(m_Db), "own");
+            CacheMgr cache = new CacheMgr(strDir);
+            Assert.True(cache.loadCaches());
+            Assert.True(cache.addOrUpdateInstances(CacheMgr.TCacheInstanceType.CredentialHolder, Lib.getCredentialHolders()));
+            string strFile = Path.Combine(strDir, "cache", "CredHolders.dat"), strSaved = File.ReadAllText(strFile);
+            Assert.True(cache.loadCaches());
+            File.WriteAllText(strFile, strSaved.Replace("elrevex.onguard.CacheMgr+CredentialHolderDto", "System.Collections.Hashtable"));
+            Assert.False(cache.loadCaches());
+            File.WriteAllText(strFile, strSaved);
+            Assert.True(cache.loadCaches());
+            Assert.True(cache.credentialHolderCacheIsNotEmpty());
         }
 
         [Fact]

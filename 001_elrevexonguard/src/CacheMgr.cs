@@ -1052,7 +1052,7 @@ namespace elrevex.onguard
             // The old entry is removed before the new one is stored. This unmaps the old ids and
             // drops the old child entries, so children dropped by the update do not linger in the
             // cache.
-            if ( !adding && !removeInstance2( fnName, type, instance, cache ) )
+            if ( !adding && !removeInstance2( fnName, type, cache[ instance.InstanceId ], cache ) )
             {
                 Logger.Warn( "CacheMgr.{0}() - Failed to remove existing instance with id = \"{1}\" before updating it. " +
                              "This could leave instances in the cache that don't physically exist.",
@@ -1619,8 +1619,9 @@ namespace elrevex.onguard
                 return false;
             }
 
-            // A cache that has never loaded has nothing to clear, and that counts as success.
-            if ( null == cache )
+            // A cache that has never loaded, or that a failed load left empty, has nothing to clear,
+            // and that counts as success.
+            if ( null == cache || 0 == cache.Count )
             {
                 return true;
             }
@@ -2323,7 +2324,20 @@ namespace elrevex.onguard
                     {
                         m_DeviceIdCache.Remove( m_DeviceIdKey );
                     }
-                    /* NOTE: Don't update badge id cache. */
+                    // Update badge id map: only the badges still mapped to this holder are removed,
+                    // so another holder can map them again.
+                    CredentialHolder ch = dataObject as CredentialHolder;
+                    if ( null != ch && null != ch.Badges )
+                    {
+                        string badgeInstanceId;
+                        foreach ( var badge in ch.Badges )
+                        {
+                            if ( m_BadgeIdCache.TryGetValue( badge.BadgeNum, out badgeInstanceId ) && badgeInstanceId == dataObject.InstanceId )
+                            {
+                                m_BadgeIdCache.Remove( badge.BadgeNum );
+                            }
+                        }
+                    }
                 }
             }
         }
@@ -2957,9 +2971,9 @@ namespace elrevex.onguard
 
                 var rhs = other as InstanceIdInfo;
 
-                // Two keys match when either id matches. Each map key carries only one id (the
+                // Two keys match when both ids match. Each map key carries only one id (the
                 // other is null), so a probe with the same single id set finds it.
-                return ( this.vanillaId == rhs.vanillaId || this.instanceId == rhs.instanceId );
+                return ( this.vanillaId == rhs.vanillaId && this.instanceId == rhs.instanceId );
             }
 
             /// <summary>
@@ -3176,9 +3190,15 @@ namespace elrevex.onguard
             public override Type BindToType( string assemblyName, string typeName )
             {
                 // TypeFormat is "{0}", so the stored name is used unchanged. Type.GetType with
-                // throwOnError true throws for unknown names, and ReadJsonData catches that and
-                // returns null.
-                return Type.GetType( string.Format( TypeFormat, typeName ), true );
+                // throwOnError true throws for unknown names, and so does a type other than the
+                // cache's own DTOs and the string dictionary they hold; ReadJsonData catches that
+                // and returns null.
+                Type type = Type.GetType( string.Format( TypeFormat, typeName ), true );
+                if ( type != typeof( Dictionary<string, string> ) && ( type.DeclaringType != typeof( CacheMgr ) || !type.Name.EndsWith( "Dto" ) ) )
+                {
+                    throw new InvalidOperationException( string.Format( "Type \"{0}\" is not a cache type.", typeName ) );
+                }
+                return type;
             }
         }
         #endregion //Serialization

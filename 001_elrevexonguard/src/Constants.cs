@@ -17,7 +17,7 @@ namespace elrevex.onguard
         /// <summary>
         /// Unlike the 2.0 form, this one does not include the local machine name.
         /// </summary>
-        public readonly static string WMI_NS_DATA_CONDUIT_MACHINE_NAME_1_0 = "\\\\.ROOT\\OnGuard:";
+        public readonly static string WMI_NS_DATA_CONDUIT_MACHINE_NAME_1_0 = "\\\\.\\ROOT\\OnGuard:";
         public const string WMI_NS_DATA_CONDUIT = "ROOT\\OnGuard";
         public const string WMI_CLS_AREA = "Lnl_Area";
         public const string WMI_CLS_ALARM = "Lnl_Alarm";

@@ -304,6 +304,11 @@ namespace elrevex.onguard
 
             DateTime s = DateTime.Now;
             credHolders = m_SqlAccess.getActiveCredentialHolders();
+            if ( null == credHolders )
+            {
+                Logger.Error( "DataConduit.getCredentialHolders() - Failed to get credential holders." );
+                return null;
+            }
 
             refreshInstances( "getCredentialHolders", CacheMgr.TCacheInstanceType.CredentialHolder, credHolders, true );
 
@@ -544,6 +549,7 @@ namespace elrevex.onguard
                     if ( !getReader( "DataConduit.getDoor", wmiReader, out reader, true ) || ( null == reader ) )
                     {
                         Logger.Error( "DataConduit.getDoor() - Failed to construct the reader instance with id = {0}.", part );
+                        disposer.Dispose();
                         return null;
                     }
 
@@ -1151,14 +1157,15 @@ namespace elrevex.onguard
             }
 
             object val = WmiUtils.getProperty( wmiObj, "DataConduit.ackEvent", "ReturnValue" );
-            ManagementObjectDisposer.DisposeOne( wmiObj );
             if ( null != val )
             {
+                ManagementObjectDisposer.DisposeOne( wmiObj );
                 return ( (int)elrevex.onguard.data.Alarm.TParamReturnValue.Success == ( (int)val ) );
             }
             else
             {
                 Logger.Error( "DataConduit.ackEvent() - Failed to get return value. Will assume that alarm acknowledgment failed. SimultaneousAckStatus = {0}.", WmiUtils.getProperty( wmiObj, "DataConduit.ackEvent", "SimultaneousAckStatus" ) );
+                ManagementObjectDisposer.DisposeOne( wmiObj );
                 return false;
             }
         }
@@ -2403,7 +2410,7 @@ namespace elrevex.onguard
             foreach ( CredentialHolder credHolder in cachedCredHolders )
             {
                 if ( ( -1 != credHolder.CardHolder.InstanceId.IndexOf( testStr1 ) )
-                    || ( -1 != credHolder.CardHolder.InstanceId.IndexOf( testStr2 ) ) )
+                    || credHolder.CardHolder.InstanceId.EndsWith( testStr2 ) )
                 {
                     instance = credHolder;
                     return true;
@@ -2670,12 +2677,18 @@ namespace elrevex.onguard
                 return null;
             }
 
-            m_ReaderSupplInfoKey.PanelId = panelId;
-            m_ReaderSupplInfoKey.ReaderId = readerId;
-            ReaderSupplInfo info = readerSupplInfos.FirstOrDefault( delegate ( ReaderSupplInfo candidate )
+            ReaderSupplInfo info = null;
+            // The shared key is set and read under its own lock, so concurrent lookups do not
+            // overwrite each other's ids.
+            lock ( m_ReaderSupplInfoKey )
             {
-                return candidate.Equals( m_ReaderSupplInfoKey );
-            } );
+                m_ReaderSupplInfoKey.PanelId = panelId;
+                m_ReaderSupplInfoKey.ReaderId = readerId;
+                info = readerSupplInfos.FirstOrDefault( delegate ( ReaderSupplInfo candidate )
+                {
+                    return candidate.Equals( m_ReaderSupplInfoKey );
+                } );
+            }
             if ( null == info )
             {
                 Logger.Error( "DataConduit.getSupplInfoForWmiReader() - Failed to get supplemental reader info for reader with panel id = {0} and reader id = {1}.", panelId, readerId );
@@ -3126,6 +3139,7 @@ namespace elrevex.onguard
             ManagementObjectCollection wmiInstances2 = null;
             if ( !queryInputsOutputsForReader( reader, "Lnl_ReaderInput2", out wmiInstances2 ) )
             {
+                disposer.Dispose();
                 return false;
             }
             disposer.Add( wmiInstances2 );
@@ -3179,6 +3193,7 @@ namespace elrevex.onguard
             ManagementObjectCollection wmiInstances2 = null;
             if ( !queryInputsOutputsForReader( reader, "Lnl_ReaderOutput2", out wmiInstances2 ) )
             {
+                disposer.Dispose();
                 return false;
             }
             disposer.Add( wmiInstances2 );
@@ -3577,7 +3592,7 @@ namespace elrevex.onguard
             if ( 0 == readerCount )
             {
                 Logger.Info( "DataConduit.{0}() - There are no readers in the system.", fnName );
-                return null;
+                return new List<elrevex.onguard.data.Door>();
             }
             if ( readerCount > 1 )
             {

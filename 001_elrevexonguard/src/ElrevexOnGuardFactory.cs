@@ -6,17 +6,20 @@ namespace elrevex.onguard {
     public sealed class ElrevexOnGuardFactory {
 
         private static DataConduit m_Instance = null;
+        private static readonly object m_InstanceLock = new object();
 
         private ElrevexOnGuardFactory(){}
 
         /// <summary>
-        /// Created lazily on first access with no lock, so two threads reaching it first at the
-        /// same time could each build a separate instance.
+        /// Created lazily on first access under a lock, so threads reaching it first at the same
+        /// time share one instance.
         /// </summary>
         static public IElrevexOnGuard instance {
             get {
-                if(m_Instance == null) {
-                    m_Instance = new DataConduit();
+                lock(m_InstanceLock) {
+                    if(m_Instance == null) {
+                        m_Instance = new DataConduit();
+                    }
                 }
                 return m_Instance;
             }

@@ -166,9 +166,9 @@ namespace elrevex.onguard.data
 
         public override int GetHashCode()
         {
-            // Hashes InstanceId with case-sensitive GetHashCode while Equals ignores case, so ids
-            // differing only in case are equal but may hash differently.
-            return unchecked(17 * 29) + (null != InstanceId ? InstanceId.GetHashCode() : 0);
+            // Hashes InstanceId ignoring case in the same culture as Equals, so ids differing only
+            // in case are equal and hash alike.
+            return unchecked(17 * 29) + (null != InstanceId ? StringComparer.CurrentCultureIgnoreCase.GetHashCode(InstanceId) : 0);
         }
 
         public static bool operator ==(BaseDataObject lhs, BaseDataObject rhs)
@@ -536,12 +536,13 @@ namespace elrevex.onguard.data
                 return false;
             }
 
-            this.InstanceId = wmiCardHolder.getInstanceId();
-            if (null == this.InstanceId)
+            string instanceId = wmiCardHolder.getInstanceId();
+            if (null == instanceId)
             {
                 Logger.Error("CardHolder.fromWmiCardHolder() - Null instance id.");
                 return false;
             }
+            this.InstanceId = instanceId;
 
             this.FirstName = wmiCardHolder.getProperty("FirstName") as string;
             this.LastName = wmiCardHolder.getProperty("LastName") as string;
@@ -640,12 +641,13 @@ namespace elrevex.onguard.data
                 return false;
             }
 
-            this.InstanceId = wmiBadge.getInstanceId();
-            if (null == this.InstanceId)
+            string instanceId = wmiBadge.getInstanceId();
+            if (null == instanceId)
             {
                 Logger.Error("Badge.fromWmiBadge() - Null instance id.");
                 return false;
             }
+            this.InstanceId = instanceId;
 
             object val = wmiBadge.getProperty("Prints");
             if (null != val)
@@ -740,12 +742,13 @@ namespace elrevex.onguard.data
                 return false;
             }
 
-            this.InstanceId = wmiPicture.getInstanceId();
-            if (null == this.InstanceId)
+            string instanceId = wmiPicture.getInstanceId();
+            if (null == instanceId)
             {
                 Logger.Error("Picture.fromWmiPicture() - Null instance id.");
                 return false;
             }
+            this.InstanceId = instanceId;
 
             this.Bytes = (byte[])wmiPicture.getProperty("Data");
 

@@ -51,6 +51,8 @@ namespace elrevex.onguard.data
             PanelId = src.PanelId;
             Name = src.Name;
             ControlType = src.ControlType;
+            HardwareStatus = src.HardwareStatus;
+            HardwareStatusLastModified = src.HardwareStatusLastModified;
             // Each Input and Output is copied, so changing the copy's lists or items leaves the
             // source untouched; a null list stays null.
             if (null != src.Inputs) {

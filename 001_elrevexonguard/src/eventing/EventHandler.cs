@@ -510,10 +510,18 @@ namespace elrevex.onguard.eventing
                                 Logger.Error(err, "EventHandler.elrevexEventQueueThreadProc() - Error logging debug message.");
                             }
 
-                            instanceModEvent = createInstanceModEvent(queuedEvent);
-                            if (instanceModEvent != null)
+                            // A failure on one event is logged, and the rest of the batch is still processed.
+                            try
                             {
-                                fireEvent(instanceModEvent);
+                                instanceModEvent = createInstanceModEvent(queuedEvent);
+                                if (instanceModEvent != null)
+                                {
+                                    fireEvent(instanceModEvent);
+                                }
+                            }
+                            catch (Exception err)
+                            {
+                                Logger.Error(err, "EventHandler.elrevexEventQueueThreadProc() - Failed to process event. Will continue with the next event.");
                             }
                         }
                     }

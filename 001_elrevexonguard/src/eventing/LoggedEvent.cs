@@ -1057,8 +1057,8 @@ namespace elrevex.onguard.eventing
             sb.Append(string.Format("\tDescription = {0}\n", Description));
             sb.Append(string.Format("\tInstanceType = {0}\n", InstanceType));
             sb.Append(string.Format("\tOperation = {0}\n", Operation));
-            // Instance is dereferenced without a null check, and it defaults to null.
-            sb.Append(string.Format("\tInstance = {0}\n", Instance.InstanceId));
+            // An empty string is printed when there is no instance.
+            sb.Append(string.Format("\tInstance = {0}\n", Instance != null ? Instance.InstanceId : ""));
             return sb.ToString();
         }
 

@@ -795,10 +795,10 @@ namespace elrevex.onguard.eventing
             }
 
             State state = loggedEvent.getDeviceState(false);
-            // If a reader event has no state of its own, the door's state is tried instead. This
-            // also changes the event's Device to the door, so propagation below starts from the
-            // door.
-            if (null == state && LoggedEvent.TDeviceType.Reader == loggedEvent.DeviceType)
+            // If a reader event has no state of its own and has a door, the door's state is tried
+            // instead. This also changes the event's Device to the door, so propagation below
+            // starts from the door.
+            if (null == state && LoggedEvent.TDeviceType.Reader == loggedEvent.DeviceType && null != loggedEvent.Door)
             {
                 loggedEvent.Device = loggedEvent.Door; // Try to get a state for the Door:                
                 state = loggedEvent.getDeviceState(false);
