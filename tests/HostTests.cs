@@ -56,6 +56,15 @@ namespace OnGuard.Tests
         }
 
         [Fact]
+        public void AConnectThatCannotReadTheEventTypesLeavesTheLibraryStopped()
+        {
+            Site.Sql("drop table EVENT");
+            AcSystem s = Join();
+            Assert.Equal(new[] { "StateOnGuardServerDisconnected" }, s.ConnectionState.StateTypeIds);
+            Assert.False(elrevex.onguard.ElrevexOnGuardFactory.instance.isServerRunning());
+        }
+
+        [Fact]
         public void FetchConfigurationReportsProgressThenTheSite()
         {
             Site.Sql("update READER set MODE = 5, STATUS = 5 where READERID = 3");
@@ -131,6 +140,20 @@ namespace OnGuard.Tests
             File.WriteAllLines(strPath, lines.Select(l => l.Replace("Door Forced Open,", "Door Forced,")));
             Site.Sql("delete from EVENT");
             Assert.Contains(Fetch(s).Elements.OfType<ACMSEventType>(), t => t.Id == "OnGuard_door_forced_open_4_8" && t.Name == "OnGuard Door Forced");
+        }
+
+        [Fact]
+        public void AFetchThatCannotReadTheEventTypesKeepsTheEarlierOnes()
+        {
+            AcSystem s = Join();
+            Fetch(s);
+            File.Delete(Path.Combine(Settings.Settings.AppLocalPath, "EventTypes.csv"));
+            Site.Sql("alter table EVENT rename to EVENT_");
+            s.StartFetchConfiguration();
+            Wait(() => Fetched(s).FirstOrDefault(e => "Fetching configuration failed." == e.Message));
+            Site.Sql("alter table EVENT_ rename to EVENT");
+            Site.Sql("insert into EVENTS values (501, 1, 1, 0, 1001, @0, 0, 0)", DateTime.UtcNow);
+            Wait(() => { lock (m_Events) return m_Events.FirstOrDefault(x => x.EventTypeId == "OnGuard_granted_access_0_0"); });
         }
 
         [Fact]

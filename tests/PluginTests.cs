@@ -7,16 +7,19 @@ namespace OnGuard.Tests
 {
     public class PluginTests
     {
-        [Fact]
-        public void ValidatePropertiesAcceptsTheSampleSet()
+        [Theory]
+        [InlineData]
+        [InlineData("DbUsesIntegratedSecurity=true", "DbUserName=", "DbPassword=")]
+        public void ValidatePropertiesAcceptsTheSampleSet(params string[] overrides)
         {
-            ACMSPropertyValidationResult r = Site.Plugin.ValidateProperties(Site.Properties());
+            ACMSPropertyValidationResult r = Site.Plugin.ValidateProperties(Site.Properties(overrides));
             Assert.True(r.ValidatedOk, r.ErrorText);
         }
 
         [Theory]
         [InlineData("DbName", "One or more of the properties were missing.")]
         [InlineData("DbName= ", "One or more of the properties were blank.")]
+        [InlineData("DbPassword=", "One or more of the properties were blank.")]
         [InlineData("EventProcessBatchSize=ten", "The event process batch size was not a valid unsigned integer.")]
         [InlineData("EventProcessSleepInterval=0", "The event process sleep interval must be greater than zero.")]
         [InlineData("EventCommandTimeout=29", "The event command timeout must be greater than or equal to 30.")]

@@ -1435,6 +1435,16 @@ namespace OnGuard
                     oUnknownState.Type = State.TType.Input;
                     states.Add(oUnknownState.ToUnknownAcmsState());
                 }
+                else if (sOpId.StartsWith("Output|"))
+                {
+                    oUnknownState.Type = State.TType.Output;
+                    states.Add(oUnknownState.ToUnknownAcmsState());
+                }
+                else if (sOpId.StartsWith("IoControlModule|"))
+                {
+                    oUnknownState.Type = State.TType.IoControlModule;
+                    states.Add(oUnknownState.ToUnknownAcmsState());
+                }
                 else if (-1 != sOpId.IndexOf("Lnl_Reader", StringComparison.InvariantCultureIgnoreCase))
                 {
                     oUnknownState.Type = State.TType.Reader;

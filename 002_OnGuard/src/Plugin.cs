@@ -1,4 +1,5 @@
 using Milestone.ACMServer.Plugins;
+using Milestone.DotNet.Extensions;
 using Milestone.DotNet.Logging;
 using OnGuard.SDK;
 using System;
@@ -390,8 +391,9 @@ namespace OnGuard
             }
             else if(string.IsNullOrWhiteSpace(oDbMachineNameProperty.Value)
                 ||string.IsNullOrWhiteSpace(oDbNameProperty.Value)
-                ||string.IsNullOrWhiteSpace(oDbUserNameProperty.Value)
-                ||string.IsNullOrWhiteSpace(oDbPasswordProperty.Value)
+                ||(!oDbUsesIntegratedSecurity.Value.ToBool()
+                    &&(string.IsNullOrWhiteSpace(oDbUserNameProperty.Value)
+                    ||string.IsNullOrWhiteSpace(oDbPasswordProperty.Value)))
                 ||string.IsNullOrWhiteSpace(oEventProcessBatchSizeProperty.Value)
                 ||string.IsNullOrWhiteSpace(oEventProcessSleepIntervalProperty.Value)
                 ||string.IsNullOrWhiteSpace(oConnectionProfileNameProperty.Value)

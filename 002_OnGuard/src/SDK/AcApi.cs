@@ -115,9 +115,7 @@ namespace OnGuard.SDK
                 m_Started = true;
             }
 
-            // Stop() only releases the OnGuard instance when IsRunning() is true. Because
-            // m_Started is still false here, it logs "Already stopped" and leaves m_ElrevexOnGuard
-            // set to the instance that failed to start.
+            // Stop() releases the OnGuard instance, whichever step failed.
             if (!m_Started)
             {
                 Stop();
@@ -128,10 +126,9 @@ namespace OnGuard.SDK
         {
             Logger.Trace("AcApi.Stop()");
 
-            // Both the started flag and the server-running check must hold. If the OnGuard server
-            // has gone down, this branch is skipped, and neither the flag nor the instance is
-            // reset.
-            if (IsRunning())
+            // Any OnGuard instance is stopped and released, also one whose start failed part way or
+            // whose server has gone down, and the started flag is reset.
+            if (m_ElrevexOnGuard != null)
             {
                 if (m_ElrevexOnGuard != null && !m_ElrevexOnGuard.stop())
                 {
@@ -162,7 +159,7 @@ namespace OnGuard.SDK
                 // can reach it. A second call overwrites both fields, and the earlier task can
                 // then no longer be cancelled from here.
                 m_FetchConfigCancelToken = new System.Threading.CancellationTokenSource();
-                m_FetchConfigTask = System.Threading.Tasks.Task.Run(() => startFetchingConfiguration(id, properties, m_FetchConfigCancelToken.Token, onStatusChanged), m_FetchConfigCancelToken.Token);
+                m_FetchConfigTask = System.Threading.Tasks.Task.Run(() => startFetchingConfiguration(id, properties, m_FetchConfigCancelToken.Token, onStatusChanged));
             }
             catch (Exception e)
             {
@@ -213,8 +210,8 @@ namespace OnGuard.SDK
                 // also reports "cancelled" once it sees the token, so the caller may receive two
                 // cancel notifications.
                 onStatusChanged(id, new ACMSFetchConfigurationStatusChangedEventArgs(id, null, "FetchConfiguration cancelled."));
-                // Wait() blocks until the fetch task ends. If the task ended through cancellation,
-                // Wait throws an AggregateException, which the catch rethrows.
+                // Wait() blocks until the fetch task ends. The task always runs, and reports its own
+                // cancellation, so Wait does not throw for a cancelled fetch.
                 m_FetchConfigTask.Wait();
 
                 Logger.Info("AcApi.CancelFetchConfiguration() - Cancelled task.");
@@ -609,27 +606,28 @@ namespace OnGuard.SDK
         private object m_EventTypeMapLock = new object();
         private EventTypeMapKey m_EventTypeMapKey = new EventTypeMapKey();
         /// <summary>
-        /// Both maps are rebuilt under the lock. If the first one fails, m_EventTypeMap is left
-        /// null, and getEventTypeForEvent then rejects every logged event until the maps are
-        /// populated again.
+        /// Both maps are rebuilt under the lock. A map that fails to build keeps its earlier
+        /// value, so logged events are still mapped with the maps populated before.
         /// </summary>
         private bool populateEventTypeMaps()
         {
             lock (m_EventTypeMapLock)
             {
-                m_EventTypeMap = getEventTypes();
-                if (m_EventTypeMap == null)
+                Dictionary<EventTypeMapKey, EventType> eventTypeMap = getEventTypes();
+                if (eventTypeMap == null)
                 {
                     Logger.Error("AcApi.populateEventTypeMaps() - Failed to get event types.");
                     return false;
                 }
+                m_EventTypeMap = eventTypeMap;
 
-                m_AcmsEventTypeMap = getAcmsEventTypes();
-                if (m_AcmsEventTypeMap == null)
+                Dictionary<EventTypeMapKey, ACMSEventType> acmsEventTypeMap = getAcmsEventTypes();
+                if (acmsEventTypeMap == null)
                 {
                     Logger.Error("AcApi.populateEventTypeMaps() - Failed to get ACMS event types.");
                     return false;
                 }
+                m_AcmsEventTypeMap = acmsEventTypeMap;
 
                 return true;
             }

@@ -156,9 +156,15 @@ namespace OnGuard.SDK
         /// <returns>An instance of <see cref="List{ACMSEvent}"/>.</returns>
         static List<ACMSEvent> ToAcmsEvent(this PropagatedStatusChangeEvent propStatusChangeEvent, Dictionary<EventTypeMapKey, ACMSEventType> acmsEventTypeMap)
         {
-            // DeviceState.getInstance() is dereferenced before any null check, so a state without
-            // an instance throws here rather than returning null.
-            string sourceId = propStatusChangeEvent.DeviceState.getInstance().Id;
+            // A state without an instance gives no event, so the rest of the batch is still
+            // converted.
+            BaseDataObject instance = propStatusChangeEvent.DeviceState.getInstance();
+            if(null == instance)
+            {
+                Logger.Error("EventExtensions.ToAcmsEvent( PropagatedStatusChangeEvent ) - No instance for state with instance id = \"{0}\".", propStatusChangeEvent.DeviceState.InstanceId);
+                return null;
+            }
+            string sourceId = instance.Id;
             var eventTypes = getEventTypeFromState(propStatusChangeEvent.DeviceState, acmsEventTypeMap);
 
             if(null == eventTypes

@@ -180,10 +180,6 @@ namespace OnGuard.Settings
             }
         }
 
-        /// <summary>
-        /// The change notification names "CardHolderProcessSleepInterval", not this property's
-        /// name, so bindings listening by property name will not see it.
-        /// </summary>
         [Description("The time to sleep between refreshing card holders (in minutes). Must be > zero.")]
         public uint CredHolderProcessSleepInterval
         {
@@ -194,7 +190,7 @@ namespace OnGuard.Settings
             set
             {
                 m_CredHolderProcessSleepInterval = value;
-                FirePropertyChanged("CardHolderProcessSleepInterval");
+                FirePropertyChanged("CredHolderProcessSleepInterval");
             }
         }
 
