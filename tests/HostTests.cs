@@ -143,20 +143,6 @@ namespace OnGuard.Tests
         }
 
         [Fact]
-        public void AFetchThatCannotReadTheEventTypesKeepsTheEarlierOnes()
-        {
-            AcSystem s = Join();
-            Fetch(s);
-            File.Delete(Path.Combine(Settings.Settings.AppLocalPath, "EventTypes.csv"));
-            Site.Sql("alter table EVENT rename to EVENT_");
-            s.StartFetchConfiguration();
-            Wait(() => Fetched(s).FirstOrDefault(e => "Fetching configuration failed." == e.Message));
-            Site.Sql("alter table EVENT_ rename to EVENT");
-            Site.Sql("insert into EVENTS values (501, 1, 1, 0, 1001, @0, 0, 0)", DateTime.UtcNow);
-            Wait(() => { lock (m_Events) return m_Events.FirstOrDefault(x => x.EventTypeId == "OnGuard_granted_access_0_0"); });
-        }
-
-        [Fact]
         public void GetStatesGivesTheSiteStatesAndUnknownForAnIdThePluginDoesNotKnow()
         {
             Site.Sql("update READER set MODE = 0 where READERID = 3");

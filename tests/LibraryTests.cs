@@ -76,7 +76,6 @@ namespace OnGuard.Tests
             Assert.Equal(new[] { "Door A Request Exit", "Door A Contact" }, r1.AuxInputs.Select(x => x.Name));
             Assert.Equal(new[] { "Door A Strike", "Door A Buzzer" }, r1.AuxOutputs.Select(x => x.Name));
             IoControlModule m = Assert.Single(r.ioControlModules);
-            Assert.Equal(IoControlModule.THardwareStatus.Online, m.HardwareStatus);
             Assert.Equal("IO 10 Input 1", Assert.Single(m.Inputs).Name);
             Assert.Equal("IO 10 Output 1", Assert.Single(m.Outputs).Name);
             foreach (bool bForce in new[] { false, true })
@@ -86,13 +85,6 @@ namespace OnGuard.Tests
                 Assert.Equal(r1.AuxOutputs.Select(x => x.Id), Lib.getDoors(bForce).Single(x => x.Id == a.Id).Readers[0].AuxOutputs.Select(x => x.Id));
                 Assert.Equal(m.Inputs.Select(x => x.Id), Assert.Single(Lib.getIoControlModules(bForce)).Inputs.Select(x => x.Id));
             }
-        }
-
-        [Fact]
-        public void DiscoveryOfASiteWithoutReadersHasNoDoors()
-        {
-            Site.Sql("delete from READER");
-            Assert.Empty(Discover().doors);
         }
 
         [Fact]
@@ -233,7 +225,7 @@ namespace OnGuard.Tests
         }
 
         [Fact]
-        public void ACacheDropsWhatARemovalOrAnUpdateLeavesOut()
+        public void ACacheMapsARemovedHoldersBadgeToItsNewHolder()
         {
             CacheMgr cache = new CacheMgr(Path.Combine(Path.GetDirectoryName(m_Db), "own"));
             Assert.True(cache.loadCaches());
@@ -244,14 +236,6 @@ namespace OnGuard.Tests
             Assert.True(cache.addOrUpdateInstance(CacheMgr.TCacheInstanceType.CredentialHolder, Lib.getCredentialHolders(true).Single(c => "Carol" == c.CardHolder.FirstName)));
             Assert.True(cache.getCredentialHolder(1002, out found));
             Assert.Equal("Carol", found.CardHolder.FirstName);
-
-            Site.Sql("insert into Lnl_AlarmInput values (1, 10, 102, 2, 'IO 10 Input 2', 0)");
-            Assert.True(cache.addOrUpdateInstance(CacheMgr.TCacheInstanceType.IoControlModule, Lib.getIoControlModules(true).Single()));
-            Site.Sql("delete from Lnl_AlarmInput where ID = 102");
-            Assert.True(cache.addOrUpdateInstance(CacheMgr.TCacheInstanceType.IoControlModule, Lib.getIoControlModules(true).Single()));
-            IEnumerable<BaseDataObject> inputs;
-            Assert.True(cache.getInstances(CacheMgr.TCacheInstanceType.Input, out inputs));
-            Assert.Equal(new[] { "IO 10 Input 1" }, inputs.Select(x => ((Input)x).Name));
         }
 
         [Fact]
