@@ -130,7 +130,7 @@ namespace OnGuard.SDK
             // whose server has gone down, and the started flag is reset.
             if (m_ElrevexOnGuard != null)
             {
-                if (m_ElrevexOnGuard != null && !m_ElrevexOnGuard.stop())
+                if (!m_ElrevexOnGuard.stop())
                 {
                     Logger.Error("AcApi.Stop() - Failed to stop the OnGuard interface.");
                 }
