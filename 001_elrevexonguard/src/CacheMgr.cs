@@ -98,9 +98,9 @@ namespace elrevex.onguard
         private InstanceIdInfo m_InstanceIdInfo = new InstanceIdInfo();
 
         /// <summary>
-        /// Reusable instance id info structure.
+        /// Reusable instance id info structure, a second probe beside m_InstanceIdInfo.
         /// </summary>
-        private InstanceIdInfo m_InstanceIdInfo2 = new InstanceIdInfo();
+        private InstanceIdInfo m_InstanceIdProbe = new InstanceIdInfo();
 
         /// <summary>
         /// Reusable device id key.
@@ -420,8 +420,7 @@ namespace elrevex.onguard
             instance = null;
 
             instance = getCredHolderInstance( badgeId );
-            // The cast to BaseDataObject makes this a reference comparison with null.
-            return ( null != ( BaseDataObject )instance );
+            return ( null != instance );
         }
 
         /// <summary>
@@ -439,7 +438,7 @@ namespace elrevex.onguard
         {
             Logger.Trace( "CacheMgr.addOrUpdateInstances() - Type = {0}", type );
 
-            return addOrUpdateInstances2( type, instances, saveChanges );
+            return internalAddOrUpdateInstances( type, instances, saveChanges );
         }
 
         /// <summary>
@@ -455,10 +454,10 @@ namespace elrevex.onguard
         public bool addOrUpdateInstance( TCacheInstanceType type, BaseDataObject instance, bool saveChanges = true )
         {
             // A null instance throws in this trace call before the null check in
-            // addOrUpdateInstance2 runs.
+            // internalAddOrUpdateInstance runs.
             Logger.Trace( "CacheMgr.addOrUpdateInstance() - Instance id = \"{0}\"", instance.InstanceId );
 
-            return addOrUpdateInstance2( type, instance, saveChanges );
+            return internalAddOrUpdateInstance( type, instance, saveChanges );
         }
 
         /// <summary>
@@ -527,7 +526,7 @@ namespace elrevex.onguard
         {
             Logger.Trace( "CacheMgr.refreshInstances() - Type = {0}", type );
 
-            return refreshInstances2( type, instances, saveChanges );
+            return internalRefreshInstances( type, instances, saveChanges );
         }
 
         /// <summary>
@@ -656,31 +655,31 @@ namespace elrevex.onguard
                 return null;
             }
 
-            List<BaseDataObject> clone = null;
+            List<BaseDataObject> instances = null;
 
             lock ( cacheLock )
             {
                 // The list is a snapshot of references, so callers can enumerate it after the lock
                 // is released. The objects themselves are still shared with the cache.
-                clone = new List<BaseDataObject>();
+                instances = new List<BaseDataObject>();
                 foreach ( KeyValuePair<string, BaseDataObject> kvp in cache )
                 {
                     if ( instanceIsType( type, kvp.Value ) )
                     {
-                        clone.Add( kvp.Value );
+                        instances.Add( kvp.Value );
                     }
                 }
 
-                if ( 0 == clone.Count )
+                if ( 0 == instances.Count )
                 {
                     Logger.Debug( "CacheMgr.getInstances() - There were no {0} instances in the cache.",
                             type.toString() );
                     // An empty result becomes null, so callers cannot tell "no instances" from a
                     // failure.
-                    clone = null;
+                    instances = null;
                 }
 
-                return clone;
+                return instances;
             }
         }
 
@@ -764,7 +763,7 @@ namespace elrevex.onguard
             string wmiInstanceId = null;
 
             // m_InstanceIdInfo serves as the lock for all three id maps and for the shared probe
-            // objects m_InstanceIdInfo, m_InstanceIdInfo2 and m_DeviceIdKey.
+            // objects m_InstanceIdInfo, m_InstanceIdProbe and m_DeviceIdKey.
             lock ( m_InstanceIdInfo )
             {
                 m_DeviceIdKey.PanelId = panelId;
@@ -828,7 +827,7 @@ namespace elrevex.onguard
         /// </param>
         /// <param name="saveChanges">Save all cache changes to disk before returning?</param>
         /// <returns>True if the refresh was successful.</returns>
-        private bool refreshInstances2( TCacheInstanceType type, IEnumerable<BaseDataObject> instances, bool saveChanges )
+        private bool internalRefreshInstances( TCacheInstanceType type, IEnumerable<BaseDataObject> instances, bool saveChanges )
         {
             object cacheLock = null;
             WaitHandle cacheAvailEvent = null;
@@ -853,7 +852,7 @@ namespace elrevex.onguard
 
                 // Saving happens even when some additions failed, so the file reflects the partial
                 // refresh.
-                bool b = addOrUpdateInstances2( type, instances, false );
+                bool b = internalAddOrUpdateInstances( type, instances, false );
                 // This saves the whole file for the cache, not just instances of this type.
                 if ( saveChanges && !saveCache( type, cacheLock, cacheAvailEvent, cache ) )
                 {
@@ -880,7 +879,7 @@ namespace elrevex.onguard
         /// </param>
         /// <param name="saveChanges">Save the cache changes to disk?</param>
         /// <returns>True if and only if the cache is working.</returns>
-        private bool addOrUpdateInstances2( TCacheInstanceType type, IEnumerable<BaseDataObject> instances, bool saveChanges )
+        private bool internalAddOrUpdateInstances( TCacheInstanceType type, IEnumerable<BaseDataObject> instances, bool saveChanges )
         {
             if ( null == instances )
             {
@@ -914,7 +913,7 @@ namespace elrevex.onguard
                             // Failures for individual instances are logged and skipped. The method
                             // still returns true, so the result does not mean every instance was
                             // added.
-                            if ( !addOrUpdateInstance3( "addOrUpdateInstances", type, instance, cache ) )
+                            if ( !addOrUpdateInstanceInCache( "addOrUpdateInstances", type, instance, cache ) )
                             {
                                 Logger.Error( "CacheMgr.addOrUpdateInstances() - Failed to add instance with id = \"{0}\" " +
                                         "to cache. Will continue with other instances.", instance.InstanceId );
@@ -949,7 +948,7 @@ namespace elrevex.onguard
         /// </param>
         /// <param name="saveChanges">Save the cache changes to disk?</param>
         /// <returns>True if and only if the cache is working.</returns>
-        private bool addOrUpdateInstance2( TCacheInstanceType type, BaseDataObject instance, bool saveChanges )
+        private bool internalAddOrUpdateInstance( TCacheInstanceType type, BaseDataObject instance, bool saveChanges )
         {
             if ( null == instance )
             {
@@ -958,7 +957,7 @@ namespace elrevex.onguard
 
             if ( !instanceIsType( type, instance ) )
             {
-                Logger.Error( "CacheMgr.addOrUpdateInstance2() - The instance is not a {0}. It's type is {1}.", type.toString(),
+                Logger.Error( "CacheMgr.internalAddOrUpdateInstance() - The instance is not a {0}. It's type is {1}.", type.toString(),
                         instance.GetType().ToString() );
                 return false;
             }
@@ -967,24 +966,24 @@ namespace elrevex.onguard
             WaitHandle cacheAvailEvent = null;
             Dictionary<string, BaseDataObject> cache = null;
 
-            if ( !getCacheInfoForType( "addOrUpdateInstance2", type, out cacheLock, out cacheAvailEvent, out cache ) )
+            if ( !getCacheInfoForType( "internalAddOrUpdateInstance", type, out cacheLock, out cacheAvailEvent, out cache ) )
             {
-                Logger.Error( "CacheMgr.addOrUpdateInstance2() - Failed to get cache info." );
+                Logger.Error( "CacheMgr.internalAddOrUpdateInstance() - Failed to get cache info." );
                 return false;
             }
 
             lock ( cacheLock )
             {
-                if ( !addOrUpdateInstance3( "addOrUpdateInstance2", type, instance, cache ) )
+                if ( !addOrUpdateInstanceInCache( "internalAddOrUpdateInstance", type, instance, cache ) )
                 {
-                    Logger.Error( "CacheMgr.addOrUpdateInstance2() - Failed to add instance with id = \"{0}\" to cache.",
+                    Logger.Error( "CacheMgr.internalAddOrUpdateInstance() - Failed to add instance with id = \"{0}\" to cache.",
                             instance.InstanceId );
                     return false;
                 }
 
                 if ( saveChanges && !saveCache( type, cacheLock, cacheAvailEvent, cache ) )
                 {
-                    Logger.Error( "CacheMgr.addOrUpdateInstance2() - Failed to save changes to cache." );
+                    Logger.Error( "CacheMgr.internalAddOrUpdateInstance() - Failed to save changes to cache." );
                 }
                 return true;
             }
@@ -1003,7 +1002,7 @@ namespace elrevex.onguard
         /// <param name="cache">The cache to which the instance will be added.</param>
         /// <param name="updateParent">Update the parent instance maintained by the cache?</param>
         /// <returns>True if and only if the cache is working.</returns>
-        private bool addOrUpdateInstance3( string fnName, TCacheInstanceType type, BaseDataObject instance,
+        private bool addOrUpdateInstanceInCache( string fnName, TCacheInstanceType type, BaseDataObject instance,
                 Dictionary<string, BaseDataObject> cache, bool updateParent = true )
         {
             // The add or update decision is made before the parent lookup, because an update
@@ -1052,7 +1051,7 @@ namespace elrevex.onguard
             // The old entry is removed before the new one is stored. This unmaps the old ids and
             // drops the old child entries, so children dropped by the update do not linger in the
             // cache.
-            if ( !adding && !removeInstance2( fnName, type, cache[ instance.InstanceId ], cache ) )
+            if ( !adding && !removeInstanceFromCache( fnName, type, cache[ instance.InstanceId ], cache ) )
             {
                 Logger.Warn( "CacheMgr.{0}() - Failed to remove existing instance with id = \"{1}\" before updating it. " +
                              "This could leave instances in the cache that don't physically exist.",
@@ -1149,7 +1148,7 @@ namespace elrevex.onguard
 
                 foreach ( var instance in toDelete )
                 {
-                    if ( !removeInstance2( "removeInstances( type )", type, instance, cache ) )
+                    if ( !removeInstanceFromCache( "removeInstances( type )", type, instance, cache ) )
                     {
                         // The first failure stops removal and skips the save, so earlier removals
                         // stay only in memory.
@@ -1210,9 +1209,9 @@ namespace elrevex.onguard
                     }
                     if ( instanceIsType( type, instance ) )
                     {
-                        // removeInstance2 returns true for ids that are absent, so removedSome is
+                        // removeInstanceFromCache returns true for ids that are absent, so removedSome is
                         // also set for instances that were never cached.
-                        removedOne = removeInstance2( "removeInstances", type, instance, cache );
+                        removedOne = removeInstanceFromCache( "removeInstances", type, instance, cache );
                         removedSome |= removedOne;
                         if ( !removedOne && failIfRemovalFails )
                         {
@@ -1273,7 +1272,7 @@ namespace elrevex.onguard
 
             lock ( cacheLock )
             {
-                if ( !removeInstance2( "removeInstance", type, instance, cache ) )
+                if ( !removeInstanceFromCache( "removeInstance", type, instance, cache ) )
                 {
                     return false;
                 }
@@ -1300,7 +1299,7 @@ namespace elrevex.onguard
         /// <param name="cache">The cache from which the instance will be removed.</param>
         /// <param name="updateParent">Update the parent instance maintained by the cache?</param>
         /// <returns>True if and only if the cache is working.</returns>
-        private bool removeInstance2( string fnName, TCacheInstanceType type, BaseDataObject instance,
+        private bool removeInstanceFromCache( string fnName, TCacheInstanceType type, BaseDataObject instance,
                 Dictionary<string, BaseDataObject> cache, bool updateParent = true )
         {
             // A missing entry counts as removed, so callers can remove repeatedly without failing.
@@ -1383,11 +1382,11 @@ namespace elrevex.onguard
             {
                 if ( adding )
                 {
-                    b = addOrUpdateInstance3( fnName, TCacheInstanceType.CardHolder, instance.CardHolder, cache, false );
+                    b = addOrUpdateInstanceInCache( fnName, TCacheInstanceType.CardHolder, instance.CardHolder, cache, false );
                 }
                 else
                 {
-                    b = removeInstance2( fnName, TCacheInstanceType.CardHolder, instance.CardHolder, cache, false );
+                    b = removeInstanceFromCache( fnName, TCacheInstanceType.CardHolder, instance.CardHolder, cache, false );
                 }
 
                 if ( !b )
@@ -1401,11 +1400,11 @@ namespace elrevex.onguard
             {
                 if ( adding )
                 {
-                    b = addOrUpdateInstance3( fnName, TCacheInstanceType.Picture, instance.Picture, cache, false );
+                    b = addOrUpdateInstanceInCache( fnName, TCacheInstanceType.Picture, instance.Picture, cache, false );
                 }
                 else
                 {
-                    b = removeInstance2( fnName, TCacheInstanceType.Picture, instance.Picture, cache, false );
+                    b = removeInstanceFromCache( fnName, TCacheInstanceType.Picture, instance.Picture, cache, false );
                 }
 
                 if ( !b )
@@ -1421,11 +1420,11 @@ namespace elrevex.onguard
                 {
                     if ( adding )
                     {
-                        b = addOrUpdateInstance3( fnName, TCacheInstanceType.Badge, badge, cache, false );
+                        b = addOrUpdateInstanceInCache( fnName, TCacheInstanceType.Badge, badge, cache, false );
                     }
                     else
                     {
-                        b = removeInstance2( fnName, TCacheInstanceType.Badge, badge, cache, false );
+                        b = removeInstanceFromCache( fnName, TCacheInstanceType.Badge, badge, cache, false );
                     }
 
                     if ( !b )
@@ -1462,11 +1461,11 @@ namespace elrevex.onguard
                 {
                     if ( adding )
                     {
-                        b = addOrUpdateInstance3( fnName, TCacheInstanceType.Reader, reader, cache, false );
+                        b = addOrUpdateInstanceInCache( fnName, TCacheInstanceType.Reader, reader, cache, false );
                     }
                     else
                     {
-                        b = removeInstance2( fnName, TCacheInstanceType.Reader, reader, cache, false );
+                        b = removeInstanceFromCache( fnName, TCacheInstanceType.Reader, reader, cache, false );
                     }
 
                     if ( !b )
@@ -1500,11 +1499,11 @@ namespace elrevex.onguard
                 {
                     if ( adding )
                     {
-                        b = addOrUpdateInstance3( fnName, TCacheInstanceType.Input, input, cache, false );
+                        b = addOrUpdateInstanceInCache( fnName, TCacheInstanceType.Input, input, cache, false );
                     }
                     else
                     {
-                        b = removeInstance2( fnName, TCacheInstanceType.Input, input, cache, false );
+                        b = removeInstanceFromCache( fnName, TCacheInstanceType.Input, input, cache, false );
                     }
 
                     if ( !b )
@@ -1524,11 +1523,11 @@ namespace elrevex.onguard
                 {
                     if ( adding )
                     {
-                        b = addOrUpdateInstance3( fnName, TCacheInstanceType.Output, output, cache, false );
+                        b = addOrUpdateInstanceInCache( fnName, TCacheInstanceType.Output, output, cache, false );
                     }
                     else
                     {
-                        b = removeInstance2( fnName, TCacheInstanceType.Output, output, cache, false );
+                        b = removeInstanceFromCache( fnName, TCacheInstanceType.Output, output, cache, false );
                     }
 
                     if ( !b )
@@ -1562,11 +1561,11 @@ namespace elrevex.onguard
                 {
                     if ( adding )
                     {
-                        b = addOrUpdateInstance3( fnName, TCacheInstanceType.Input, input, cache, false );
+                        b = addOrUpdateInstanceInCache( fnName, TCacheInstanceType.Input, input, cache, false );
                     }
                     else
                     {
-                        b = removeInstance2( fnName, TCacheInstanceType.Input, input, cache, false );
+                        b = removeInstanceFromCache( fnName, TCacheInstanceType.Input, input, cache, false );
                     }
 
                     if ( !b )
@@ -1586,11 +1585,11 @@ namespace elrevex.onguard
                 {
                     if ( adding )
                     {
-                        b = addOrUpdateInstance3( fnName, TCacheInstanceType.Output, output, cache, false );
+                        b = addOrUpdateInstanceInCache( fnName, TCacheInstanceType.Output, output, cache, false );
                     }
                     else
                     {
-                        b = removeInstance2( fnName, TCacheInstanceType.Output, output, cache, false );
+                        b = removeInstanceFromCache( fnName, TCacheInstanceType.Output, output, cache, false );
                     }
 
                     if ( !b )
@@ -1750,7 +1749,7 @@ namespace elrevex.onguard
                 List<object> dtos = ReadJsonData<List<object>>( filepath );
                 if ( null != dtos )
                 {
-                    // addOrUpdateInstance3 already maps ids as it inserts, so the pass below finds
+                    // addOrUpdateInstanceInCache already maps ids as it inserts, so the pass below finds
                     // the ids present and adds nothing new.
                     convertDtosToCachedEntities( dtos, ref cache );
                     mapInstanceIds( "loadCache", cache.Values );
@@ -1888,14 +1887,12 @@ namespace elrevex.onguard
         /// <returns>The deserialized data; else null if the operation failed.</returns>
         private T ReadJsonData<T>( string strFilename ) where T : class
         {
-            T t;
-
-            t = null;
+            T data = null;
             try
             {
                 FileInfo file = new FileInfo( strFilename );
 
-                if ( file.Exists == true )
+                if ( file.Exists )
                 {
                     JsonSerializerSettings serializationSettings = new JsonSerializerSettings();
                     serializationSettings.TypeNameHandling = TypeNameHandling.Objects;
@@ -1905,16 +1902,16 @@ namespace elrevex.onguard
                     serializationSettings.TypeNameAssemblyFormat = FormatterAssemblyStyle.Full;
                     serializationSettings.Binder = m_SerializationBinder;
 
-                    t = JsonConvert.DeserializeObject<T>( File.ReadAllText( strFilename ), serializationSettings );
+                    data = JsonConvert.DeserializeObject<T>( File.ReadAllText( strFilename ), serializationSettings );
                 }
             }
             catch ( Exception ex )
             {
                 Logger.Error( ex, "CacheMgr.ReadJsonData() - Failed to read json data." );
 
-                t = null;
+                data = null;
             }
-            return t;
+            return data;
         }
 
         /// <summary>
@@ -1941,8 +1938,7 @@ namespace elrevex.onguard
                         serializationSettings.Formatting = Formatting.Indented;
                         serializationSettings.Binder = m_SerializationBinder;
 
-                        string str = JsonConvert.SerializeObject( instance, serializationSettings );
-                        sw.WriteLine( str );
+                        sw.WriteLine( JsonConvert.SerializeObject( instance, serializationSettings ) );
                         sw.Close();
                     }
                 }
@@ -2080,7 +2076,7 @@ namespace elrevex.onguard
                 {
                     // This is called while the event is reset and the cache lock is held. It works
                     // directly on the dictionary and does not go through getCacheInfoForType.
-                    if ( !addOrUpdateInstance3( "convertDtosToCachedEntities", type, instance, cache ) )
+                    if ( !addOrUpdateInstanceInCache( "convertDtosToCachedEntities", type, instance, cache ) )
                     {
                         Logger.Error( "CacheMgr.convertDtosToCachedEntities() - Failed to add/update instance = \"{0}\".",
                                 instance.InstanceId );
@@ -2205,15 +2201,15 @@ namespace elrevex.onguard
                 // change both its hash and its equality.
                 m_InstanceIdInfo.vanillaId = null;
 
-                InstanceIdInfo instanceIdInfo = null;
-                InstanceIdInfo vanillaIdInfo = null;
+                InstanceIdInfo idKey = null;
+                InstanceIdInfo idPair = null;
 
                 m_InstanceIdInfo.instanceId = null;
                 m_InstanceIdInfo.vanillaId = dataObject.Id;
                 bool mapContainsVanillaId = m_InstanceIdMap.ContainsKey( m_InstanceIdInfo );
-                m_InstanceIdInfo2.instanceId = dataObject.InstanceId;
-                m_InstanceIdInfo2.vanillaId = null;
-                bool mapContainsInstanceId = m_InstanceIdMap.ContainsKey( m_InstanceIdInfo2 );
+                m_InstanceIdProbe.instanceId = dataObject.InstanceId;
+                m_InstanceIdProbe.vanillaId = null;
+                bool mapContainsInstanceId = m_InstanceIdMap.ContainsKey( m_InstanceIdProbe );
 
                 // Only one of the two ids is already mapped, so the stored pair disagrees with
                 // this object. It is logged and left as it is, because adding would create a
@@ -2222,7 +2218,7 @@ namespace elrevex.onguard
                      mapContainsVanillaId != mapContainsInstanceId )
                 {
                     logMismatchedIdsInMap( "mapInstanceId", mapContainsVanillaId, mapContainsInstanceId,
-                            m_InstanceIdInfo, m_InstanceIdInfo2 );
+                            m_InstanceIdInfo, m_InstanceIdProbe );
                     return; /* NOTE: Not a fatal error at this point. */
                 }
 
@@ -2232,17 +2228,17 @@ namespace elrevex.onguard
                 {
                     // One value object is shared by two keys, one holding only the vanilla id and
                     // one holding only the instance id, so either id finds the full pair.
-                    vanillaIdInfo = new InstanceIdInfo( dataObject.Id, dataObject.InstanceId );
+                    idPair = new InstanceIdInfo( dataObject.Id, dataObject.InstanceId );
 
                     // This key holds only the vanilla id, which matches the probe shape used in
                     // vanillaIdToWmiInstanceId.
-                    instanceIdInfo = new InstanceIdInfo( dataObject.Id, null );
-                    m_InstanceIdMap.Add( instanceIdInfo, vanillaIdInfo );
+                    idKey = new InstanceIdInfo( dataObject.Id, null );
+                    m_InstanceIdMap.Add( idKey, idPair );
 
                     // This key holds only the instance id, which matches the probe shape used in
                     // unmapInstanceId.
-                    instanceIdInfo = new InstanceIdInfo( null, dataObject.InstanceId );
-                    m_InstanceIdMap.Add( instanceIdInfo, vanillaIdInfo );
+                    idKey = new InstanceIdInfo( null, dataObject.InstanceId );
+                    m_InstanceIdMap.Add( idKey, idPair );
 
                     // Update device id map.
                     DeviceIdKey key = DeviceIdKey.fromInstance( dataObject );
@@ -2592,7 +2588,7 @@ namespace elrevex.onguard
                     // An Add appends without checking for an existing badge with the same id.
                     if ( TOperation.Add == operation )
                     {
-                        ( instanceParent as CredentialHolder ).Badges.Add( instance as Badge );
+                        ch.Badges.Add( instance as Badge );
                     }
                     else
                     {
@@ -2868,7 +2864,7 @@ namespace elrevex.onguard
             return false;
         }
 
-        private void logMismatchedIdsInMap( string fnName, bool mapContainsVanillaId, bool mapContainsInstanceId, InstanceIdInfo idInfoVanillaId, InstanceIdInfo infoInstanceId )
+        private void logMismatchedIdsInMap( string fnName, bool mapContainsVanillaId, bool mapContainsInstanceId, InstanceIdInfo vanillaIdKey, InstanceIdInfo instanceIdKey )
         {
             InstanceIdInfo info = null;
             string instanceId = null;
@@ -2876,18 +2872,18 @@ namespace elrevex.onguard
             {
                 // The indexer runs only on the side known to be present, so it cannot throw
                 // KeyNotFoundException.
-                info = m_InstanceIdMap[ idInfoVanillaId ];
+                info = m_InstanceIdMap[ vanillaIdKey ];
             }
             else
             {
-                info = m_InstanceIdMap[ infoInstanceId ];
+                info = m_InstanceIdMap[ instanceIdKey ];
             }
 
             if ( null == info )
             {
                 Logger.Error( "CacheMgr.{0}() - Null instance id map value for {1} id = {2}.",
                         fnName, mapContainsVanillaId ? "vanilla" : "instance",
-                        mapContainsVanillaId ? idInfoVanillaId.vanillaId : infoInstanceId.instanceId );
+                        mapContainsVanillaId ? vanillaIdKey.vanillaId : instanceIdKey.instanceId );
                 return;
             }
 
@@ -2896,7 +2892,7 @@ namespace elrevex.onguard
                             "The data object being added to the map is \"{3}\" and the instance id already in the map is \"{4}\"",
                 fnName, mapContainsVanillaId ? "vanilla" : "instance",
                 mapContainsVanillaId ? "instance" : "vanilla",
-                infoInstanceId.instanceId, instanceId );
+                instanceIdKey.instanceId, instanceId );
         }
 
         private bool isWmiInstanceId( string fnName, string instanceId, bool logError = true )
@@ -3142,8 +3138,7 @@ namespace elrevex.onguard
                 // This equals ((17*29 + PanelId)*29 + DeviceId)*29 + InputDeviceId in int
                 // arithmetic, which wraps on overflow. Keys (1,0,0) and (0,29,0) have the same
                 // hash but are told apart by Equals.
-                int hash = ( ( ( 17 * 29 ) + PanelId.GetHashCode() ) * 29 + DeviceId.GetHashCode() ) * 29 + InputDeviceId.GetHashCode();
-                return hash;
+                return ( ( ( 17 * 29 ) + PanelId.GetHashCode() ) * 29 + DeviceId.GetHashCode() ) * 29 + InputDeviceId.GetHashCode();
             }
 
             /// <summary>
