@@ -626,7 +626,7 @@ namespace elrevex.onguard
             {
                 // Keep track of whether or not a door/panel/input/output/I/O cont module has been updated. This way we can save caches only once if detected change instead
                 // of saving caches after every cache update.
-                m_PanelIdMap.Clear();
+                m_RefreshedPanelIds.Clear();
                 m_NeedPanelHardwareStatusRefreshed = false;
 
                 State state = null;
@@ -634,8 +634,8 @@ namespace elrevex.onguard
                 string id = null;
                 bool credHolderCacheModified = false;
                 bool deviceCacheModified = false;
-                bool tmpCacheModified = false;
-                bool tmpCacheModified2 = false;
+                bool tmpCredHolderCacheModified = false;
+                bool tmpDeviceCacheModified = false;
                 BaseDataObject refreshed = null;
 
                 for ( int ind = 0; ind < wmiInstanceIds.Count; ind++ )
@@ -659,13 +659,13 @@ namespace elrevex.onguard
                         }
                         if ( door.shouldUpdateLiveProperties( m_EventHandler.LivePropertyUpdateIntervalInSec ) )
                         {
-                            refreshPanelHardwareStatus( door.PanelId, m_PanelIdMap );
+                            refreshPanelHardwareStatus( door.PanelId, m_RefreshedPanelIds );
                             refreshed = door;
-                            if ( refreshInstance( ref refreshed, true, false, out tmpCacheModified, out tmpCacheModified2 ) )
+                            if ( refreshInstance( ref refreshed, true, false, out tmpCredHolderCacheModified, out tmpDeviceCacheModified ) )
                             {
                                 door = (Door)refreshed;
-                                credHolderCacheModified = ( credHolderCacheModified ? true : tmpCacheModified );
-                                deviceCacheModified = ( deviceCacheModified ? true : tmpCacheModified2 );
+                                credHolderCacheModified = ( credHolderCacheModified || tmpCredHolderCacheModified );
+                                deviceCacheModified = ( deviceCacheModified || tmpDeviceCacheModified );
                             }
                             else
                             {
@@ -685,13 +685,13 @@ namespace elrevex.onguard
                         {
                             if ( panel.shouldUpdateLiveProperties( m_EventHandler.LivePropertyUpdateIntervalInSec ) )
                             {
-                                refreshPanelHardwareStatus( panel.PanelId, m_PanelIdMap );
+                                refreshPanelHardwareStatus( panel.PanelId, m_RefreshedPanelIds );
                                 refreshed = panel;
-                                if ( refreshInstance( ref refreshed, true, false, out tmpCacheModified, out tmpCacheModified2 ) )
+                                if ( refreshInstance( ref refreshed, true, false, out tmpCredHolderCacheModified, out tmpDeviceCacheModified ) )
                                 {
                                     panel = (Panel)refreshed;
-                                    credHolderCacheModified = ( credHolderCacheModified ? true : tmpCacheModified );
-                                    deviceCacheModified = ( deviceCacheModified ? true : tmpCacheModified2 );
+                                    credHolderCacheModified = ( credHolderCacheModified || tmpCredHolderCacheModified );
+                                    deviceCacheModified = ( deviceCacheModified || tmpDeviceCacheModified );
                                 }
                                 else
                                 {
@@ -712,13 +712,13 @@ namespace elrevex.onguard
                         {
                             if ( input.shouldUpdateLiveProperties( m_EventHandler.LivePropertyUpdateIntervalInSec ) )
                             {
-                                refreshPanelHardwareStatus( input.PanelId, m_PanelIdMap );
+                                refreshPanelHardwareStatus( input.PanelId, m_RefreshedPanelIds );
                                 refreshed = input;
-                                if ( refreshInstance( ref refreshed, true, false, out tmpCacheModified, out tmpCacheModified2 ) )
+                                if ( refreshInstance( ref refreshed, true, false, out tmpCredHolderCacheModified, out tmpDeviceCacheModified ) )
                                 {
                                     input = (Input)refreshed;
-                                    credHolderCacheModified = ( credHolderCacheModified ? true : tmpCacheModified );
-                                    deviceCacheModified = ( deviceCacheModified ? true : tmpCacheModified2 );
+                                    credHolderCacheModified = ( credHolderCacheModified || tmpCredHolderCacheModified );
+                                    deviceCacheModified = ( deviceCacheModified || tmpDeviceCacheModified );
                                 }
                                 else
                                 {
@@ -739,13 +739,13 @@ namespace elrevex.onguard
                         {
                             if ( output.shouldUpdateLiveProperties( m_EventHandler.LivePropertyUpdateIntervalInSec ) )
                             {
-                                refreshPanelHardwareStatus( output.PanelId, m_PanelIdMap );
+                                refreshPanelHardwareStatus( output.PanelId, m_RefreshedPanelIds );
                                 refreshed = output;
-                                if ( refreshInstance( ref refreshed, true, false, out tmpCacheModified, out tmpCacheModified2 ) )
+                                if ( refreshInstance( ref refreshed, true, false, out tmpCredHolderCacheModified, out tmpDeviceCacheModified ) )
                                 {
                                     output = (Output)refreshed;
-                                    credHolderCacheModified = ( credHolderCacheModified ? true : tmpCacheModified );
-                                    deviceCacheModified = ( deviceCacheModified ? true : tmpCacheModified2 );
+                                    credHolderCacheModified = ( credHolderCacheModified || tmpCredHolderCacheModified );
+                                    deviceCacheModified = ( deviceCacheModified || tmpDeviceCacheModified );
                                 }
                                 else
                                 {
@@ -766,13 +766,13 @@ namespace elrevex.onguard
                         {
                             if ( ioControlModule.shouldUpdateLiveProperties( m_EventHandler.LivePropertyUpdateIntervalInSec ) )
                             {
-                                refreshPanelHardwareStatus( ioControlModule.PanelId, m_PanelIdMap );
+                                refreshPanelHardwareStatus( ioControlModule.PanelId, m_RefreshedPanelIds );
                                 refreshed = ioControlModule;
-                                if ( refreshInstance( ref refreshed, true, false, out tmpCacheModified, out tmpCacheModified2 ) )
+                                if ( refreshInstance( ref refreshed, true, false, out tmpCredHolderCacheModified, out tmpDeviceCacheModified ) )
                                 {
                                     ioControlModule = (IoControlModule)refreshed;
-                                    credHolderCacheModified = ( credHolderCacheModified ? true : tmpCacheModified );
-                                    deviceCacheModified = ( deviceCacheModified ? true : tmpCacheModified2 );
+                                    credHolderCacheModified = ( credHolderCacheModified || tmpCredHolderCacheModified );
+                                    deviceCacheModified = ( deviceCacheModified || tmpDeviceCacheModified );
                                 }
                                 else
                                 {
@@ -793,13 +793,13 @@ namespace elrevex.onguard
                         {
                             if ( reader.shouldUpdateLiveProperties( m_EventHandler.LivePropertyUpdateIntervalInSec ) )
                             {
-                                refreshPanelHardwareStatus( reader.PanelId, m_PanelIdMap );
+                                refreshPanelHardwareStatus( reader.PanelId, m_RefreshedPanelIds );
                                 refreshed = reader;
-                                if ( refreshInstance( ref refreshed, true, false, out tmpCacheModified, out tmpCacheModified2 ) )
+                                if ( refreshInstance( ref refreshed, true, false, out tmpCredHolderCacheModified, out tmpDeviceCacheModified ) )
                                 {
                                     reader = (elrevex.onguard.data.Reader)refreshed;
-                                    credHolderCacheModified = ( credHolderCacheModified ? true : tmpCacheModified );
-                                    deviceCacheModified = ( deviceCacheModified ? true : tmpCacheModified2 );
+                                    credHolderCacheModified = ( credHolderCacheModified || tmpCredHolderCacheModified );
+                                    deviceCacheModified = ( deviceCacheModified || tmpDeviceCacheModified );
                                 }
                                 else
                                 {
@@ -1263,7 +1263,7 @@ namespace elrevex.onguard
         internal CredentialHolder getCredentialHolderForCardNumber( string fnName, long cardNumber )
         {
             int cardHolderId = m_SqlAccess.getCardHolderIdForCardNumber( cardNumber );
-            if ( -1 == cardHolderId )
+            if ( Constants.NO_ID == cardHolderId )
             {
                 // Can happen if, for example, user is still typing in card number. Just log a warning in this case (vs an error).
                 Logger.Warn( "DataConduit.{0}() - Failed to get card holder id for card number = {1}.", fnName, cardNumber );
@@ -1393,8 +1393,7 @@ namespace elrevex.onguard
 
             var args = new Dictionary<string, object>();
 
-            short shortMode = (short)(int)mode;
-            args.Add( "Mode", shortMode );
+            args.Add( "Mode", (short)mode );
 
             ManagementBaseObject wmiObj = null;
             if ( !WmiUtils.execInstanceMethod( "ROOT\\OnGuard", reader.InstanceId, "SetMode", args, out wmiObj ) )
@@ -1514,7 +1513,7 @@ namespace elrevex.onguard
             return true;
         }
 
-        internal bool getHardwareStatus<TStatusType>( BaseDataObject theObj, TStatusType defaultValue, out TStatusType status )
+        internal bool getHardwareStatus<TStatusType>( BaseDataObject device, TStatusType defaultValue, out TStatusType status )
         {
             status = defaultValue;
 
@@ -1523,13 +1522,13 @@ namespace elrevex.onguard
                 return false;
             }
 
-            if ( null == theObj )
+            if ( null == device )
             {
                 Logger.Error( "DataConduit.getHardwareStatus() - Invalid args." );
                 return false;
             }
 
-            int panelId = getPanelIdForDevice( theObj );
+            int panelId = getPanelIdForDevice( device );
 
             Panel panel = null;
             if ( getPanel( panelId, out panel ) && ( null != panel ) )
@@ -1537,7 +1536,7 @@ namespace elrevex.onguard
                 // In order to prevent needless api calls, first check if the panel is appears to be online from the point of view of the data conduit.
                 if ( !panel.IsOnlineInSysAdminApp )
                 {
-                    status = (TStatusType)(object)getOfflineStatusForDevice( theObj );
+                    status = (TStatusType)(object)getOfflineStatusForDevice( device );
                     return true;
                 }
             }
@@ -1548,13 +1547,13 @@ namespace elrevex.onguard
 
             if ( m_NeedPanelHardwareStatusRefreshed )
             {
-                if ( -1 != panelId )
+                if ( Constants.NO_ID != panelId )
                 {
                     refreshPanelHardwareStatus( panelId, null );
                 }
             }
 
-            string strippedInstanceId = BaseDataObject.stripPrefixOffId( theObj.InstanceId );
+            string strippedInstanceId = BaseDataObject.stripPrefixOffId( device.InstanceId );
 
             ManagementBaseObject wmiObj = null;
             if ( !WmiUtils.execInstanceMethod( "ROOT\\OnGuard", strippedInstanceId, "GetHardwareStatus", null, out wmiObj ) )
@@ -2009,8 +2008,8 @@ namespace elrevex.onguard
                 if ( refreshInstance( ref instance, forceLoad, false, out tmpCredHolderCacheModified, out tmpDeviceCacheModified ) )
                 {
                     instances[instInd] = instance;
-                    credHolderCacheModified = ( credHolderCacheModified ? true : tmpCredHolderCacheModified );
-                    deviceCacheModified = ( deviceCacheModified ? true : tmpDeviceCacheModified );
+                    credHolderCacheModified = ( credHolderCacheModified || tmpCredHolderCacheModified );
+                    deviceCacheModified = ( deviceCacheModified || tmpDeviceCacheModified );
                 }
                 else
                 {
@@ -2101,24 +2100,24 @@ namespace elrevex.onguard
 
         private bool wmiServiceIsRunning()
         {
-            ManagementBaseObject mgtClass = null;
-            if ( !WmiUtils.execStaticMethod( "ROOT\\OnGuard", "Lnl_DataConduITManager", "GetCurrentUser", null, out mgtClass ) )
+            ManagementBaseObject wmiObj = null;
+            if ( !WmiUtils.execStaticMethod( "ROOT\\OnGuard", "Lnl_DataConduITManager", "GetCurrentUser", null, out wmiObj ) )
             {
                 Logger.Error( "DataConduit.wmiServiceIsRunning() - Failed to get current user." );
-                ManagementObjectDisposer.DisposeOne( mgtClass );
+                ManagementObjectDisposer.DisposeOne( wmiObj );
                 return false;
             }
 
             try
             {
-                object val = mgtClass.Properties["ReturnValue"].Value;
-                ManagementObjectDisposer.DisposeOne( mgtClass );
+                object val = wmiObj.Properties["ReturnValue"].Value;
+                ManagementObjectDisposer.DisposeOne( wmiObj );
                 return ( !string.IsNullOrWhiteSpace( (string)val ) );
             }
             catch ( Exception e )
             {
                 Logger.Error( e, "DataConduit.wmiServiceIsRunning() - Failed to get return value." );
-                ManagementObjectDisposer.DisposeOne( mgtClass );
+                ManagementObjectDisposer.DisposeOne( wmiObj );
                 return false;
             }
         }
@@ -2316,7 +2315,7 @@ namespace elrevex.onguard
         {
             if ( null == device )
             {
-                return -1;
+                return Constants.NO_ID;
             }
             if ( device is Door )
             {
@@ -2344,7 +2343,7 @@ namespace elrevex.onguard
             }
 
             Logger.Error( "DataConduit.getPanelIdForDevice() - Unexpected type of device = {0}.", device.GetType().ToString() );
-            return -1;
+            return Constants.NO_ID;
         }
 
         private int getOfflineStatusForDevice( BaseDataObject device )
@@ -2388,7 +2387,7 @@ namespace elrevex.onguard
             }
         }
 
-        private bool getCredentialHolderForCardHolder_FromCache( string fnName, object personId, out CredentialHolder instance, bool logErrorIfNotFound = true )
+        private bool getCredentialHolderForCardHolderFromCache( string fnName, object personId, out CredentialHolder instance, bool logErrorIfNotFound = true )
         {
             instance = null;
 
@@ -2405,12 +2404,12 @@ namespace elrevex.onguard
                 return false;
             }
 
-            string testStr1 = string.Format( "Lnl_Cardholder.ID=\"{0}\"", personId );
-            string testStr2 = string.Format( "Lnl_Cardholder.ID={0}", personId );
+            string quotedIdStr = string.Format( "Lnl_Cardholder.ID=\"{0}\"", personId );
+            string unquotedIdStr = string.Format( "Lnl_Cardholder.ID={0}", personId );
             foreach ( CredentialHolder credHolder in cachedCredHolders )
             {
-                if ( ( -1 != credHolder.CardHolder.InstanceId.IndexOf( testStr1 ) )
-                    || credHolder.CardHolder.InstanceId.EndsWith( testStr2 ) )
+                if ( ( -1 != credHolder.CardHolder.InstanceId.IndexOf( quotedIdStr ) )
+                    || credHolder.CardHolder.InstanceId.EndsWith( unquotedIdStr ) )
                 {
                     instance = credHolder;
                     return true;
@@ -2437,7 +2436,7 @@ namespace elrevex.onguard
 
             if ( !forceLoad )
             {
-                if ( getCredentialHolderForCardHolder_FromCache( fnName, personId, out instance, false ) && ( null != instance ) )
+                if ( getCredentialHolderForCardHolderFromCache( fnName, personId, out instance, false ) && ( null != instance ) )
                 {
                     foundInCache = true;
                     return true;
@@ -2590,8 +2589,8 @@ namespace elrevex.onguard
             instance = null;
 
             bool forceLoad = false;
-            bool createIfNotInCache = ( ( TOperation.Delete == operation ) ? false : true );
-            bool updateCache = ( ( TOperation.Delete == operation ) ? false : true );
+            bool createIfNotInCache = ( TOperation.Delete != operation );
+            bool updateCache = ( TOperation.Delete != operation );
 
             bool foundInCache = false;
             if ( !getCredentialHolderForCardHolder( fnName, WmiUtils.getProperty( wmiBaseBadge, "PersonId" ), DateTime.Now, out foundInCache, out instance, forceLoad, createIfNotInCache, updateCache ) )
@@ -2647,12 +2646,12 @@ namespace elrevex.onguard
 
         private SortedSet<ReaderSupplInfo> getAllReaderSupplementalInfos( string fnName )
         {
-            SortedSet<ReaderSupplInfo> readerSupplInfo = m_SqlAccess.getAllReaderSupplementalInfo();
-            if ( null == readerSupplInfo )
+            SortedSet<ReaderSupplInfo> readerSupplInfos = m_SqlAccess.getAllReaderSupplementalInfo();
+            if ( null == readerSupplInfos )
             {
                 Logger.Error( "{0}() - Failed to get reader supplemental info.", fnName );
             }
-            return readerSupplInfo;
+            return readerSupplInfos;
         }
 
         private ReaderSupplInfo getSupplInfoForWmiReader( ManagementObject wmiReader, SortedSet<ReaderSupplInfo> readerSupplInfos )
@@ -3282,12 +3281,12 @@ namespace elrevex.onguard
         }
 
         /// <summary>
-        /// Start the asychronous credential holder update thread.
+        /// Start the asynchronous credential holder update thread.
         /// </summary>
         /// <param name="properties">Properties built during initialization.</param>
         private void updateCredentialHolderCacheAsynch( Dictionary<string, object> properties )
         {
-            Action asychAction = delegate
+            Action asynchAction = delegate
             {
                 m_CredHoldersUpdated.Reset();
                 try
@@ -3308,16 +3307,16 @@ namespace elrevex.onguard
                 }
                 m_CacheMgr.dumpIdMaps();
             };
-            startPollingAsynchThread( "updateCredentialHolderCacheAsynch", "Cred holder", true, 60u, "CardHolderProcessSleepInterval", properties, asychAction, ref m_CredHolderAsynchTokenSrc );
+            startPollingAsynchThread( "updateCredentialHolderCacheAsynch", "Cred holder", true, Constants.CRED_HOLDER_PROCESS_SLEEP_INTERVAL_DEFAULT, "CardHolderProcessSleepInterval", properties, asynchAction, ref m_CredHolderAsynchTokenSrc );
         }
 
         /// <summary>
-        /// Start the asychronous reader configuration update thread.
+        /// Start the asynchronous reader configuration update thread.
         /// </summary>
         /// <param name="properties">Properties built during initialization.</param>
         private void updateReaderCacheAsynch( Dictionary<string, object> properties )
         {
-            Action asychAction = delegate
+            Action asynchAction = delegate
             {
                 if ( Utils.isSignalled( m_DiscoveryInProgress ) )
                 {
@@ -3346,7 +3345,7 @@ namespace elrevex.onguard
                 }
             };
 
-            startPollingAsynchThread( "updateReaderCacheAsynch", "Reader", false, 60u, "ReaderPollingInterval", properties, asychAction, ref m_ReaderAsynchTokenSrc );
+            startPollingAsynchThread( "updateReaderCacheAsynch", "Reader", false, Constants.READER_POLLING_INTERVAL_DEFAULT, "ReaderPollingInterval", properties, asynchAction, ref m_ReaderAsynchTokenSrc );
         }
 
         private void startPollingAsynchThread( string fnName, string entityDescr, bool execImmediately, uint defaultSleepInterval, string sleepIntervalPropName, Dictionary<string, object> properties, Action exec, ref CancellationTokenSource cancelTokenSrc )
@@ -3383,7 +3382,7 @@ namespace elrevex.onguard
             }
             Logger.Info( "DataConduit.{0}() - Sleep interval = {1} minutes.", fnName, sleepInterval );
             // Convert minutes to milliseconds.
-            sleepInterval = ( sleepInterval * 60 * 1000 );
+            sleepInterval = ( sleepInterval * Constants.MINUTES_TO_MILLISECS );
 
             // This asynchronous thread does periodic refreshes of cached data.
             cancelTokenSrc = new CancellationTokenSource();
@@ -3600,43 +3599,43 @@ namespace elrevex.onguard
             }
 
             doors = new List<elrevex.onguard.data.Door>();
-            elrevex.onguard.data.Reader reader1 = null;
-            elrevex.onguard.data.Reader reader2 = null;
+            elrevex.onguard.data.Reader reader = null;
+            elrevex.onguard.data.Reader firstDoorReader = null;
             int index = 0;
-            List<Reader> tempReaders = new List<Reader>();
+            List<Reader> doorReaders = new List<Reader>();
             while ( index < readerCount )
             {
                 checkCancelled( cancellationToken );
-                reader1 = readers[index++];
-                if ( null == reader1 )
+                reader = readers[index++];
+                if ( null == reader )
                 {
                     Logger.Warn( "DataConduit.{0}() - Skipping null reader.", fnName );
                     continue;
                 }
-                if ( 0 == tempReaders.Count() )
+                if ( 0 == doorReaders.Count() )
                 {
-                    tempReaders.Add( reader1 );
+                    doorReaders.Add( reader );
                 }
                 else
                 {
-                    reader2 = tempReaders[0];
-                    if ( ( reader1.PanelId == reader2.PanelId )
-                        && ( reader1.Port == reader2.Port )
-                        && ( reader1.PanelAddress == reader2.PanelAddress )
-                        && ( reader1.PairMaster || reader1.PairSlave ) )
+                    firstDoorReader = doorReaders[0];
+                    if ( ( reader.PanelId == firstDoorReader.PanelId )
+                        && ( reader.Port == firstDoorReader.Port )
+                        && ( reader.PanelAddress == firstDoorReader.PanelAddress )
+                        && ( reader.PairMaster || reader.PairSlave ) )
                     {
-                        tempReaders.Add( reader1 );
+                        doorReaders.Add( reader );
                     }
                     else
                     {
-                        doors.Add( new elrevex.onguard.data.Door( tempReaders ) );
-                        tempReaders.Clear();
-                        tempReaders.Add( reader1 );
+                        doors.Add( new elrevex.onguard.data.Door( doorReaders ) );
+                        doorReaders.Clear();
+                        doorReaders.Add( reader );
                     }
                 }
                 if ( index >= readerCount )
                 {
-                    doors.Add( new elrevex.onguard.data.Door( tempReaders ) );
+                    doors.Add( new elrevex.onguard.data.Door( doorReaders ) );
                 }
             }
 
@@ -3759,8 +3758,8 @@ namespace elrevex.onguard
             disposer.Add( wmiReaders );
             checkCancelled( cancellationToken );
 
-            SortedSet<ReaderSupplInfo> allReaderSuppInfo = getAllReaderSupplementalInfos( "DataConduit.getReaders" );
-            if ( null == allReaderSuppInfo )
+            SortedSet<ReaderSupplInfo> allReaderSupplInfos = getAllReaderSupplementalInfos( "DataConduit.getReaders" );
+            if ( null == allReaderSupplInfos )
             {
                 disposer.Dispose();
                 return null;
@@ -3768,18 +3767,18 @@ namespace elrevex.onguard
 
             readers = new List<elrevex.onguard.data.Reader>();
             elrevex.onguard.data.Reader reader = null;
-            ReaderSupplInfo readerSuppInfo = null;
+            ReaderSupplInfo readerSupplInfo = null;
             foreach ( ManagementObject wmiReader in wmiReaders )
             {
                 checkCancelled( cancellationToken );
-                readerSuppInfo = getSupplInfoForWmiReader( wmiReader, allReaderSuppInfo );
-                if ( null == readerSuppInfo )
+                readerSupplInfo = getSupplInfoForWmiReader( wmiReader, allReaderSupplInfos );
+                if ( null == readerSupplInfo )
                 {
                     Logger.Error( "DataConduit.{0}() - Failed to get supplemental info for reader. Will continue with next reader.", fnName );
                     continue;
                 }
                 reader = new elrevex.onguard.data.Reader();
-                if ( reader.fromWmiReader( wmiReader, readerSuppInfo ) )
+                if ( reader.fromWmiReader( wmiReader, readerSupplInfo ) )
                 {
                     readers.Add( reader );
                 }
@@ -3873,7 +3872,7 @@ namespace elrevex.onguard
             }
         }
 
-        private void refreshPanelHardwareStatus( int panelId, HashSet<int> panelIdMap )
+        private void refreshPanelHardwareStatus( int panelId, HashSet<int> refreshedPanelIds )
         {
             if ( panelId < 0 )
             {
@@ -3885,7 +3884,7 @@ namespace elrevex.onguard
                 Logger.Warn( "DataConduit.refreshPanelHardwareStatus() - Called with a zero panel id." );
                 return;
             }
-            else if ( ( null != panelIdMap ) && panelIdMap.Contains( panelId ) )
+            else if ( ( null != refreshedPanelIds ) && refreshedPanelIds.Contains( panelId ) )
             {
                 return;
             }
@@ -3910,9 +3909,9 @@ namespace elrevex.onguard
                 }
                 ManagementObjectDisposer.DisposeOne( refreshRetVal );
             }
-            if ( null != panelIdMap )
+            if ( null != refreshedPanelIds )
             {
-                panelIdMap.Add( panelId );
+                refreshedPanelIds.Add( panelId );
             }
         }
 
@@ -4104,7 +4103,7 @@ namespace elrevex.onguard
 
         private bool m_NeedPanelHardwareStatusRefreshed = true;
         private object m_GetStatesLock = new object();
-        private HashSet<int> m_PanelIdMap = new HashSet<int>();
+        private HashSet<int> m_RefreshedPanelIds = new HashSet<int>();
 
         #endregion
     }
