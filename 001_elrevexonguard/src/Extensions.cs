@@ -2,9 +2,7 @@
 
 namespace elrevex.onguard
 {
-    using ILog = Milestone.DotNet.Logging.ILog;
-    using LogManager = Milestone.DotNet.Logging.LogManager;
-    using ILogExtensions = Milestone.DotNet.Logging.ILogExtensions;
+    using Milestone.DotNet.Logging;
     
     
     /// <summary>
@@ -45,7 +43,7 @@ namespace elrevex.onguard
                 // than throwing, so a newly added enum member silently falls through here until a
                 // case is added.
                 default:
-                    ILogExtensions.Error(Logger, "Extensions.toString( TCacheInstanceType ) - Unexpected cache instance type = {0}.", type );
+                    Logger.Error("Extensions.toString( TCacheInstanceType ) - Unexpected cache instance type = {0}.", type );
                     return "Unknown";
             }
         }

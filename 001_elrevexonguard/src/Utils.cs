@@ -135,22 +135,22 @@ namespace elrevex.onguard {
             }
             // The device id comes from the class name, not the instance id: inputs become 1 or 2
             // and outputs become 17 or 18.
-            string wmiClassPath1 = (isInput) ? "Lnl_ReaderInput1" : "Lnl_ReaderOutput1";
-            string wmiClassPath2 = (isInput) ? "Lnl_ReaderInput2" : "Lnl_ReaderOutput2";
-            if(string.Compare(wmiReaderInputOutput.ClassPath.ClassName, wmiClassPath1, StringComparison.InvariantCultureIgnoreCase) == 0) {
+            string wmiClassName1 = (isInput) ? "Lnl_ReaderInput1" : "Lnl_ReaderOutput1";
+            string wmiClassName2 = (isInput) ? "Lnl_ReaderInput2" : "Lnl_ReaderOutput2";
+            if(string.Compare(wmiReaderInputOutput.ClassPath.ClassName, wmiClassName1, StringComparison.InvariantCultureIgnoreCase) == 0) {
                 if(isInput) {
-                    ((Input)instance).InputId = 1;
+                    ((Input)instance).InputId = Constants.READER_AUX_INPUT_ID_1;
                 }
                 else {
-                    ((Output)instance).OutputId = 17;
+                    ((Output)instance).OutputId = Constants.READER_AUX_OUTPUT_ID_1;
                 }
             }
-            else if(string.Compare(wmiReaderInputOutput.ClassPath.ClassName, wmiClassPath2, StringComparison.InvariantCultureIgnoreCase) == 0) {
+            else if(string.Compare(wmiReaderInputOutput.ClassPath.ClassName, wmiClassName2, StringComparison.InvariantCultureIgnoreCase) == 0) {
                 if(isInput) {
-                    ((Input)instance).InputId = 2;
+                    ((Input)instance).InputId = Constants.READER_AUX_INPUT_ID_2;
                 }
                 else {
-                    ((Output)instance).OutputId = 18;
+                    ((Output)instance).OutputId = Constants.READER_AUX_OUTPUT_ID_2;
                 }
             }
             else {
@@ -189,12 +189,12 @@ namespace elrevex.onguard {
                     if(door.Readers != null && door.Readers.Count > 0) {
                         return door.Readers[0].PanelId;
                     }
-                    return -1;
+                    return Constants.NO_ID;
                 }
                 Logger.Error("State.getInstancePanelId() - Unexpected type = {0}.", instance);
-                return -1;
+                return Constants.NO_ID;
             }
-            return -1;
+            return Constants.NO_ID;
         }
 
         /// <summary>
@@ -204,7 +204,7 @@ namespace elrevex.onguard {
         static public int getInstanceDeviceId(BaseDataObject instance) {
             if(null != instance) {
                 if(instance is Panel) {
-                    return -1;
+                    return Constants.NO_ID;
                 }
                 if(instance is Reader) {
                     return ((Reader)instance).ReaderId;
@@ -222,12 +222,12 @@ namespace elrevex.onguard {
                     return ((MaskGroup)instance).GroupId;
                 }
                 if(instance is Door) {
-                    return -1;
+                    return Constants.NO_ID;
                 }
                 Logger.Error("State.getInstanceDeviceId() - Unexpected type = {0}.", instance);
-                return -1;
+                return Constants.NO_ID;
             }
-            return -1;
+            return Constants.NO_ID;
         }
 
         /// <summary>
@@ -266,12 +266,12 @@ namespace elrevex.onguard {
         /// A malformed or null string gives Guid.Empty, so callers can't tell bad input from an
         /// empty id.
         /// </summary>
-        static public Guid guidFomString(string guidStr) {
+        static public Guid guidFromString(string guidStr) {
             try {
                 return new Guid(guidStr);
             }
             catch (Exception e) {
-                Logger.Error(e, "Utils.guidFomString()");
+                Logger.Error(e, "Utils.guidFromString()");
                 return Guid.Empty;
             }
         }
@@ -314,7 +314,7 @@ namespace elrevex.onguard {
             try {
                 // Without a format the current culture parses freely; with one the match must be
                 // exact.
-                if(string.IsNullOrWhiteSpace(formatStr) == true) {
+                if(string.IsNullOrWhiteSpace(formatStr)) {
                     dateTime = DateTime.Parse(dateTimeStr);
                 }
                 else {
@@ -329,7 +329,7 @@ namespace elrevex.onguard {
         }
 
         static public string boolToStr(bool theBool) {
-            if(theBool == false) {
+            if(!theBool) {
                 return "False";
             }
             return "True";

@@ -114,7 +114,7 @@ namespace elrevex.onguard.data
                 {
                     // A single part is used as is; only several parts are rejoined with the
                     // separator.
-                    instanceId = this.createConcatenatedId2(newInstanceIds);
+                    instanceId = this.createConcatenatedId(newInstanceIds);
                 }
 
                 // Add back prefix to the concatenated id.
@@ -152,8 +152,8 @@ namespace elrevex.onguard.data
                 return false;
             }
 
-            // This compares with the overloaded ==, which calls back into Equals, so each pair of
-            // non-null objects recurses until the stack overflows.
+            // other is typed object here, so this == is a reference comparison, not the overloaded
+            // operator.
             if (this == other)
             {
                 return true;
@@ -286,12 +286,12 @@ namespace elrevex.onguard.data
             // Take the MD5 hash of the instance id.
             using (MD5 md5 = MD5.Create())
             {
-                byte[] instanceIdHashbytes = md5.ComputeHash(instanceIdBytes);
+                byte[] instanceIdHashBytes = md5.ComputeHash(instanceIdBytes);
 
                 StringBuilder s = new StringBuilder();
-                for (int i = 0; i < instanceIdHashbytes.Length; i++)
+                for (int i = 0; i < instanceIdHashBytes.Length; i++)
                 {
-                    s.Append(instanceIdHashbytes[i].ToString("X2"));
+                    s.Append(instanceIdHashBytes[i].ToString("X2"));
                 }
 
                 // Return the hex string version of the hash.
@@ -328,7 +328,7 @@ namespace elrevex.onguard.data
             return instanceId;
         }
 
-        private string createConcatenatedId2(List<string> instanceIds)
+        private string createConcatenatedId(List<string> instanceIds)
         {
             if (null == instanceIds || instanceIds.Count == 0)
             {
@@ -692,7 +692,7 @@ namespace elrevex.onguard.data
             if (null != val)
             {
                 // Only a status of exactly 1 counts as active.
-                this.Active = 1 == (int)val;
+                this.Active = (int)TStatus.Active == (int)val;
             }
 
             val = wmiBadge.getProperty("Deadbolt_Override");
@@ -701,7 +701,7 @@ namespace elrevex.onguard.data
             val = wmiBadge.getProperty("Dest_Exempt");
             // Dest_Exempt is read as an integer while the other flags are read as booleans; any
             // non-zero value means exempt.
-            this.DestinationExempt = null != val && 0 != (int)val ? true : false;
+            this.DestinationExempt = null != val && 0 != (int)val;
 
             val = wmiBadge.getProperty("Extend_Strike_Held");
             this.ExtendedStrikeHeldTimes = null != val ? (bool)val : false;

@@ -22,9 +22,7 @@ namespace elrevex.onguard.data
             this.Readers = new List<Reader>();
             this.Readers.AddRange(readers);
 
-            string newIdPrefix = "Door|";
-            var tmp = this.Readers.ToArray<BaseDataObject>();
-            this.InstanceId = newIdPrefix + this.createConcatenatedId(tmp);
+            this.InstanceId = Constants.DOOR_ID_PREFIX + this.createConcatenatedId(this.Readers.ToArray<BaseDataObject>());
             foreach (Reader reader in this.Readers)
             {
                 // The door is named after the first reader with a display name.

@@ -93,15 +93,15 @@ namespace elrevex.onguard.sql
             try
             {
                 SqlCommand sqlCmd = new SqlCommand(SQL_GET_ALL_READER_SUPPL_INFO, m_Connection);
-                ReaderSupplInfo reader = null;
+                ReaderSupplInfo supplInfo = null;
                 using (SqlDataReader sqlReader = sqlCmd.ExecuteReader())
                 {
                     while (sqlReader.Read())
                     {
-                        reader = constructReaderSupplInfo(sqlReader);
-                        if (reader != null)
+                        supplInfo = constructReaderSupplInfo(sqlReader);
+                        if (supplInfo != null)
                         {
-                            allReaderSupplInfo.Add(reader);
+                            allReaderSupplInfo.Add(supplInfo);
                         }
                     }
                 }
@@ -157,7 +157,7 @@ namespace elrevex.onguard.sql
                 return false;
             }
 
-            int eventCommandTimeout = 30;
+            int eventCommandTimeout = (int)Constants.EVENT_CMD_TIMEOUT_DEFAULT;
             if (m_Properties.ContainsKey("EventCommandTimeout")) {
                 // The boxed value must be a uint; an int or other type in the map throws
                 // InvalidCastException here, outside the try, so the call fails instead of
@@ -198,9 +198,9 @@ namespace elrevex.onguard.sql
             if (!isConnected())
             {
                 Logger.Error("SqlAccess.getCardHolderIdForCardNumber() - Not connected.");
-                return -1;
+                return Constants.NO_ID;
             }
-            int cardHolderId = -1;
+            int cardHolderId = Constants.NO_ID;
             try
             {
                 SqlCommand sqlCmd = new SqlCommand(SQL_GET_CARD_HOLDER_ID_FOR_CARD_NUM, m_Connection);
@@ -223,7 +223,7 @@ namespace elrevex.onguard.sql
             catch (Exception ex)
             {
                 Logger.Error(ex, "SqlAccess.getCardHolderIdForCardNumber() - Failed to query for card holder id.");
-                cardHolderId = -1;
+                cardHolderId = Constants.NO_ID;
             }
             return cardHolderId;
         }
@@ -499,7 +499,7 @@ namespace elrevex.onguard.sql
                         friendlyName = Utils.constructEventTypeName("SqlAccess.getEventTypes", eventDescr, categoryId, commonalityId);
                         // Event types whose description contains "no entry made" in any case are
                         // marked unsupported; all others are supported.
-                        isSupported = -1 == eventDescr.IndexOf("no entry made", StringComparison.InvariantCultureIgnoreCase) ? true : false;
+                        isSupported = -1 == eventDescr.IndexOf("no entry made", StringComparison.InvariantCultureIgnoreCase);
                         eventTypes.Add(new EventType(eventId, categoryId, commonalityId, eventDescr, friendlyName, isSupported));
                     }
                 }
@@ -599,7 +599,7 @@ namespace elrevex.onguard.sql
             }
             else
             {
-                Logger.Error(string.Format(FMT_STR_1, "DbMachineName"));
+                Logger.Error(string.Format(FMT_NO_CONN_PROPERTY, "DbMachineName"));
                 return null;
             }
             if (m_Properties.ContainsKey("DbName"))
@@ -608,7 +608,7 @@ namespace elrevex.onguard.sql
             }
             else
             {
-                Logger.Error(string.Format(FMT_STR_1, "DbName"));
+                Logger.Error(string.Format(FMT_NO_CONN_PROPERTY, "DbName"));
                 return null;
             }
             if (m_Properties.ContainsKey("DbUserName"))
@@ -617,7 +617,7 @@ namespace elrevex.onguard.sql
             }
             else
             {
-                Logger.Error(string.Format(FMT_STR_1, "DbUserName"));
+                Logger.Error(string.Format(FMT_NO_CONN_PROPERTY, "DbUserName"));
                 return null;
             }
             if (m_Properties.ContainsKey("DbPassword"))
@@ -626,7 +626,7 @@ namespace elrevex.onguard.sql
             }
             else
             {
-                Logger.Error(string.Format(FMT_STR_1, "DbPassword"));
+                Logger.Error(string.Format(FMT_NO_CONN_PROPERTY, "DbPassword"));
                 return null;
             }
             if (m_Properties.ContainsKey("DbUsesIntegratedSecurity"))
@@ -635,7 +635,7 @@ namespace elrevex.onguard.sql
             }
             else
             {
-                Logger.Error(string.Format(FMT_STR_1, "DbUsesIntegratedSecurity"));
+                Logger.Error(string.Format(FMT_NO_CONN_PROPERTY, "DbUsesIntegratedSecurity"));
                 return null;
             }
 
@@ -663,11 +663,11 @@ namespace elrevex.onguard.sql
         /// <summary>
         /// Assumes a personId-centric query
         /// </summary>
-        private bool constructCredHolderPart<T>(string fnName, string typeDescr, string sqlStmnt, int personId, bool singleInstance, ConstructCredHolderPartDelegate<T> exec, out List<T> instances, out T instance)
+        private bool constructCredHolderPart<T>(string fnName, string typeDescr, string sqlStmt, int personId, bool singleInstance, ConstructCredHolderPartDelegate<T> exec, out List<T> instances, out T instance)
         {
             instances = null;
             instance = default(T);
-            if (string.IsNullOrWhiteSpace(sqlStmnt))
+            if (string.IsNullOrWhiteSpace(sqlStmt))
             {
                 Logger.Error("SqlAccess.{0}() - Invalid sql statement.", fnName);
                 return false;
@@ -679,7 +679,7 @@ namespace elrevex.onguard.sql
             }
             try
             {
-                SqlCommand sqlCmd = new SqlCommand(sqlStmnt, m_Connection);
+                SqlCommand sqlCmd = new SqlCommand(sqlStmt, m_Connection);
                 sqlCmd.Parameters.Add(new SqlParameter("0", personId));
                 using (SqlDataReader sqlReader = sqlCmd.ExecuteReader())
                 {
@@ -793,8 +793,8 @@ namespace elrevex.onguard.sql
                 int timeAttendanceVal = (int)propVal;
                 // TIMEATT 1 marks an entrance reader and 2 an exit reader; any other value leaves
                 // both false.
-                supplInfo.IsEntranceReader = (1 == timeAttendanceVal) ? true : false;
-                supplInfo.IsExitReader = (2 == timeAttendanceVal) ? true : false;
+                supplInfo.IsEntranceReader = (int)Reader.TTimeAttendanceType.Entrance == timeAttendanceVal;
+                supplInfo.IsExitReader = (int)Reader.TTimeAttendanceType.Exit == timeAttendanceVal;
             }
             propVal = getProperty("constructReaderSupplInfo", reader, "PAIRMASTER");
             if (!(System.DBNull.Value == propVal))
@@ -991,10 +991,10 @@ namespace elrevex.onguard.sql
             }
             // The column name is used as a table name, with ']' doubled so it stays inside the
             // bracketed identifier; the int value is formatted into the text directly.
-            string sqlStmnt = string.Format("select t.Name from [{0}] t where t.Id = {1}", (fieldName ?? string.Empty).Replace("]", "]]"), (int)fieldValue);
+            string sqlStmt = string.Format("select t.Name from [{0}] t where t.Id = {1}", (fieldName ?? string.Empty).Replace("]", "]]"), (int)fieldValue);
             try
             {
-                SqlCommand sqlCmd = new SqlCommand(sqlStmnt, m_Connection);
+                SqlCommand sqlCmd = new SqlCommand(sqlStmt, m_Connection);
                 using (SqlDataReader sqlReader = sqlCmd.ExecuteReader())
                 {
                     while (sqlReader.Read())
@@ -1125,7 +1125,7 @@ namespace elrevex.onguard.sql
             {
                 // A Status of 1 means active; any other value or a missing column leaves the
                 // default.
-                badge.Active = 1 == (int)propVal;
+                badge.Active = (int)Badge.TStatus.Active == (int)propVal;
             }
             badge.InstanceId = string.Format("\\\\{0}\\ROOT\\OnGuard:Lnl_Badge.BADGEKEY=\"{1}\"", System.Environment.MachineName, badgeKey);
             return badge;
@@ -1163,7 +1163,7 @@ namespace elrevex.onguard.sql
             }
             // The instance id always uses object type 1, matching the mmo.Object = 1 filter of the
             // picture queries.
-            picture.InstanceId = string.Format("\\\\{0}\\ROOT\\OnGuard:Lnl_MultimediaObject.DataType=\"{1}\",ObjectType=\"{2}\",PersonID=\"{3}\"", System.Environment.MachineName, (int)picture.Type, 1, cardHolderId);
+            picture.InstanceId = string.Format("\\\\{0}\\ROOT\\OnGuard:Lnl_MultimediaObject.DataType=\"{1}\",ObjectType=\"{2}\",PersonID=\"{3}\"", System.Environment.MachineName, (int)picture.Type, Constants.WMI_OBJECT_TYPE_PHOTO, cardHolderId);
             return picture;
         }
 
@@ -1311,7 +1311,7 @@ namespace elrevex.onguard.sql
         #region private constants
 
 
-        private const string FMT_STR_1 = "SqlAccess.getConnectionString() - No \"{0}\" property.";
+        private const string FMT_NO_CONN_PROPERTY = "SqlAccess.getConnectionString() - No \"{0}\" property.";
         private const int MASK_GROUP_TYPE_ALARM = 0;
         private const int MASK_GROUP_TYPE_INTRUSION = 1;
 
