@@ -40,7 +40,7 @@ namespace elrevex.onguard.eventing {
             // A property that isn't a string makes this cast throw.
             Description = (string)WmiUtils.getProperty(wmiEvent, "Description");
             DateTime dateTime;
-            if(WmiUtils.fromDateTimeStr((string)WmiUtils.getProperty(wmiEvent, "Time"), out dateTime) == true) {
+            if(WmiUtils.fromDateTimeStr((string)WmiUtils.getProperty(wmiEvent, "Time"), out dateTime)) {
                 TimeOccurred = dateTime;
             }
             return true;

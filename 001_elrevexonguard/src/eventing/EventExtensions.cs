@@ -43,11 +43,11 @@ namespace elrevex.onguard.eventing
                 return true;
             }
 
-            EventTypeMapKey kCast = (EventTypeMapKey)other;
+            EventTypeMapKey otherKey = (EventTypeMapKey)other;
 
             return
-                this.Type == kCast.Type &&
-                this.SubType == kCast.SubType;
+                this.Type == otherKey.Type &&
+                this.SubType == otherKey.SubType;
         }
 
         public override int GetHashCode()
@@ -104,11 +104,11 @@ namespace elrevex.onguard.eventing
                 return true;
             }
 
-            PanelIdSerialNumMapKey kCast = (PanelIdSerialNumMapKey)other;
+            PanelIdSerialNumMapKey otherKey = (PanelIdSerialNumMapKey)other;
 
             return
-                this.PanelId == kCast.PanelId &&
-                this.SerialNum == kCast.SerialNum;
+                this.PanelId == otherKey.PanelId &&
+                this.SerialNum == otherKey.SerialNum;
         }
 
         public override int GetHashCode()
@@ -223,12 +223,11 @@ namespace elrevex.onguard.eventing
                 bool isHardwareEvent = eventHandler.determineIfHardwareEvent(eventArgs);
 
                 string eventClass = null;
-                ManagementBaseObject eventObjTarget = null;
-                ManagementBaseObject eventObj = null;
+                ManagementBaseObject targetInstance = null;
+                ManagementBaseObject previousInstance = null;
                 DateTime eventTime = DateTime.MinValue;
 
-                // Out arguments must be assigned before the call; these initial values are
-                // overwritten by getEventArgAttributes.
+                // These initial values are overwritten by getEventArgAttributes.
                 InstanceOperationEvent.TOperation operationType = InstanceOperationEvent.TOperation.Add;
                 InstanceOperationEvent.TInstanceType instanceType = InstanceOperationEvent.TInstanceType.CardHolder;
 
@@ -236,7 +235,7 @@ namespace elrevex.onguard.eventing
                 // attribute set to extract from the arrival args.
                 bool retVal = eventHandler.getEventArgAttributes("EventExtensions.argsToString",
                     !isHardwareEvent, eventArgs,
-                    out eventClass, out eventObjTarget, out eventTime, out eventObj, out operationType, out instanceType);
+                    out eventClass, out targetInstance, out eventTime, out previousInstance, out operationType, out instanceType);
 
                 if (!retVal)
                 {
@@ -246,20 +245,20 @@ namespace elrevex.onguard.eventing
 
                 // A true return does not by itself guarantee the class and target are set; both
                 // are dereferenced below, so they are checked here.
-                if (eventClass == null || eventObjTarget == null)
+                if (eventClass == null || targetInstance == null)
                 {
                     Logger.Error("EventExtensions.argsToString() - Failed to get event class and/or target instance.");
                     return "";
                 }
 
                 // Use this to display the extra props on raw hw events.
-                string propStr = propertiesToStr(isHardwareEvent ? eventArgs.NewEvent.Properties : eventObjTarget.Properties);
+                string propStr = propertiesToStr(isHardwareEvent ? eventArgs.NewEvent.Properties : targetInstance.Properties);
 
                 string descrStr = null;
                 if (isHardwareEvent)
                 {
                     // Hardware Event; Use object description.
-                    descrStr = (string)WmiUtils.getProperty(eventObjTarget, "Description");
+                    descrStr = (string)WmiUtils.getProperty(targetInstance, "Description");
 
                     return string.Format(FMT_PROP_STR, descrStr != null ? descrStr : "Hardware event", eventClass, propStr);
                 }
@@ -268,7 +267,7 @@ namespace elrevex.onguard.eventing
                 descrStr = eventHandler.getEventDescrFromOperationAndInstanceType(operationType, instanceType);
                 // For change events the class path of the target instance takes the place of the
                 // event class name used for hardware events.
-                return string.Format(FMT_PROP_STR, descrStr, eventObjTarget.ClassPath.Path, propStr);
+                return string.Format(FMT_PROP_STR, descrStr, targetInstance.ClassPath.Path, propStr);
             }
             catch (Exception e)
             {

@@ -20,7 +20,7 @@ namespace elrevex.onguard.eventing
         {
             m_ElrevexEventQueue = new Queue<EventArrivedEventArgs>();
             m_ElrevexEventQueueLock = new System.Object();
-            m_ElrevexEventQueueDateAvailEvent = new ManualResetEvent(false);
+            m_ElrevexEventQueueDataAvailEvent = new ManualResetEvent(false);
         }
 
         #region Functions
@@ -212,7 +212,7 @@ namespace elrevex.onguard.eventing
 
             EventType eventType = null;
             // TryGetValue sets eventType to null on a miss, so the second test adds nothing. A hit
-            // whose stored value is null falls through to the warning.
+            // returns its stored value, even a null one, without the warning.
             if (m_EventTypeMap.TryGetValue(m_EventTypeMapKey, out eventType) || eventType != null)
             {
                 return eventType;
@@ -242,7 +242,7 @@ namespace elrevex.onguard.eventing
                     catch (Exception err)
                     {
                         Logger.Error(err, "EventHandler.setEventProcessingValues() - Failed to read batch size property value. Will use default value.");
-                        m_EventProcessBatchSize = 50;
+                        m_EventProcessBatchSize = Constants.EVENT_PROCESS_BATCH_SIZE_DEFAULT;
                     }
                 }
 
@@ -257,7 +257,7 @@ namespace elrevex.onguard.eventing
                     catch (Exception err)
                     {
                         Logger.Error(err, "EventHandler.setEventProcessingValues() - Failed to read batch sleep interval property value. Will use default value.");
-                        m_EventProcessSleepInterval = 5000;
+                        m_EventProcessSleepInterval = Constants.EVENT_PROCESS_SLEEP_INTERVAL_DEFAULT;
                     }
                 }
 
@@ -295,7 +295,7 @@ namespace elrevex.onguard.eventing
                     catch (Exception err)
                     {
                         Logger.Error(err, "EventHandler.setEventProcessingValues() - Failed to read live property update interval property value. Will use default value.");
-                        m_LivePropertyUpdateIntervalInSec = 60;
+                        m_LivePropertyUpdateIntervalInSec = Constants.LIVE_PROPERTY_UPDATE_INTERVAL_DEFAULT;
                     }
                 }
 
@@ -401,7 +401,7 @@ namespace elrevex.onguard.eventing
 
                 // Signal to the queue processor thread. This is a manual reset event, so it
                 // will not get reset until the queue is flushed.
-                m_ElrevexEventQueueDateAvailEvent.Set();
+                m_ElrevexEventQueueDataAvailEvent.Set();
             }
         }        
 
@@ -435,7 +435,7 @@ namespace elrevex.onguard.eventing
             // uses to break. Join waits at most 3 seconds, and stop continues even if the thread
             // is still running.
             m_ElrevexEventQueueThread.Abort();
-            m_ElrevexEventQueueThread.Join(3000);
+            m_ElrevexEventQueueThread.Join(Constants.THREAD_ABORT_TIMEOUT);
         }
 
         private void stopLoggedEventWatcherThread()
@@ -447,7 +447,7 @@ namespace elrevex.onguard.eventing
             }
 
             m_ElrevexLoggedEventWatcherThread.Abort();
-            m_ElrevexLoggedEventWatcherThread.Join(3000);
+            m_ElrevexLoggedEventWatcherThread.Join(Constants.THREAD_ABORT_TIMEOUT);
         }
         
         // Parameters:
@@ -464,9 +464,9 @@ namespace elrevex.onguard.eventing
             {
                 try
                 {
-                    // Block thread per the m_ElrevexEventQueueDateAvailEvent ManualResetEvent.
-                    // m_ElrevexEventQueueDateAvailEvent will never be reset until the queue is empty.
-                    m_ElrevexEventQueueDateAvailEvent.WaitOne();
+                    // Block thread per the m_ElrevexEventQueueDataAvailEvent ManualResetEvent.
+                    // m_ElrevexEventQueueDataAvailEvent will never be reset until the queue is empty.
+                    m_ElrevexEventQueueDataAvailEvent.WaitOne();
 
                     // Get the next batch of event arguments.
                     eventBatch.Clear();
@@ -531,7 +531,7 @@ namespace elrevex.onguard.eventing
                     {
                         if (m_ElrevexEventQueue.Count == 0)
                         {
-                            m_ElrevexEventQueueDateAvailEvent.Reset();
+                            m_ElrevexEventQueueDataAvailEvent.Reset();
                         }
                     }
 
@@ -569,7 +569,7 @@ namespace elrevex.onguard.eventing
             bool hardwareEventsWereSeen = false;
             int eventYieldCount = 0;
 
-            DataConduit dataConduit = (DataConduit)(object)ElrevexOnGuardFactory.instance;
+            DataConduit dataConduit = (DataConduit)ElrevexOnGuardFactory.instance;
 
             List<LoggedEvent> loggedEvents = new List<LoggedEvent>();
 
@@ -646,9 +646,9 @@ namespace elrevex.onguard.eventing
         
         private void fireAllEvents()
         {
-            // Each manager is given 10000 ms, and state changes are fired before the MIP events.
-            m_StateEventManager.fireAll(true, 10000);
-            m_EventsToMipManager.fireAll(true, 10000);
+            // Each manager is given FIRE_ALL_TIMEOUT ms, and state changes are fired before the MIP events.
+            m_StateEventManager.fireAll(true, Constants.FIRE_ALL_TIMEOUT);
+            m_EventsToMipManager.fireAll(true, Constants.FIRE_ALL_TIMEOUT);
         }
 
         private bool isInstanceModEvent(EventArrivedEventArgs eventArgs)
@@ -660,13 +660,13 @@ namespace elrevex.onguard.eventing
                 return false;
             }
 
-            bool isInstanceModEvent = (String.Compare(eventClass, "__InstanceModificationEvent", StringComparison.InvariantCultureIgnoreCase) == 0)
+            bool isModEvent = (String.Compare(eventClass, "__InstanceModificationEvent", StringComparison.InvariantCultureIgnoreCase) == 0)
                                       || (String.Compare(eventClass, "__InstanceCreationEvent", StringComparison.InvariantCultureIgnoreCase) == 0)
                                       || (String.Compare(eventClass, "__InstanceDeletionEvent", StringComparison.InvariantCultureIgnoreCase) == 0);
 
-            Logger.Debug("EventHandler.isInstanceModEvent() - The event class \"{0}\" is {1}an instance modification event.", eventClass, (isInstanceModEvent ? "" : "not "));
+            Logger.Debug("EventHandler.isInstanceModEvent() - The event class \"{0}\" is {1}an instance modification event.", eventClass, (isModEvent ? "" : "not "));
 
-            return isInstanceModEvent;
+            return isModEvent;
         }
 
         private BaseEvent createInstanceModEvent(EventArrivedEventArgs eventArgs)
@@ -738,7 +738,7 @@ namespace elrevex.onguard.eventing
                     {
                         case InstanceOperationEvent.TOperation.Add:
                         {
-                            if (!((DataConduit)(object)ElrevexOnGuardFactory.instance).handleNewCardHolder(targetInstance, out ch))
+                            if (!((DataConduit)ElrevexOnGuardFactory.instance).handleNewCardHolder(targetInstance, out ch))
                             {
                                 Logger.Error("EventHandler.constructInstanceFromEvent() - Failed to get credential holder for new card holder.");
                                 return false;
@@ -747,7 +747,7 @@ namespace elrevex.onguard.eventing
                         }
                         case InstanceOperationEvent.TOperation.Modify:
                         {
-                            if (!((DataConduit)(object)ElrevexOnGuardFactory.instance).handleModifiedCardHolder(targetInstance, out ch))
+                            if (!((DataConduit)ElrevexOnGuardFactory.instance).handleModifiedCardHolder(targetInstance, out ch))
                             {
                                 Logger.Error("EventHandler.constructInstanceFromEvent() - Failed to get credential holder for modified card holder.");
                                 return false;
@@ -756,7 +756,7 @@ namespace elrevex.onguard.eventing
                         }
                         case InstanceOperationEvent.TOperation.Delete:
                         {
-                            if (!((DataConduit)(object)ElrevexOnGuardFactory.instance).handleDeletedCardHolder(targetInstance, out ch))
+                            if (!((DataConduit)ElrevexOnGuardFactory.instance).handleDeletedCardHolder(targetInstance, out ch))
                             {
                                 Logger.Error("EventHandler.constructInstanceFromEvent() - Failed to get credential holder for deleted card holder.");
                                 return false;
@@ -775,7 +775,7 @@ namespace elrevex.onguard.eventing
                     {
                         case InstanceOperationEvent.TOperation.Add:
                         {
-                            if (!((DataConduit)(object)ElrevexOnGuardFactory.instance).handleNewBadge(targetInstance, out ch))
+                            if (!((DataConduit)ElrevexOnGuardFactory.instance).handleNewBadge(targetInstance, out ch))
                             {
                                 Logger.Error("EventHandler.constructInstanceFromEvent() - Failed to get credential holder for new badge .");
                                 return false;
@@ -784,7 +784,7 @@ namespace elrevex.onguard.eventing
                         }
                         case InstanceOperationEvent.TOperation.Modify:
                         {
-                            if (!((DataConduit)(object)ElrevexOnGuardFactory.instance).handleModifiedBadge(targetInstance, out ch))
+                            if (!((DataConduit)ElrevexOnGuardFactory.instance).handleModifiedBadge(targetInstance, out ch))
                             {
                                 Logger.Error("EventHandler.constructInstanceFromEvent() - Failed to get credential holder for modified badge .");
                                 return false;
@@ -793,7 +793,7 @@ namespace elrevex.onguard.eventing
                         }
                         case InstanceOperationEvent.TOperation.Delete:
                         {
-                            if (!((DataConduit)(object)ElrevexOnGuardFactory.instance).handleDeletedBadge(targetInstance, out ch))
+                            if (!((DataConduit)ElrevexOnGuardFactory.instance).handleDeletedBadge(targetInstance, out ch))
                             {
                                 Logger.Error("EventHandler.constructInstanceFromEvent() - Failed to get credential holder for deleted badge .");
                                 return false;
@@ -1212,12 +1212,12 @@ namespace elrevex.onguard.eventing
         private Queue<EventArrivedEventArgs> m_ElrevexEventQueue;
         
         private System.Object m_ElrevexEventQueueLock;
-        private ManualResetEvent m_ElrevexEventQueueDateAvailEvent;
+        private ManualResetEvent m_ElrevexEventQueueDataAvailEvent;
         private Thread m_ElrevexEventQueueThread;
         private Thread m_ElrevexLoggedEventWatcherThread;
 
-        private uint m_EventProcessBatchSize = 50;
-        private uint m_EventProcessSleepInterval = 5000;
+        private uint m_EventProcessBatchSize = Constants.EVENT_PROCESS_BATCH_SIZE_DEFAULT;
+        private uint m_EventProcessSleepInterval = Constants.EVENT_PROCESS_SLEEP_INTERVAL_DEFAULT;
 
         private bool m_DoPropagateEvents = true;
 
@@ -1226,7 +1226,7 @@ namespace elrevex.onguard.eventing
         private static Milestone.DotNet.Logging.ILog Logger = Milestone.DotNet.Logging.LogManager.GetLogger(typeof(EventHandler));
         
         // Live property updates
-        private uint m_LivePropertyUpdateIntervalInSec = 60;
+        private uint m_LivePropertyUpdateIntervalInSec = Constants.LIVE_PROPERTY_UPDATE_INTERVAL_DEFAULT;
 
         private EventsToMipManager m_EventsToMipManager;
 

@@ -84,7 +84,7 @@ namespace elrevex.onguard.eventing {
         /// batch. With wait set, the call blocks up to waitTimeoutInMs and only logs on timeout; it
         /// does not throw.
         /// </summary>
-        public void fireAll( bool wait = false, int waitTimeoutInMs = 10000 ) { 
+        public void fireAll( bool wait = false, int waitTimeoutInMs = Constants.FIRE_ALL_TIMEOUT ) { 
             m_QueueManager.fireAll();
             if ( wait ) {
                 if ( !m_QueueManager.AllItemsFiredEvent.WaitOne( waitTimeoutInMs ) ) {
@@ -96,7 +96,7 @@ namespace elrevex.onguard.eventing {
         /// <summary> 
         ///Enqueues all logged events to the queue manager.
         /// </summary>         
-        public void enqueue(List<LoggedEvent> loggedEvents) // BaseEvents are also LoggedEvents
+        public void enqueue(List<LoggedEvent> loggedEvents) // LoggedEvents are also BaseEvents
         {
             // Nothing is queued when there is no delegate for this kind, so events that arrive
             // before start() or after stop() are discarded rather than buffered.
@@ -165,7 +165,7 @@ namespace elrevex.onguard.eventing {
                         if ( null != m_hQueuePropStateChangeEvents ) {
                             // The queue manager starts only after all four queues exist, so
                             // eventHandler never gets a batch for a handle field that is still
-                            // null. The 2000 is passed through to QueueManager.start unchanged.
+                            // null.
                             if ( m_QueueManager.start( EVENT_QUEUE_HANDLER_THREAD_NAME, eventHandler, 2000) ) {
                                 retVal = true;
                             } else {
@@ -195,7 +195,7 @@ namespace elrevex.onguard.eventing {
         private bool deinitQueues() {
             if ( null != m_QueueManager ) {
                 m_QueueManager.fireAll();
-                if ( !m_QueueManager.AllItemsFiredEvent.WaitOne(10000) ) {
+                if ( !m_QueueManager.AllItemsFiredEvent.WaitOne(Constants.FIRE_ALL_TIMEOUT) ) {
                     Logger.Error("EventsToMipManager.deinitQueues() - Timed out waiting for all queued events to be fired.");
                 }
             }

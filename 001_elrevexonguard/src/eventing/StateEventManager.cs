@@ -16,7 +16,7 @@ namespace elrevex.onguard.eventing
         private EventHandler m_EventHandler;
         private EventsToMipManager m_EventsToMipManager;
         private bool m_DoPropagateEvents = true;
-        private uint m_LivePropertyUpdateIntervalInSec = 60;
+        private uint m_LivePropertyUpdateIntervalInSec = Constants.LIVE_PROPERTY_UPDATE_INTERVAL_DEFAULT;
         private DataConduit m_DataConduit = (DataConduit)ElrevexOnGuardFactory.instance;
         private QueueManager m_QueueManager = new QueueManager();
 
@@ -127,8 +127,8 @@ namespace elrevex.onguard.eventing
                 return true;
             }
 
-            List<object> arrayOfLoggedEvents = new List<object>(loggedEvents);
-            if (false == m_QueueManager.enqueue(this.m_hQueue, arrayOfLoggedEvents))
+            List<object> items = new List<object>(loggedEvents);
+            if (false == m_QueueManager.enqueue(this.m_hQueue, items))
             {
                 Logger.Error("StateEventManager.enqueue() - Failed to queue events.");
                 return false;
@@ -137,7 +137,7 @@ namespace elrevex.onguard.eventing
             return true;
         }
 
-        public void fireAll(bool wait = false, int waitTimeoutInMs = 10000)
+        public void fireAll(bool wait = false, int waitTimeoutInMs = Constants.FIRE_ALL_TIMEOUT)
         {
             if (false == this.Started)
             {
@@ -190,7 +190,7 @@ namespace elrevex.onguard.eventing
                 // processed. The wait is capped at 10 s and stopping goes ahead even if it times
                 // out.
                 m_QueueManager.fireAll();
-                if (false == m_QueueManager.AllItemsFiredEvent.WaitOne(10000))
+                if (false == m_QueueManager.AllItemsFiredEvent.WaitOne(Constants.FIRE_ALL_TIMEOUT))
                 {
                     Logger.Error("StateEventManager.deinitQueues() - Timed out waiting for all queued events to be fired.");
                 }
@@ -752,7 +752,7 @@ namespace elrevex.onguard.eventing
                         strikeTime = elapsedSeconds < reader.StrikeTime ? reader.StrikeTime - elapsedSeconds : 0;
                     }
 
-                    Thread.Sleep(strikeTime * 1000);
+                    Thread.Sleep(strikeTime * Constants.SECS_TO_MILLISECS);
                 }
 
                 List<State> _states = new List<State>();
@@ -842,7 +842,7 @@ namespace elrevex.onguard.eventing
                     evt.DeviceState = _state;
                     evt.PanelId = _state.getInstancePanelId();
                     evt.DeviceId = _state.getInstanceDeviceId();
-                    propagatedStateChanges.Add((BaseEvent)evt);
+                    propagatedStateChanges.Add(evt);
                 }
             }
         }
@@ -1105,7 +1105,7 @@ namespace elrevex.onguard.eventing
            DataConduit dataConduit,
            IoControlModule ioControlModule,
            State.TValue ioControlModuleStateValue,
-           bool addioControlModuleState,
+           bool addIoControlModuleState,
            List<State> states)
         {
             if (null == ioControlModule || null == states)
@@ -1114,7 +1114,7 @@ namespace elrevex.onguard.eventing
                 return;
             }
 
-            if (addioControlModuleState)
+            if (addIoControlModuleState)
             {
                 states.Add(new State(ioControlModule.InstanceId, ioControlModule, ioControlModuleStateValue));
             }
