@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using elrevex.onguard;
@@ -29,7 +27,7 @@ namespace OnGuard.SDK
         public const string INSTANCE_TYPE_ID_INTRUSION_MASK_GROUP = "IntrusionMaskGroup";
 
         private System.Threading.Tasks.Task m_FetchConfigTask = null;
-        private System.Threading.CancellationTokenSource m_FetchConfigCancelToken = null;
+        private System.Threading.CancellationTokenSource m_FetchConfigCancelTokenSource = null;
 
         private IElrevexOnGuard m_ElrevexOnGuard = null;
         private SystemProperties m_SystemProperties = null;
@@ -158,8 +156,8 @@ namespace OnGuard.SDK
                 // The token source is stored before the task starts, so CancelFetchConfiguration
                 // can reach it. A second call overwrites both fields, and the earlier task can
                 // then no longer be cancelled from here.
-                m_FetchConfigCancelToken = new System.Threading.CancellationTokenSource();
-                m_FetchConfigTask = System.Threading.Tasks.Task.Run(() => startFetchingConfiguration(id, properties, m_FetchConfigCancelToken.Token, onStatusChanged));
+                m_FetchConfigCancelTokenSource = new System.Threading.CancellationTokenSource();
+                m_FetchConfigTask = System.Threading.Tasks.Task.Run(() => startFetchingConfiguration(id, properties, m_FetchConfigCancelTokenSource.Token, onStatusChanged));
             }
             catch (Exception e)
             {
@@ -168,7 +166,7 @@ namespace OnGuard.SDK
                 // Both fields are cleared so that a later cancel request finds nothing to cancel
                 // instead of waiting on a task that failed.
                 m_FetchConfigTask = null;
-                m_FetchConfigCancelToken = null;
+                m_FetchConfigCancelTokenSource = null;
 
                 if (onStatusChanged != null)
                 {
@@ -188,7 +186,7 @@ namespace OnGuard.SDK
                 return;
             }
 
-            if (m_FetchConfigTask == null || m_FetchConfigCancelToken == null)
+            if (m_FetchConfigTask == null || m_FetchConfigCancelTokenSource == null)
             {
                 Logger.Info("AcApi.CancelFetchConfiguration() - Null config task or cancellation token. There is nothing to cancel.");
                 return;
@@ -205,7 +203,7 @@ namespace OnGuard.SDK
                 Logger.Info("AcApi.CancelFetchConfiguration() - Cancelling task...");
                 // Cancel(true) throws any exception raised by a registered callback right away.
                 // That exception is logged and rethrown by the catch below.
-                m_FetchConfigCancelToken.Cancel(true);
+                m_FetchConfigCancelTokenSource.Cancel(true);
                 // The "cancelled" status is sent before waiting. The fetch task's own catch block
                 // also reports "cancelled" once it sees the token, so the caller may receive two
                 // cancel notifications.
@@ -466,8 +464,8 @@ namespace OnGuard.SDK
         }
 
         /// <summary>
-        /// Acknowledges the OnGuard event behind an XProtect alarm. The panel, device, event type,
-        /// segment and time are all recovered from the alarm's external event id.
+        /// Acknowledges the OnGuard event behind an XProtect alarm. The serial number, panel, event
+        /// type, alarm id and time are all recovered from the alarm's external event id.
         /// </summary>
         public void ackAlarm(ACMSAlarmChangedEventArgs e)
         {
@@ -494,29 +492,29 @@ namespace OnGuard.SDK
 
             Logger.Debug("AcApi.ackAlarm() - Ack'ing event id info = {0}. Alarm state = {1}", acmsAlarm.ExternalEventId, acmsAlarm.StateName);
 
+            int serialNumber = -1;
             int panelId = -1;
-            int deviceId = -1;
-            int segmentId = -1;
-            DateTime eventDateTime = DateTime.MinValue;
+            int alarmId = -1;
+            DateTime alarmTime = DateTime.MinValue;
 
             // Parse some data out of the event id.
             LoggedEvent.TEventType eventType = 0;
             // If the external event id cannot be parsed, nothing is acknowledged. This happens
             // when the id was not produced in the format LoggedEvent expects.
-            if (!LoggedEvent.parseEventId(acmsAlarm.ExternalEventId, out panelId, out deviceId, out eventType, out segmentId, out eventDateTime))
+            if (!LoggedEvent.parseEventId(acmsAlarm.ExternalEventId, out serialNumber, out panelId, out eventType, out alarmId, out alarmTime))
             {
                 Logger.Error("AcApi.ackAlarm() - Failed to parse event id info = {0}.", acmsAlarm.ExternalEventId);
                 return;
             }
 
-            string operatorName = "";
+            string ackNotes = "";
 
             string operatorStr = acmsAlarm.Update.Operator;
             string commentStr = acmsAlarm.Update.Comment;
 
             if (!string.IsNullOrWhiteSpace(operatorStr))
             {
-                operatorName = operatorStr;
+                ackNotes = operatorStr;
             }
 
             // The operator and comment are joined into one text. For example, operator "jdoe" with
@@ -524,17 +522,17 @@ namespace OnGuard.SDK
             // its own.
             if (!string.IsNullOrWhiteSpace(commentStr))
             {
-                operatorName = string.IsNullOrWhiteSpace(operatorName) ? commentStr : operatorName + " - " + commentStr;
+                ackNotes = string.IsNullOrWhiteSpace(ackNotes) ? commentStr : ackNotes + " - " + commentStr;
             }
 
-            if (string.IsNullOrWhiteSpace(operatorName))
+            if (string.IsNullOrWhiteSpace(ackNotes))
             {
-                operatorName = "";
+                ackNotes = "";
             }
 
             if (m_ElrevexOnGuard != null)
             {
-                if (!m_ElrevexOnGuard.ackEvent(panelId, deviceId, (int)eventType, segmentId, eventDateTime, operatorName))
+                if (!m_ElrevexOnGuard.ackEvent(serialNumber, panelId, (int)eventType, alarmId, alarmTime, ackNotes))
                 {
                     Logger.Error("AcApi.ackAlarm() - Failed to ack event id info = {0}.", acmsAlarm.ExternalEventId);
                     return;
@@ -695,10 +693,10 @@ namespace OnGuard.SDK
                 // Therefore, we will issue a set of BOGUS progress messages as the API is processing in an effort keep the MIP Admin UI updated.
 
                 //   Start the updater thread.
-                System.Threading.CancellationTokenSource progressUpdaterCancelToken = new System.Threading.CancellationTokenSource();
+                System.Threading.CancellationTokenSource progressUpdaterCancelTokenSource = new System.Threading.CancellationTokenSource();
                 // The updater starts from a copy of the current progress. Its increments are never
                 // added back into this method's progress value.
-                startBogusProgressUpdater(id, progressUpdaterCancelToken, cancellationToken, 0.0001, progress, "Processing devices...", onStatusChanged);
+                startBogusProgressUpdater(id, progressUpdaterCancelTokenSource, cancellationToken, 0.0001, progress, "Processing devices...", onStatusChanged);
 
                 try
                 {
@@ -709,7 +707,7 @@ namespace OnGuard.SDK
                 {
                     // This stops the updater even when discovery throws, so progress messages
                     // never arrive after a failure or cancel report.
-                    progressUpdaterCancelToken.Cancel();
+                    progressUpdaterCancelTokenSource.Cancel();
                 }
 
                 checkCancelAndFireProgress(id, cancellationToken, 0.1, ref progress, "Processed devices.", onStatusChanged);
@@ -765,9 +763,9 @@ namespace OnGuard.SDK
                 List<string> catIds = new List<string>();
 
                 // Create an ACMS event type from each Elrevex event type.
-                foreach (var me in m_EventTypeMap)
+                foreach (var mapEntry in m_EventTypeMap)
                 {
-                    elrevexEventType = me.Value;
+                    elrevexEventType = mapEntry.Value;
 
                     catIds.Clear();
                     // Some OnGuard types have no matching ACMS category. Those types get only the
@@ -783,21 +781,21 @@ namespace OnGuard.SDK
                     // Therefore, the built-in categories will be used instead of creating new ones.
                     switch (elrevexEventType.Type)
                     {
-                        case 0: // ET_ACCESS_ACCEPTED
+                        case Constants.EVENTTYPE_ACCESS_GRANTED:
                             catIds.Add(TypeCategories.ACBuiltInEventTypeCategories.AccessRequest);
                             catIds.Add(TypeCategories.ACBuiltInEventTypeCategories.CredentialHolderAccessGranted);
                             break;
 
-                        case 1: // ET_ACCESS_DENIED
+                        case Constants.EVENTTYPE_ACCESS_DENIED:
                             catIds.Add(TypeCategories.ACBuiltInEventTypeCategories.AccessRequest);
                             catIds.Add(TypeCategories.ACBuiltInEventTypeCategories.CredentialHolderAccessDenied);
                             break;
 
-                        case 2: // ET_INSTINCT_NOT_SEEN
+                        case Constants.EVENTTYPE_DURESS:
                             catIds.Add(TypeCategories.ACBuiltInEventTypeCategories.Warning);
                             break;
 
-                        case 19: // ET_GENERIC_ALARM
+                        case Constants.EVENTTYPE_TROUBLE:
                             catIds.Add(TypeCategories.ACBuiltInEventTypeCategories.Alarm);
                             break;
 
@@ -1296,12 +1294,12 @@ namespace OnGuard.SDK
                 return;
             }
 
-            // Using one "big" call (elrevex.onguard.ElrevexOnGuard.doDiscovery), Elrevex will generate
+            // Using one "big" call (elrevex.onguard.IElrevexOnGuard.doDiscovery), Elrevex will generate
             // lists of devices, which can then be massaged into ACMS units in some prescribed fashion.
             // It is presumed the host (ACS Server) is the base of the hierarchy.
 
-            DiscoveryResults dr = null;
-            if (!m_ElrevexOnGuard.doDiscovery(out dr, cancellationToken))
+            DiscoveryResults discoveryResults = null;
+            if (!m_ElrevexOnGuard.doDiscovery(out discoveryResults, cancellationToken))
             {
                 Logger.Error("AcApi.FillPhysicalHierarchy() - Discovery failed.");
                 return;
@@ -1310,26 +1308,26 @@ namespace OnGuard.SDK
             // Each panel object is matched against the discovered doors and alarm panels,
             // which are arranged beneath it in the unit hierarchy.
 
-            foreach (Panel panel in dr.panels)
+            foreach (Panel panel in discoveryResults.panels)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                addAcmsUnitsForPanels(cancellationToken, configElements, panel, dr.doors, dr.ioControlModules);
+                addAcmsUnitsForPanel(cancellationToken, configElements, panel, discoveryResults.doors, discoveryResults.ioControlModules);
             }
         }
 
-        private void addAcmsUnitsForPanels(System.Threading.CancellationToken cancellationToken, List<ACMSElement> configElements, Panel panel, List<Door> doors, List<IoControlModule> alarmPanels)
+        private void addAcmsUnitsForPanel(System.Threading.CancellationToken cancellationToken, List<ACMSElement> configElements, Panel panel, List<Door> doors, List<IoControlModule> alarmPanels)
         {
-            Logger.Trace("AcApi.addAcmsUnitsForPanels()");
+            Logger.Trace("AcApi.addAcmsUnitsForPanel()");
 
             if (configElements == null)
             {
-                Logger.Error("AcApi.addAcmsUnitsForPanels() - Invalid args.");
+                Logger.Error("AcApi.addAcmsUnitsForPanel() - Invalid args.");
                 return;
             }
 
             if (null == panel)
             {
-                Logger.Error("AcApi.addAcmsUnitsForPanels() - Null panel.");
+                Logger.Error("AcApi.addAcmsUnitsForPanel() - Null panel.");
                 return;
             }
 
@@ -1603,7 +1601,7 @@ namespace OnGuard.SDK
 
             // The ACMS map must already be populated here. Unlike the list, a null map is not
             // checked and would throw.
-            lstElems.AddRange(m_AcmsEventTypeMap.Values.Select(et => et));
+            lstElems.AddRange(m_AcmsEventTypeMap.Values);
         }
 
         private void FillStateTypes(List<ACMSElement> lstElems)
