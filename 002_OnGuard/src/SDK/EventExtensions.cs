@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using elrevex.onguard;
 using elrevex.onguard.data;
 using elrevex.onguard.eventing;
 using Milestone.ACMServer.Plugins;
@@ -115,7 +116,7 @@ namespace OnGuard.SDK
                 return null;
             }
 
-            List<ACMSEvent> lat = null;
+            List<ACMSEvent> statusChangeEvents = null;
             var acmsEvents = new List<ACMSEvent>();
 
             foreach(BaseEvent be in events)
@@ -134,15 +135,15 @@ namespace OnGuard.SDK
                     continue;
                 }
 
-                lat = ToAcmsEvent((PropagatedStatusChangeEvent)be, acmsEventTypeMap);
-                if(null == lat)
+                statusChangeEvents = ToAcmsEvent((PropagatedStatusChangeEvent)be, acmsEventTypeMap);
+                if(null == statusChangeEvents)
                 {
                     Logger.Error("EventExtensions.ToAcmsEvents( BaseEvent )) - Failed to convert event to ACMSEvent.");
                     continue;
                 }
 
                 // A single status change can expand to several events, hence AddRange.
-                acmsEvents.AddRange(lat);
+                acmsEvents.AddRange(statusChangeEvents);
             }
 
             return acmsEvents;
@@ -249,46 +250,46 @@ namespace OnGuard.SDK
             switch(state.Type)
             {
                 case State.TType.Panel:
-                    if(State.TValue.Online == (state.Value & State.TValue.Online)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 77, acmsEventTypeMap)); }
-                    if(State.TValue.Offline == (state.Value & State.TValue.Offline)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 76, acmsEventTypeMap)); }
-                    if(State.TValue.PowerFailure == (state.Value & State.TValue.PowerFailure)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 20, acmsEventTypeMap)); }
-                    if(State.TValue.OptionsMismatch == (state.Value & State.TValue.OptionsMismatch)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 216, acmsEventTypeMap)); }
-                    if(State.TValue.Tampered == (state.Value & State.TValue.Tampered)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 18, acmsEventTypeMap)); }
-                    if(State.TValue.DownloadFirmware == (state.Value & State.TValue.DownloadFirmware)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 45, acmsEventTypeMap)); }
+                    if(State.TValue.Online == (state.Value & State.TValue.Online)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(Constants.EVENTTYPE_SYSTEM, 77, acmsEventTypeMap)); }
+                    if(State.TValue.Offline == (state.Value & State.TValue.Offline)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(Constants.EVENTTYPE_SYSTEM, 76, acmsEventTypeMap)); }
+                    if(State.TValue.PowerFailure == (state.Value & State.TValue.PowerFailure)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(Constants.EVENTTYPE_SYSTEM, 20, acmsEventTypeMap)); }
+                    if(State.TValue.OptionsMismatch == (state.Value & State.TValue.OptionsMismatch)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(Constants.EVENTTYPE_SYSTEM, 216, acmsEventTypeMap)); }
+                    if(State.TValue.Tampered == (state.Value & State.TValue.Tampered)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(Constants.EVENTTYPE_SYSTEM, 18, acmsEventTypeMap)); }
+                    if(State.TValue.DownloadFirmware == (state.Value & State.TValue.DownloadFirmware)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(Constants.EVENTTYPE_SYSTEM, 45, acmsEventTypeMap)); }
                     break;
 
                 case State.TType.Door:
                 // Readers share the door flag tests.
                 case State.TType.Reader:
-                    if(State.TValue.Online == (state.Value & State.TValue.Online)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 77, acmsEventTypeMap)); }
-                    if(State.TValue.Offline == (state.Value & State.TValue.Offline)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 76, acmsEventTypeMap)); }
-                    if(State.TValue.Open == (state.Value & State.TValue.Open)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 554, acmsEventTypeMap)); }
-                    if(State.TValue.Closed == (state.Value & State.TValue.Closed)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 555, acmsEventTypeMap)); }
-                    if(State.TValue.Locked == (state.Value & State.TValue.Locked)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(19, 35, acmsEventTypeMap)); }
-                    if(State.TValue.Unlocked == (state.Value & State.TValue.Unlocked)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 473, acmsEventTypeMap)); }
-                    if(State.TValue.Forced == (state.Value & State.TValue.Forced)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 8, acmsEventTypeMap)); }
-                    if(State.TValue.Held == (state.Value & State.TValue.Held)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 10, acmsEventTypeMap)); }
-                    if(State.TValue.Tampered == (state.Value & State.TValue.Tampered)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 18, acmsEventTypeMap)); }
-                    if(State.TValue.PowerFailure == (state.Value & State.TValue.PowerFailure)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 20, acmsEventTypeMap)); }
+                    if(State.TValue.Online == (state.Value & State.TValue.Online)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(Constants.EVENTTYPE_SYSTEM, 77, acmsEventTypeMap)); }
+                    if(State.TValue.Offline == (state.Value & State.TValue.Offline)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(Constants.EVENTTYPE_SYSTEM, 76, acmsEventTypeMap)); }
+                    if(State.TValue.Open == (state.Value & State.TValue.Open)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(Constants.EVENTTYPE_SYSTEM, 554, acmsEventTypeMap)); }
+                    if(State.TValue.Closed == (state.Value & State.TValue.Closed)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(Constants.EVENTTYPE_SYSTEM, 555, acmsEventTypeMap)); }
+                    if(State.TValue.Locked == (state.Value & State.TValue.Locked)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(Constants.EVENTTYPE_TROUBLE, 35, acmsEventTypeMap)); }
+                    if(State.TValue.Unlocked == (state.Value & State.TValue.Unlocked)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(Constants.EVENTTYPE_SYSTEM, 473, acmsEventTypeMap)); }
+                    if(State.TValue.Forced == (state.Value & State.TValue.Forced)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(Constants.EVENTTYPE_SYSTEM, 8, acmsEventTypeMap)); }
+                    if(State.TValue.Held == (state.Value & State.TValue.Held)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(Constants.EVENTTYPE_SYSTEM, 10, acmsEventTypeMap)); }
+                    if(State.TValue.Tampered == (state.Value & State.TValue.Tampered)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(Constants.EVENTTYPE_SYSTEM, 18, acmsEventTypeMap)); }
+                    if(State.TValue.PowerFailure == (state.Value & State.TValue.PowerFailure)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(Constants.EVENTTYPE_SYSTEM, 20, acmsEventTypeMap)); }
                     break;
 
                 case State.TType.Input:
                 // Outputs are tested with the same flags as inputs.
                 case State.TType.Output:
-                    if(State.TValue.Online == (state.Value & State.TValue.Online)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 77, acmsEventTypeMap)); }
-                    if(State.TValue.Offline == (state.Value & State.TValue.Offline)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 76, acmsEventTypeMap)); }
+                    if(State.TValue.Online == (state.Value & State.TValue.Online)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(Constants.EVENTTYPE_SYSTEM, 77, acmsEventTypeMap)); }
+                    if(State.TValue.Offline == (state.Value & State.TValue.Offline)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(Constants.EVENTTYPE_SYSTEM, 76, acmsEventTypeMap)); }
                     // Every flag test uses (value & flag) == flag, so a flag that spans several
                     // bits only matches when all of its bits are set.
-                    if(State.TValue.Triggered == (state.Value & State.TValue.Triggered)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 2, acmsEventTypeMap)); }
-                    if(State.TValue.Cancelled == (state.Value & State.TValue.Cancelled)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 1, acmsEventTypeMap)); }
+                    if(State.TValue.Triggered == (state.Value & State.TValue.Triggered)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(Constants.EVENTTYPE_SYSTEM, 2, acmsEventTypeMap)); }
+                    if(State.TValue.Cancelled == (state.Value & State.TValue.Cancelled)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(Constants.EVENTTYPE_SYSTEM, 1, acmsEventTypeMap)); }
                     break;
 
                 case State.TType.IoControlModule:
-                    if(State.TValue.Online == (state.Value & State.TValue.Online)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 77, acmsEventTypeMap)); }
-                    if(State.TValue.Offline == (state.Value & State.TValue.Offline)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 76, acmsEventTypeMap)); }
-                    if(State.TValue.Tampered == (state.Value & State.TValue.Tampered)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 18, acmsEventTypeMap)); }
-                    if(State.TValue.PowerFailure == (state.Value & State.TValue.PowerFailure)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 20, acmsEventTypeMap)); }
-                    if(State.TValue.OptionsMismatch == (state.Value & State.TValue.OptionsMismatch)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(4, 216, acmsEventTypeMap)); }
+                    if(State.TValue.Online == (state.Value & State.TValue.Online)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(Constants.EVENTTYPE_SYSTEM, 77, acmsEventTypeMap)); }
+                    if(State.TValue.Offline == (state.Value & State.TValue.Offline)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(Constants.EVENTTYPE_SYSTEM, 76, acmsEventTypeMap)); }
+                    if(State.TValue.Tampered == (state.Value & State.TValue.Tampered)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(Constants.EVENTTYPE_SYSTEM, 18, acmsEventTypeMap)); }
+                    if(State.TValue.PowerFailure == (state.Value & State.TValue.PowerFailure)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(Constants.EVENTTYPE_SYSTEM, 20, acmsEventTypeMap)); }
+                    if(State.TValue.OptionsMismatch == (state.Value & State.TValue.OptionsMismatch)) { eventTypes.Add(getAcmsEventTypeForTypeSubtype(Constants.EVENTTYPE_SYSTEM, 216, acmsEventTypeMap)); }
                     break;
 
                 // Server states and any other types land here and produce no events. The null
@@ -936,8 +937,6 @@ namespace OnGuard.SDK
                 instanceId = baseDataObj.Id;
             }
 
-            var properties = new ACMSProperty[0];
-
             List<string> stateIds;
             string iconKey = null;
             // For an unknown state type, this yields an empty id list and the None icon rather
@@ -951,7 +950,7 @@ namespace OnGuard.SDK
                 augmentReaderStateTypeIdsForMode(fnName, (Reader)baseDataObj, stateIds);
             }
 
-            return new ACMSState(instanceId, stateIds, iconKey, properties);
+            return new ACMSState(instanceId, stateIds, iconKey, new ACMSProperty[0]);
         }
 
         private static void augmentReaderStateTypeIdsForMode(string fnName, Reader reader, List<string> stateTypeIds)
