@@ -719,8 +719,7 @@ namespace OnGuard
             {
                 // The server's operationable id is "Server|" followed by the database machine
                 // name. This prefix is what setStatesAllUnknown looks for to classify server ids.
-                string sOpId = "Server|" + Properties.DbMachineName;
-                return sOpId;
+                return "Server|" + Properties.DbMachineName;
             }
         }
 
@@ -792,18 +791,18 @@ namespace OnGuard
 
             // Each property is applied on its own inside the try block, so a conversion failure on
             // one key is logged and does not stop the rest.
-            foreach (ACMSProperty acisProperty in properties)
+            foreach (ACMSProperty acmsProperty in properties)
             {
                 try
                 {
                     // The property key is matched by exact, case-sensitive name against the public
                     // properties of SystemProperties. Keys without a matching property are logged
                     // at Info level and skipped.
-                    oPropInfo = oType.GetProperty(acisProperty.Key);
+                    oPropInfo = oType.GetProperty(acmsProperty.Key);
 
                     if (null == oPropInfo)
                     {
-                        Logger.Info("AcSystem.SetProperties() - No property in SystemProperties with name \"{0}\".", acisProperty.Key);
+                        Logger.Info("AcSystem.SetProperties() - No property in SystemProperties with name \"{0}\".", acmsProperty.Key);
                         continue;
                     }
 
@@ -817,7 +816,7 @@ namespace OnGuard
                         {
                             // The string value is converted with the type's TypeConverter; a value
                             // that cannot be parsed throws and is caught below.
-                            oPropInfo.SetValue(Properties, oConverter.ConvertFromString(acisProperty.Value));
+                            oPropInfo.SetValue(Properties, oConverter.ConvertFromString(acmsProperty.Value));
                         }
                         else
                         {
@@ -1041,8 +1040,7 @@ namespace OnGuard
         {
            Logger.Trace("AcSystem.GetCredentialHolderImage()");
             
-            ACMSImage oCredHolderImage = Plugin.Instance.AcApi.GetCredentialHolderImage(Id, imageKey);
-            return oCredHolderImage;
+            return Plugin.Instance.AcApi.GetCredentialHolderImage(Id, imageKey);
         }
 
         /// <summary>
@@ -1241,10 +1239,9 @@ namespace OnGuard
                 {
                     Logger.Warn("AcSystem.GetStates() - Failed to get state for instance id = \"{0}\" from state map. Will return \"unknown\" state.", sOpId);
                     // otherwise, set a blank/unknown
-                    string[] oOpIdArry = new string[] {sOpId};
                     // The same helper handles a single missing id by wrapping it in a one-element
                     // array.
-                    setStatesAllUnknown(oOpIdArry, states);
+                    setStatesAllUnknown(new string[] {sOpId}, states);
                 }
             }
 
@@ -1471,7 +1468,7 @@ namespace OnGuard
             }
 
             StringBuilder buf = new StringBuilder("AcSystem State Dump:" + Environment.NewLine);
-            string type_info = null;
+            string stateTypeIds = null;
             foreach (ACMSState state in states)
             {
                 if (null == state)
@@ -1480,26 +1477,26 @@ namespace OnGuard
                     continue;
                 }
 
-                type_info = "none";
+                stateTypeIds = "none";
                 if (null != state.StateTypeIds)
                 {
-                    foreach (string t in state.StateTypeIds)
+                    foreach (string stateTypeId in state.StateTypeIds)
                     {
                         // The "none" placeholder marks that no id has been added yet. A state with
                         // an empty id list prints "none", and ids are joined with ", ", for
                         // example "A, B".
-                        if ("none" == type_info)
+                        if ("none" == stateTypeIds)
                         {
-                            type_info = t;
+                            stateTypeIds = stateTypeId;
                         }
                         else
                         {
-                            type_info = type_info + ", " + t;
+                            stateTypeIds = stateTypeIds + ", " + stateTypeId;
                         }
                     }//end foreach type id
                 }
 
-                buf.AppendLine(String.Format(FMT_STATE_LINE, state.OperationableInstanceId, state.IconKey, type_info));
+                buf.AppendLine(String.Format(FMT_STATE_LINE, state.OperationableInstanceId, state.IconKey, stateTypeIds));
             }//end foreach state
 
             Logger.Debug(buf.ToString());

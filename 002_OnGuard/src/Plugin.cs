@@ -175,7 +175,7 @@ namespace OnGuard
                     m_Icons = oAssembly.GetManifestResourceNames().Where(s => s.StartsWith(EmbeddedResourcesPrefix)).Select(s => new ACMSIcon(Id,
                                                                                                                                                 GetIconKeyFromResourceName(s),
                                                                                                                                                 GetMediaTypeFromResourceName(s),
-                                                                                                                                                () => GetIconByKey(s))).AsEnumerable();
+                                                                                                                                                () => GetIconByKey(s)));
                 }
                 return m_Icons;
             }
@@ -218,17 +218,17 @@ namespace OnGuard
         public override Stream GetIconByKey(string imageKey)
         {
             Logger.Trace("Plugin.GetIconByKey() - imageKey = {0}.", imageKey);
-            Assembly resources = Assembly.GetExecutingAssembly();
+            Assembly oAssembly = Assembly.GetExecutingAssembly();
             // Stream.Null is returned on a blank key; a key that matches no resource makes
             // GetManifestResourceStream return null instead.
             Stream oStream = Stream.Null;
-            if(null != resources)
+            if(null != oAssembly)
             {
                 if(!string.IsNullOrWhiteSpace(imageKey))
                 {
                     // This expects the full manifest name, prefix included, not the stripped key
                     // from GetIconKeyFromResourceName.
-                    oStream = resources.GetManifestResourceStream(imageKey);
+                    oStream = oAssembly.GetManifestResourceStream(imageKey);
                 }
                 else
                 {
@@ -257,7 +257,7 @@ namespace OnGuard
             ACMSProperty oDbNameProperty = null;
             ACMSProperty oDbUserNameProperty = null;
             ACMSProperty oDbPasswordProperty = null;
-            ACMSProperty oDbUsesIntegratedSecurity = null;
+            ACMSProperty oDbUsesIntegratedSecurityProperty = null;
             ACMSProperty oEventProcessBatchSizeProperty = null;
             ACMSProperty oEventProcessSleepIntervalProperty = null;
             ACMSProperty oConnectionProfileNameProperty = null;
@@ -303,7 +303,7 @@ namespace OnGuard
                 }
                 else if(string.Compare(strKey, SystemProperties.DbUsesIntegratedSecurityProperty.Key, System.StringComparison.InvariantCultureIgnoreCase) == 0)
                 {
-                    oDbUsesIntegratedSecurity = oProperty;
+                    oDbUsesIntegratedSecurityProperty = oProperty;
                 }
                 else if(string.Compare(strKey, SystemProperties.EventProcessBatchSizeProperty.Key, System.StringComparison.InvariantCultureIgnoreCase) == 0)
                 {
@@ -353,7 +353,7 @@ namespace OnGuard
                     &&(null != oDbNameProperty)
                     &&(null != oDbUserNameProperty)
                     &&(null != oDbPasswordProperty)
-                    &&(null != oDbUsesIntegratedSecurity)
+                    &&(null != oDbUsesIntegratedSecurityProperty)
                     &&(null != oEventProcessBatchSizeProperty)
                     &&(null != oEventProcessSleepIntervalProperty)
                     &&(null != oConnectionProfileNameProperty)
@@ -374,7 +374,7 @@ namespace OnGuard
                 ||(null == oDbNameProperty)
                 ||(null == oDbUserNameProperty)
                 ||(null == oDbPasswordProperty)
-                ||(null == oDbUsesIntegratedSecurity)
+                ||(null == oDbUsesIntegratedSecurityProperty)
                 ||(null == oEventProcessBatchSizeProperty)
                 ||(null == oEventProcessSleepIntervalProperty)
                 ||(null == oConnectionProfileNameProperty)
@@ -391,7 +391,7 @@ namespace OnGuard
             }
             else if(string.IsNullOrWhiteSpace(oDbMachineNameProperty.Value)
                 ||string.IsNullOrWhiteSpace(oDbNameProperty.Value)
-                ||(!oDbUsesIntegratedSecurity.Value.ToBool()
+                ||(!oDbUsesIntegratedSecurityProperty.Value.ToBool()
                     &&(string.IsNullOrWhiteSpace(oDbUserNameProperty.Value)
                     ||string.IsNullOrWhiteSpace(oDbPasswordProperty.Value)))
                 ||string.IsNullOrWhiteSpace(oEventProcessBatchSizeProperty.Value)

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using elrevex.onguard;
 using Milestone.DotNet.Json;
 using Milestone.DotNet.Logging;
 
@@ -23,16 +24,16 @@ namespace OnGuard.Settings
         /// These initial values duplicate SetDefaults, which the constructor runs anyway; keep both
         /// lists in step.
         /// </summary>
-        uint m_EventProcessBatchSize = 50;
-        uint m_EventProcessSleepInterval = 5000;
+        uint m_EventProcessBatchSize = Constants.EVENT_PROCESS_BATCH_SIZE_DEFAULT;
+        uint m_EventProcessSleepInterval = Constants.EVENT_PROCESS_SLEEP_INTERVAL_DEFAULT;
         string m_ConnProfileName = string.Empty;
-        uint m_CredHolderProcessSleepInterval = 60;
+        uint m_CredHolderProcessSleepInterval = Constants.CRED_HOLDER_PROCESS_SLEEP_INTERVAL_DEFAULT;
         bool m_DoEventPropagation = true;
-        uint m_ReaderPollingInterval = 60;
-        uint m_LivePropertyUpdateInterval = 60;
+        uint m_ReaderPollingInterval = Constants.READER_POLLING_INTERVAL_DEFAULT;
+        uint m_LivePropertyUpdateInterval = Constants.LIVE_PROPERTY_UPDATE_INTERVAL_DEFAULT;
         bool m_DoProcessStateChanges = true;
         bool m_DisableCommands = true;
-        uint m_EventCommandTimeout = 30;
+        uint m_EventCommandTimeout = Constants.EVENT_CMD_TIMEOUT_DEFAULT;
 
         public ConnectionParameters()
         {
@@ -297,16 +298,16 @@ namespace OnGuard.Settings
             // With integrated security off and the user name and password empty, the default
             // connection needs credentials before it can log in.
             DbUsesIntegratedSecurity = false;
-            EventProcessBatchSize = 50;
-            EventProcessSleepInterval = 5000;
+            EventProcessBatchSize = Constants.EVENT_PROCESS_BATCH_SIZE_DEFAULT;
+            EventProcessSleepInterval = Constants.EVENT_PROCESS_SLEEP_INTERVAL_DEFAULT;
             ConnectionProfileName = string.Empty;
-            CredHolderProcessSleepInterval = 60;
+            CredHolderProcessSleepInterval = Constants.CRED_HOLDER_PROCESS_SLEEP_INTERVAL_DEFAULT;
             DoEventPropagation = true;
-            ReaderPollingInterval = 60;
-            LivePropertyUpdateInterval = 60;
+            ReaderPollingInterval = Constants.READER_POLLING_INTERVAL_DEFAULT;
+            LivePropertyUpdateInterval = Constants.LIVE_PROPERTY_UPDATE_INTERVAL_DEFAULT;
             DoProcessStateChanges = true;
             DisableCommands = true;
-            EventCommandTimeout = 30;
+            EventCommandTimeout = Constants.EVENT_CMD_TIMEOUT_DEFAULT;
         }
 
         /// <summary>

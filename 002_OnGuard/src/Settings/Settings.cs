@@ -136,10 +136,10 @@ namespace OnGuard.Settings
             WriteJsonConfig();
         }
 
-        internal void FirePropertyChanged(string strProperyName)
+        internal void FirePropertyChanged(string strPropertyName)
         {
             if (PropertyChanged != null)
-                PropertyChanged(this, new PropertyChangedEventArgs(strProperyName));
+                PropertyChanged(this, new PropertyChangedEventArgs(strPropertyName));
         }
 
         /// <summary>
@@ -167,20 +167,20 @@ namespace OnGuard.Settings
                 JsonSerializerSettings oSettings = new JsonSerializerSettings();
                 // Lets the password marked with JsonEncryptAttribute be decrypted while reading.
                 oSettings.UseEncryptionAttribute = true;
-                JsonSerializer ss = JsonSerializer.Create(oSettings);
+                JsonSerializer oSerializer = JsonSerializer.Create(oSettings);
 
                 // A file without a "Version" property leaves jVersion null and the access below
                 // throws, which lands in the catch.
-                JProperty jVersion = (JProperty)jObj.Property("Version");
+                JProperty jVersion = jObj.Property("Version");
                 string strVersion = jVersion.ToObject(typeof(string)) as string;
                 if (Settings.SettingsVersion != System.Version.Parse(strVersion))
                     throw new InvalidDataException("Invalid config file version");
 
-                JProperty jConnect = (JProperty)jObj.Property("Connection");
+                JProperty jConnect = jObj.Property("Connection");
                 // Without a "Connection" section the existing parameters are kept.
                 if (jConnect != null)
                 {
-                    Current.Connection = jConnect.Value.ToObject(typeof(ConnectionParameters), ss) as ConnectionParameters;
+                    Current.Connection = jConnect.Value.ToObject(typeof(ConnectionParameters), oSerializer) as ConnectionParameters;
                     // Forwards any change inside the connection as a single "Connection" change on
                     // Current, so listeners on Settings see nested edits.
                     Current.Connection.PropertyChanged += delegate (object o, PropertyChangedEventArgs e)

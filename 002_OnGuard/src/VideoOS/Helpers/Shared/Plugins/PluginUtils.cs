@@ -42,7 +42,7 @@ namespace VideoOS.Helpers.Shared.Plugins
                   // Only a DWORD equal to 1 counts as true. A missing value gives false, and a
                   // non-Int32 value makes the cast throw, which the catch turns into a false
                   // return.
-                  usingNewIds = ((null != oValue) && (1 == (Int32)oValue)) ? true : false;
+                  usingNewIds = (null != oValue) && (1 == (Int32)oValue);
                   return true;
                   }
                }
