@@ -646,7 +646,7 @@ namespace elrevex.onguard.eventing
         
         private void fireAllEvents()
         {
-            // Each manager is given FIRE_ALL_TIMEOUT ms, and state changes are fired before the MIP events.
+            // Each manager is given FIRE_ALL_TIMEOUT (10 s), and state changes are fired before the MIP events.
             m_StateEventManager.fireAll(true, Constants.FIRE_ALL_TIMEOUT);
             m_EventsToMipManager.fireAll(true, Constants.FIRE_ALL_TIMEOUT);
         }
